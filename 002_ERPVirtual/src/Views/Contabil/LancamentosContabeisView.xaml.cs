@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+using ERP.Virtual.ViewModels.Contabil;
+
+namespace ERP.Virtual.Views.Contabil
+{
+    public partial class LancamentosContabeisView : UserControl
+    {
+        public LancamentosContabeisView()
+        {
+            // Code-behind holds no logic; the screen is defined entirely in markup.
+            InitializeComponent();
+        }
+    }
+}
