@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using ERP.Virtual.Themes;
 
 namespace ERP.Virtual.ViewModels;
 

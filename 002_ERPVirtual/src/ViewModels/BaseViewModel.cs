@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using ERP.Virtual.Data;
 using ERP.Virtual.Helpers;
-using ERP.Virtual.Helpers.Commands;
 using ERP.Virtual.Models;
 using ERP.Virtual.Services;
 

@@ -1,5 +1,4 @@
 using System.Windows;
-using ERP.Virtual.Themes;
 
 namespace ERP.Virtual.ViewModels;
 

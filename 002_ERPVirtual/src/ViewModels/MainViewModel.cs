@@ -1,6 +1,5 @@
 using ERP.Virtual.Helpers;
 using ERP.Virtual.Repositories.Configuracoes;
-using ERP.Virtual.ViewModels.Compatibilidade;
 using ERP.Virtual.ViewModels.Cadastros;
 using ERP.Virtual.ViewModels.Comercial;
 using ERP.Virtual.ViewModels.Estoque;

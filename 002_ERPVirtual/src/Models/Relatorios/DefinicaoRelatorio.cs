@@ -1,27 +1,6 @@
 namespace ERP.Virtual.Models.Relatorios;
 
 /// <summary>
-/// Agrupamento de relatórios na tela de catálogo.
-/// </summary>
-public enum CategoriaRelatorio
-{
-    Financeiro,
-    OrdensServico,
-    Estoque,
-    Comercial
-}
-
-/// <summary>
-/// Como o período padrão (quando `UsaPeriodo = true`) é interpretado.
-/// </summary>
-public enum PeriodoPadraoRelatorio
-{
-    MesesAtras,
-    MesCorrente,
-    Indefinido
-}
-
-/// <summary>
 /// Metadados de um relatório configurável.
 /// </summary>
 public class DefinicaoRelatorio

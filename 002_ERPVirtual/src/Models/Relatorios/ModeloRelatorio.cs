@@ -1,15 +1,5 @@
 namespace ERP.Virtual.Models.Relatorios;
 
-/// <summary>Tipo de uma coluna de relatório — define o alinhamento/formatação.</summary>
-public enum TipoColuna
-{
-    Texto,
-    Numero,
-    Moeda,
-    Data,
-    Percentual
-}
-
 /// <summary>Uma coluna do resultado.</summary>
 public class ColunaRelatorio
 {

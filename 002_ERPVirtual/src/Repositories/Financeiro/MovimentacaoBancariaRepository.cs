@@ -120,7 +120,7 @@ public class MovimentacaoBancariaRepository : IMovimentacaoBancariaRepository
     /// data_movimento) are counted as duplicates instead of failing, and any other error rolls back
     /// the whole batch. An empty sequence commits nothing and returns (0, 0).
     /// </summary>
-    public async Task<(int inseridos, int duplicados)> InserirLote(IEnumerable<MovimentacaoBancaria> movimentos)
+    public async Task<(int Importadas, int Ignoradas)> InserirLote(IEnumerable<MovimentacaoBancaria> movimentos)
     {
         int inseridos = 0, duplicados = 0;
         using var conn = _dbFactory.CreateConnection();

@@ -45,7 +45,7 @@ public class OrdemServicoIntegracaoService : IOrdemServicoIntegracaoService
         _dbFactory           = dbFactory;
     }
 
-    public async Task<(bool ok, string? erro)> ConcluirComBaixaEstoqueAsync(
+    public async Task<(bool Ok, string? Mensagem)> ConcluirComBaixaEstoqueAsync(
         Guid ordemServicoId, Guid? usuarioId, string? usuarioNome)
     {
         var os = await _osRepo.BuscarPorId(ordemServicoId);
@@ -169,7 +169,7 @@ public class OrdemServicoIntegracaoService : IOrdemServicoIntegracaoService
     // ─────────────────────────────────────────────────────────────────────────────────────────
     // Cancelar: cancela + estorna as peças que tinham sido baixadas.
     // ─────────────────────────────────────────────────────────────────────────────────────────
-    public async Task<(bool ok, string? erro)> CancelarComEstornoAsync(
+    public async Task<(bool Ok, string? Mensagem)> CancelarComEstornoAsync(
         Guid ordemServicoId, Guid? usuarioId, string? usuarioNome, string? motivo)
     {
         var os = await _osRepo.BuscarPorId(ordemServicoId);
@@ -324,7 +324,7 @@ public class OrdemServicoIntegracaoService : IOrdemServicoIntegracaoService
 
     // Salvar rascunho: persiste o NotaFiscalServico montado em MontarRascunhoNfseAsync (status digitacao)
     // junto com seus itens — sem emitir.
-    public async Task<(bool ok, string? erro)> SalvarRascunhoAsync(NotaFiscalServico rascunho)
+    public async Task<(bool Ok, string? Mensagem)> SalvarRascunhoAsync(NotaFiscalServico rascunho)
     {
         // Validações mínimas antes de persistir o rascunho.
         if (string.IsNullOrWhiteSpace(rascunho.CodigoTributacaoNacional))
@@ -346,7 +346,7 @@ public class OrdemServicoIntegracaoService : IOrdemServicoIntegracaoService
 
     // Passo 2 (Emitir): emite a NFS-e do rascunho já persistido, grava o retorno do emissor e,
     // se autorizada, passa a OS para Faturada.
-    public async Task<(bool ok, string? erro, NfseResult? resultado)> EmitirEFaturarAsync(
+    public async Task<(bool Ok, string? Mensagem, NfseResult? Resultado)> EmitirEFaturarAsync(
         Guid ordemServicoId, Guid nfseId, Empresa empresa, Guid? usuarioId, string? usuarioNome)
     {
         var os = await _osRepo.BuscarPorId(ordemServicoId);

@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.IO;
 
 namespace ERP.Virtual.Services.Reports;
+using OrdemServico = ERP.Virtual.Models.OrdemServico.OrdemServico;
 
 /// <summary>
 /// Gera o PDF da Ordem de Serviço em layout profissional.

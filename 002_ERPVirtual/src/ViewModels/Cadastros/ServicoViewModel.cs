@@ -7,7 +7,6 @@ using ERP.Virtual.Helpers;
 using ERP.Virtual.Models.Cadastros;
 using ERP.Virtual.Models;
 using ERP.Virtual.Repositories.Cadastros;
-using ERP.Virtual.ViewModels.Operacional;
 using ERP.Virtual.Services;
 
 namespace ERP.Virtual.ViewModels.Cadastros

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using ERP.Virtual.Helpers;
 using ERP.Virtual.Models.Contabil;
 using ERP.Virtual.Repositories.Contabil;
-using ERP.Virtual.Services.Navigation;
 using System.Windows.Input;
 
 namespace ERP.Virtual.ViewModels.Contabil;

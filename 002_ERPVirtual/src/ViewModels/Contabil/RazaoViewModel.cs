@@ -5,7 +5,6 @@ using ERP.Virtual.Models.Contabil;
 using ERP.Virtual.Models.Relatorios;
 using ERP.Virtual.Repositories.Contabil;
 using ERP.Virtual.Services.Contabil;
-using ERP.Virtual.Services.Navigation;
 using ERP.Virtual.Services.Relatorios.Exportadores;
 using System.Windows.Input;
 

@@ -1,7 +1,6 @@
 using ERP.Virtual.Helpers;
 using ERP.Virtual.Models.Cadastros;
 using ERP.Virtual.Models.Financeiro;
-using ERP.Virtual.Repositories.Administrativo;
 using ERP.Virtual.Repositories.Financeiro;
 using System;
 using System.Collections.ObjectModel;

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using ERP.Virtual.Services;
-using ERP.Virtual.Themes;
 using ERP.Virtual.ViewModels.Administracao;
 using Microsoft.Extensions.DependencyInjection;
 

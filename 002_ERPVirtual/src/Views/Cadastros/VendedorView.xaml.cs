@@ -5,8 +5,6 @@ using System.Windows.Input;
 using ERP.Virtual.Data;
 using ERP.Virtual.Helpers;
 using ERP.Virtual.Services;
-using ERP.Virtual.Themes;
-using ERP.Virtual.Validators.Cadastros;
 using ERP.Virtual.ViewModels.Cadastros;
 using Microsoft.Extensions.DependencyInjection;
 
