@@ -174,8 +174,8 @@ public class CobrancasListaViewModel : BaseViewModel
             // the upper bound as exclusive.
             var lista = await _repo.Listar(
                 _empresaId, statusFiltro,
-                dataInicio: DataInicio,
-                dataFim: DataFim.AddDays(1));
+                de: DataInicio,
+                ate: DataFim.AddDays(1));
 
             // "Em aberto" = PENDENTE OU VENCIDA — frontend trata separado no filtro local
             if (FiltroStatusSelecionado == "Em aberto")

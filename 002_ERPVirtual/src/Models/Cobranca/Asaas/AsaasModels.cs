@@ -23,6 +23,47 @@ public class AsaasPaymentRequest
     [JsonPropertyName("fine")]            public AsaasFine? Fine { get; set; }
 }
 
+public class AsaasDiscount
+{
+    [JsonPropertyName("value")]            public decimal Value           { get; set; }
+    [JsonPropertyName("dueDateLimitDays")] public int DueDateLimitDays    { get; set; }
+    [JsonPropertyName("type")]             public string Type             { get; set; } = "PERCENTAGE";
+}
+
+public class AsaasInterest
+{
+    [JsonPropertyName("value")]           public decimal Value          { get; set; }
+    [JsonPropertyName("type")]            public string Type            { get; set; } = "PERCENTAGE";
+}
+
+public class AsaasFine
+{
+    [JsonPropertyName("value")]           public decimal Value          { get; set; }
+    [JsonPropertyName("type")]            public string Type            { get; set; } = "PERCENTAGE";
+}
+
+public class AsaasCustomerRequest
+{
+    [JsonPropertyName("name")]            public string? Name            { get; set; }
+    [JsonPropertyName("cpfCnpj")]         public string? CpfCnpj         { get; set; }
+    [JsonPropertyName("email")]           public string? Email           { get; set; }
+    [JsonPropertyName("mobilePhone")]     public string? MobilePhone     { get; set; }
+    [JsonPropertyName("externalReference")] public string? ExternalReference { get; set; }
+}
+
+public class AsaasCustomerResponse
+{
+    [JsonPropertyName("id")]              public string? Id              { get; set; }
+}
+
+public class AsaasPaymentResponse
+{
+    [JsonPropertyName("id")]              public string Id               { get; set; } = string.Empty;
+    [JsonPropertyName("invoiceUrl")]      public string? InvoiceUrl      { get; set; }
+    [JsonPropertyName("bankSlipUrl")]     public string? BankSlipUrl     { get; set; }
+    [JsonPropertyName("status")]          public string? Status          { get; set; }
+}
+
 public class AsaasPixQrCodeResponse
 {
     [JsonPropertyName("encodedImage")]    public string? EncodedImage    { get; set; }
