@@ -43,7 +43,7 @@ public interface INotaFiscalRepository
     /// </summary>
     Task RemoverItensPorNota(Guid notaId);
 
-    Task AlterarStatus(Guid id, string status, string? protocolo, string? chave, string? motivo, string? usuario);
+    Task AlterarStatus(Guid id, string status, string? protocolo = null, string? chave = null, string? motivo = null, string? usuario = null);
     /// <summary>
     /// Deleting a note that was authorised by SEFAZ leaves no local record of an issued document.
     /// </summary>

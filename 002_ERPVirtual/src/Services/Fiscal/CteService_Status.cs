@@ -388,7 +388,7 @@ internal static class AssinaturaCteHelper
     public static string SignEvento(string xmlEvento, ERP.Virtual.Models.Cadastros.Empresa empresa, string chave)
     {
         // Without a configured certificate the event is returned unsigned and sent as is.
-        if (!ERP.Virtual.Services.CertificadoService.TemCertificadoConfigurado(empresa))
+        if (!ERP.Virtual.Services.Fiscal.CertificadoService.TemCertificadoConfigurado(empresa))
             return xmlEvento;
 
         return CteXmlBuilder.SignCte(xmlEvento, empresa, chave);

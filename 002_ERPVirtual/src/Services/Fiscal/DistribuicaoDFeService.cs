@@ -124,7 +124,7 @@ public class DistribuicaoDFeService : IDistribuicaoDFeService
                 try
                 {
                     string nsuStr = node.Attributes?["NSU"]?.Value ?? "0";
-                    string schema = node.Attributes?["indSch"]?.Value ?? "";
+                    string schema = node.Attributes?["schema"]?.Value ?? "";
                     string base64 = node.InnerText?.Trim() ?? "";
 
                     if (string.IsNullOrEmpty(base64)) continue;
@@ -134,7 +134,7 @@ public class DistribuicaoDFeService : IDistribuicaoDFeService
                     var doc2 = ParseDocumentoXml(xml, schema, nsu, empresaId);
                     if (doc2 != null)
                     {
-                        // indSch is matched by substring, so the schema version suffix does not
+                        // The schema is matched by substring, so its version suffix does not
                         // matter; only one of XmlResumo/XmlCompleto is set per document.
                         doc2.XmlResumo = schema.Contains("resNFe") ? xml : null;
                         doc2.XmlCompleto = schema.Contains("procNFe") ? xml : null;

@@ -207,7 +207,7 @@ public static class OrdemServicoPdfService
             CriarSecaoComercial(col, os);
 
             // ─────── SEÇÃO: Equipamento ou Endereço ───────
-            if (os.Tipo == TipoOrdemServico.Eletronica)
+            if (os.Tipo == TipoOrdemServico.AssistenciaTecnica)
             {
                 col.Item().Height(4);
                 CriarSecaoEquipamento(col, os);

@@ -253,7 +253,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
                 var empresaId = App.UsuarioLogado?.EmpresaId ?? Guid.Empty;
                 var lista = await _nfseRepo.ListarPorEmpresa(
                     empresaId,
-                    statusFiltro: _filtroStatus,
+                    status: _filtroStatus,
                     dataInicio: _dataInicio,
                     dataFim: _dataFim
                 );

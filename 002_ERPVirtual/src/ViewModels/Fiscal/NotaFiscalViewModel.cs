@@ -494,7 +494,7 @@ public class NotaFiscalViewModel : BaseViewModel
                 await _pedidoVendaRepo.AlterarStatus(
                     pedido.Id,
                     "aprovado",
-                    observacao: "NF-e excluída — pedido liberado para refaturamento.",
+                    motivo: "NF-e excluída — pedido liberado para refaturamento.",
                     usuario: usuario);
             }
         }

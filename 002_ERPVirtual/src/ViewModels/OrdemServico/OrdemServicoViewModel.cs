@@ -264,7 +264,7 @@ namespace ERP.Virtual.ViewModels.OrdemServico
             SalvarCommand = new AsyncRelayCommand(async _ => await SalvarAsync(), _ => !IsLoading && !IsSomenteLeitura);
             CancelarFormularioCommand = new RelayCommand(_ => VoltarParaLista());
             // Only pending orders can be deleted.
-            ExcluirCommand = new AsyncRelayCommand(async _ => await ExcluirAsync(), _ => OrdemSelecionada != null && OrdemSelecionada.Status == StatusOrdemServico.Pendente && !IsLoading);
+            ExcluirCommand = new AsyncRelayCommand(async _ => await ExcluirAsync(), _ => OrdemSelecionada != null && OrdemSelecionada.Status == StatusOrdemServico.Aberta && !IsLoading);
             LimparFiltrosCommand = new RelayCommand(_ => LimparFiltros());
             SelecionarClienteCommand = new RelayCommand(_ => SelecionarCliente(), _ => !IsSomenteLeitura);
             AdicionarPecaCommand = new RelayCommand(_ => AdicionarPeca(), _ => !IsSomenteLeitura);
