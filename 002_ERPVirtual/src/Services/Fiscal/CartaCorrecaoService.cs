@@ -208,8 +208,8 @@ public class CartaCorrecaoService : ICartaCorrecaoService
     }
 
     /// <summary>
-    /// Takes the first cStat, xMotivo and nProt anywhere in the response; missing nodes become
-    /// "999", "Sem resposta" and an empty protocol.
+    /// Takes cStat and xMotivo of the event (infEvento), not the batch's, and the first nProt;
+    /// missing nodes become "999", "Sem resposta" and an empty protocol.
     /// </summary>
     private static CartaCorrecaoResult ParseRespostaCCe(string soapResp, string chave, int nSeq)
     {
@@ -220,8 +220,8 @@ public class CartaCorrecaoService : ICartaCorrecaoService
             var ns  = new XmlNamespaceManager(doc.NameTable);
             ns.AddNamespace("nfe", NS_NFE);
 
-            var cStat   = doc.SelectSingleNode("//nfe:cStat",   ns)?.InnerText ?? "999";
-            var motivo  = doc.SelectSingleNode("//nfe:xMotivo", ns)?.InnerText ?? "Sem resposta";
+            var cStat   = doc.SelectSingleNode("//nfe:infEvento/nfe:cStat",   ns)?.InnerText ?? "999";
+            var motivo  = doc.SelectSingleNode("//nfe:infEvento/nfe:xMotivo", ns)?.InnerText ?? "Sem resposta";
             var nProt   = doc.SelectSingleNode("//nfe:nProt",  ns)?.InnerText ?? "";
 
             // Only 135 and 136 count as accepted; every other status is a rejection carrying the

@@ -58,11 +58,11 @@ public class SefazService : ISefazService
                 return new SefazResult(
                     Sucesso:         false,
                     Protocolo:       string.Empty,
-                    Chave:           nf.ChaveAcesso ?? string.Empty,
-                    XmlEnvio:        string.Empty,
+                    ChaveAcesso:     nf.ChaveAcesso ?? string.Empty,
+                    XmlAutorizado:   string.Empty,
                     Mensagem:        $"XML inválido contra o schema XSD — verifique os campos:\n\n{resumo}",
-                    CodigoSefaz:     "XSD",
-                    MensagemSistema: $"Validação XSD: {validacao.Erros.Count} erro(s)");
+                    CodigoStatus:    "XSD",
+                    MotivoRejeicao:  $"Validação XSD: {validacao.Erros.Count} erro(s)");
             }
 
             // Gera idLote numérico (até 15 dígitos, a partir dos ticks do relógio)
@@ -90,9 +90,9 @@ public class SefazService : ISefazService
         {
             string msgCompleta = MontarMensagemErro(ex);
             return new SefazResult(
-                Sucesso: false, Protocolo: string.Empty, Chave: nf.ChaveAcesso ?? string.Empty,
-                XmlEnvio: string.Empty, Mensagem: "Erro na comunicação: " + msgCompleta,
-                CodigoSefaz: "999", MensagemSistema: msgCompleta);
+                Sucesso: false, Protocolo: string.Empty, ChaveAcesso: nf.ChaveAcesso ?? string.Empty,
+                XmlAutorizado: string.Empty, Mensagem: "Erro na comunicação: " + msgCompleta,
+                CodigoStatus: "999", MotivoRejeicao: msgCompleta);
         }
     }
 
@@ -151,9 +151,9 @@ public class SefazService : ISefazService
         {
             string msgCompleta = MontarMensagemErro(ex);
             return new SefazResult(
-                Sucesso: false, Protocolo: string.Empty, Chave: chave,
-                XmlEnvio: string.Empty, Mensagem: "Erro no cancelamento: " + msgCompleta,
-                CodigoSefaz: "999", MensagemSistema: msgCompleta);
+                Sucesso: false, Protocolo: string.Empty, ChaveAcesso: chave,
+                XmlAutorizado: string.Empty, Mensagem: "Erro no cancelamento: " + msgCompleta,
+                CodigoStatus: "999", MotivoRejeicao: msgCompleta);
         }
     }
 
@@ -179,9 +179,9 @@ public class SefazService : ISefazService
         {
             string msgCompleta = MontarMensagemErro(ex);
             return new SefazResult(
-                Sucesso: false, Protocolo: string.Empty, Chave: chave,
-                XmlEnvio: string.Empty, Mensagem: "Erro na consulta: " + msgCompleta,
-                CodigoSefaz: "999", MensagemSistema: msgCompleta);
+                Sucesso: false, Protocolo: string.Empty, ChaveAcesso: chave,
+                XmlAutorizado: string.Empty, Mensagem: "Erro na consulta: " + msgCompleta,
+                CodigoStatus: "999", MotivoRejeicao: msgCompleta);
         }
     }
 
@@ -211,9 +211,9 @@ public class SefazService : ISefazService
         {
             string msgCompleta = MontarMensagemErro(ex);
             return new SefazResult(
-                Sucesso: false, Protocolo: string.Empty, Chave: string.Empty,
-                XmlEnvio: string.Empty, Mensagem: "Erro ao consultar status: " + msgCompleta,
-                CodigoSefaz: "999", MensagemSistema: msgCompleta);
+                Sucesso: false, Protocolo: string.Empty, ChaveAcesso: string.Empty,
+                XmlAutorizado: string.Empty, Mensagem: "Erro ao consultar status: " + msgCompleta,
+                CodigoStatus: "999", MotivoRejeicao: msgCompleta);
         }
     }
 
@@ -403,23 +403,23 @@ public class SefazService : ISefazService
                 return new SefazResult(
                     Sucesso:         true,
                     Protocolo:       protocolo,
-                    Chave:           chaveRet,
-                    XmlEnvio:        soapResp,
+                    ChaveAcesso:     chaveRet,
+                    XmlAutorizado:   soapResp,
                     Mensagem:        "Autorizado",
-                    CodigoSefaz:     cStat,
-                    MensagemSistema: null,
-                    XmlAutorizado:   respostaSefaz);
+                    CodigoStatus:    cStat,
+                    MotivoRejeicao:  null,
+                    RespostaRaw:     respostaSefaz);
             }
 
             return new SefazResult(
                 Sucesso:         false,
                 Protocolo:       string.Empty,
-                Chave:           string.Empty,
-                XmlEnvio:        string.Empty,
+                ChaveAcesso:     string.Empty,
+                XmlAutorizado:   string.Empty,
                 Mensagem:        xMot,
-                CodigoSefaz:     cStat,
-                MensagemSistema: xMot,
-                XmlAutorizado:   respostaSefaz);
+                CodigoStatus:    cStat,
+                MotivoRejeicao:  xMot,
+                RespostaRaw:     respostaSefaz);
         }
         catch (Exception ex)
         {
