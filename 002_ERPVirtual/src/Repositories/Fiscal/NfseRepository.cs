@@ -53,6 +53,8 @@ public class NfseRepository : INfseRepository
 
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync()) lista.Add(Map(r));
+        // Each invoice carries its lines, so editing, viewing and emitting see them.
+        foreach (var n in lista) n.Itens.AddRange(await ListarItensPorNfse(n.Id));
         return lista;
     }
 
@@ -63,7 +65,10 @@ public class NfseRepository : INfseRepository
         await using var cmd = new NpgsqlCommand(Select() + " WHERE id = @id", conn);
         cmd.Parameters.AddWithValue("@id", id);
         await using var r = await cmd.ExecuteReaderAsync();
-        return await r.ReadAsync() ? Map(r) : null;
+        if (!await r.ReadAsync()) return null;
+        var nfse = Map(r);
+        nfse.Itens.AddRange(await ListarItensPorNfse(id));
+        return nfse;
     }
 
     /// <summary>
@@ -478,6 +483,8 @@ public class NfseRepository : INfseRepository
             CriadoPor               = GetStr("criado_por"),
             AlteradoPor             = GetStr("alterado_por"),
             ValorServico            = GetDec("valor_servico"),
+            ValorDesconto           = GetDec("valor_desconto"),
+            ValorDeducoes           = GetDec("valor_deducoes"),
             ValorIss                = GetDec("valor_iss"),
             ValorPis                = GetDec("valor_pis"),
             ValorCofins             = GetDec("valor_cofins"),

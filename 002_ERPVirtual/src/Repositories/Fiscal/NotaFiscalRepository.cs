@@ -816,6 +816,7 @@ public class NotaFiscalRepository : INotaFiscalRepository
             InformacoesComplementares = SafeGetString(r, "informacoes_complementares"),
             ChaveAcesso = r.IsDBNull(r.GetOrdinal("chave_acesso")) ? null : r.GetString(r.GetOrdinal("chave_acesso")),
             Protocolo = r.IsDBNull(r.GetOrdinal("protocolo")) ? null : r.GetString(r.GetOrdinal("protocolo")),
+            DataAutorizacao = r.IsDBNull(r.GetOrdinal("data_autorizacao")) ? null : r.GetDateTime(r.GetOrdinal("data_autorizacao")),
             MotivoRejeicao = SafeGetString(r, "motivo_rejeicao"),
             RetornoSefaz = SafeGetString(r, "retorno_sefaz"),
             CodigoRetorno = SafeGetString(r, "codigo_retorno"),
