@@ -222,13 +222,13 @@ CREATE TABLE cobranca_anexo (
 CREATE UNIQUE INDEX idx_movimentacao_bancaria_banco_documento_data ON movimentacao_bancaria (banco_id, documento, data_movimento);
 -- Fluxo de caixa previsto: saldos em aberto por dia de vencimento (CR entradas, CP saídas).
 CREATE VIEW vw_fluxo_caixa AS
-SELECT empresa_id, data_vencimento::date AS data_prevista, 'CR'::text AS tipo,
+SELECT empresa_id, date_trunc('day', data_vencimento) AS data_prevista, 'CR'::text AS tipo,
        SUM(saldo) AS valor_previsto, COUNT(*)::integer AS quantidade
   FROM contas_receber
  WHERE status IN ('aberto', 'baixado_parcial')
- GROUP BY empresa_id, data_vencimento::date
+ GROUP BY empresa_id, date_trunc('day', data_vencimento)
 UNION ALL
-SELECT empresa_id, data_vencimento::date, 'CP', SUM(saldo), COUNT(*)::integer
+SELECT empresa_id, date_trunc('day', data_vencimento), 'CP', SUM(saldo), COUNT(*)::integer
   FROM contas_pagar
  WHERE status IN ('aberto', 'baixado_parcial')
- GROUP BY empresa_id, data_vencimento::date;
+ GROUP BY empresa_id, date_trunc('day', data_vencimento);
