@@ -138,6 +138,7 @@ namespace ERP.Virtual.ViewModels.OrdemServico
                     OnPropertyChanged(nameof(TransicoesDisponiveis));
                     OnPropertyChanged(nameof(TemTransicoesDisponiveis));
                     OnPropertyChanged(nameof(MostrarDetalheOficina));
+                    OnPropertyChanged(nameof(ClienteAtualDescricao));
                 }
             }
         }
