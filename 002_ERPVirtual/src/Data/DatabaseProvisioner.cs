@@ -21,10 +21,10 @@ public class DatabaseProvisioner
     public Action<string>? OnProgresso { get; set; }
 
     // Administrador do PostgreSQL, lido do App.config; os padrões são os da tela de conexão.
-    public string Host { get; set; } = Config("ProvisionamentoHost", "localhost");
-    public int Porta { get; set; } = int.Parse(Config("ProvisionamentoPorta", "5433"));
-    public string UsuarioAdmin { get; set; } = Config("ProvisionamentoUsuario", "postgres");
-    public string SenhaAdmin { get; set; } = Config("ProvisionamentoSenha", "");
+    private readonly string Host = Config("ProvisionamentoHost", "localhost");
+    private readonly int Porta = int.Parse(Config("ProvisionamentoPorta", "5433"));
+    private readonly string UsuarioAdmin = Config("ProvisionamentoUsuario", "postgres");
+    private readonly string SenhaAdmin = Config("ProvisionamentoSenha", "");
 
     /// <summary>
     /// Any failure propagates before the connection is saved, so App.xaml.cs falls back to the
