@@ -21,10 +21,10 @@ public class DatabaseProvisioner
     public Action<string>? OnProgresso { get; set; }
 
     // Administrador do PostgreSQL, lido do App.config; os padrões são os da tela de conexão.
-    private readonly string Host = Config("ProvisionamentoHost", "localhost");
-    private readonly int Porta = int.Parse(Config("ProvisionamentoPorta", "5433"));
-    private readonly string UsuarioAdmin = Config("ProvisionamentoUsuario", "postgres");
-    private readonly string SenhaAdmin = Config("ProvisionamentoSenha", "");
+    private readonly string _host = Config("ProvisionamentoHost", "localhost");
+    private readonly int _porta = int.Parse(Config("ProvisionamentoPorta", "5433"));
+    private readonly string _usuarioAdmin = Config("ProvisionamentoUsuario", "postgres");
+    private readonly string _senhaAdmin = Config("ProvisionamentoSenha", "");
 
     /// <summary>
     /// Any failure propagates before the connection is saved, so App.xaml.cs falls back to the
@@ -34,7 +34,7 @@ public class DatabaseProvisioner
     {
         var admin = new NpgsqlConnectionStringBuilder
         {
-            Host = Host, Port = Porta, Database = "postgres", Username = UsuarioAdmin, Password = SenhaAdmin
+            Host = _host, Port = _porta, Database = "postgres", Username = _usuarioAdmin, Password = _senhaAdmin
         };
 
         // A saved erp_user password is kept, so running again leaves the saved connection as it
@@ -82,7 +82,7 @@ public class DatabaseProvisioner
         // Updater's own MigrationRunner, so both record the applied files the same way.
         var erp = new NpgsqlConnectionStringBuilder
         {
-            Host = Host, Port = Porta, Database = Banco, Username = Usuario, Password = senha
+            Host = _host, Port = _porta, Database = Banco, Username = Usuario, Password = senha
         };
         var versao = typeof(DatabaseProvisioner).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
         var pasta = Path.Combine(AppContext.BaseDirectory, "Database", "Migrations");
