@@ -4,6 +4,7 @@ using System.Windows;
 
 namespace ERP.Virtual.Helpers;
 
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum ModoInstalacao
 {
     /// <summary>
