@@ -1,0 +1,35 @@
+using ERP.Virtual.Services;
+using ERP.Virtual.Services.Atualizacao;
+using ERP.Virtual.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ERP.Virtual.Helpers.DependencyInjection;
+
+public static class ApplicationServiceCollectionExtensions
+{
+    /// <summary>
+    /// Registers the shell: navigation, messages, login, profile rights, menu analytics, updates
+    /// and the main and dashboard screens.
+    /// </summary>
+    public static IServiceCollection AddApplicationServices(this IServiceCollection services)
+    {
+        // Singletons: the shell listens to the one NavigationService every view model navigates
+        // with, AuthService keeps the logged user, and App.Permissoes must be the same instance
+        // AuthService loads the profile into.
+        services.AddSingleton<INavigationService, NavigationService>();
+        services.AddSingleton<IMessageService, MessageService>();
+        services.AddSingleton<IPermissaoService, PermissaoService>();
+        services.AddSingleton<IAuthService, AuthService>();
+
+        services.AddTransient<IMenuAcessoService, MenuAcessoService>();
+        services.AddTransient<IAtualizacaoService, AtualizacaoService>();
+        services.AddTransient<IClienteUnidadeService, ClienteUnidadeService>();
+
+        // Transient: each MainView (one per login) gets its own shell, so nothing from the
+        // previous session's screens or menus carries over.
+        services.AddTransient<MainViewModel>();
+        services.AddTransient<DashboardViewModel>();
+
+        return services;
+    }
+}
