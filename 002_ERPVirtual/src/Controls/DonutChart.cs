@@ -20,7 +20,7 @@ public class DonutSlice
     /// A string that WPF's ColorConverter cannot parse is drawn in gray instead of throwing.
     /// </summary>
     public string Cor { get; set; } = "#6D28D9";
-    public string Label { get; set; } = string.Empty;
+    public string Rotulo { get; set; } = string.Empty;
 }
 
 /// <summary>

@@ -340,12 +340,12 @@ public class LicencaGuard
                                    && row.AssinadoEm.HasValue
                                    && LicencaAssinaturaVerificador.Verificar(
                                        serial: row.Serial,
-                                       ativo: false,
-                                       dataVencimentoStr: vencStr,
+                                       bloqueado: false,
+                                       dataVencimentoIso: vencStr,
                                        modulos: modulosArr,
                                        maxUsuarios: row.MaxUsuarios,
-                                       assinadoEm: row.AssinadoEm.Value,
-                                       assinaturaB64: row.Assinatura);
+                                       assinadoEmUnix: row.AssinadoEm.Value,
+                                       assinaturaBase64: row.Assinatura);
 
             if (!assinaturaValida)
             {

@@ -141,7 +141,7 @@ public class LicencaService : ILicencaService
         {
             _valida = false;
             return new LicencaValidacaoResult(true, "sem_serial",
-                "Serial não configurado. Ative o sistema antes de continuar.");
+                "Serial não configurado. Ative o sistema antes de continuar.", null, new(), null);
         }
 
         try
@@ -337,7 +337,7 @@ public class LicencaService : ILicencaService
                 return new LicencaValidacaoResult(true, "offline_expirado",
                     $"Sem conexão com o servidor de licenças há mais de {TetoDiasOfflineAbsoluto} dias. " +
                     $"Conecte-se à internet para continuar usando o sistema.",
-                    estado.DataVencimento);
+                    estado.DataVencimento, new(), null);
             }
 
             // Dentro do vencimento
@@ -372,7 +372,7 @@ public class LicencaService : ILicencaService
             return new LicencaValidacaoResult(true, "vencida",
                 $"Licença vencida em {estado.DataVencimento:dd/MM/yyyy}. " +
                 $"Conecte-se para renovar.",
-                estado.DataVencimento);
+                estado.DataVencimento, new(), null);
         }
 
         // Sem estado local — primeiro uso sem internet: bloqueia (correto, precisa de ativação inicial)
@@ -380,7 +380,7 @@ public class LicencaService : ILicencaService
         // This is reached both when no file exists and when its signature failed.
         _logger.LogError("Falha ao validar licença e sem estado persistido (nunca validou online)");
         return new LicencaValidacaoResult(true, "sem_conexao",
-            "Não foi possível verificar a licença. Verifique sua conexão com a internet.");
+            "Não foi possível verificar a licença. Verifique sua conexão com a internet.", null, new(), null);
     }
 
     // Estado persistido em disco — permite operar offline por até TetoDiasOfflineAbsoluto dias após a última validação.

@@ -638,7 +638,7 @@ namespace ERP.Virtual.ViewModels
                     // screen was refreshed.
                     UltimaAtualizacao = $"Atualizado às {DateTime.Now:HH:mm}";
                 });
-            }, mensagemCarregando: "Carregando dashboard...");
+            }, loadingMessage: "Carregando dashboard...");
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using Npgsql;
 using ERP.Virtual.Helpers;
 using ERP.Virtual.Models.Ferramentas;

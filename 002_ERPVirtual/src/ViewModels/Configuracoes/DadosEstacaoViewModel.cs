@@ -171,6 +171,6 @@ public class DadosEstacaoViewModel : BaseViewModel
         if (NavigationService.CanGoBack)
             NavigationService.GoBack();
         else
-            NavigationService.NavigateTo<Dashboard.DashboardViewModel>();
+            NavigationService.NavigateTo<DashboardViewModel>();
     }
 }

@@ -289,7 +289,7 @@ public class DashboardConfigViewModel : BaseViewModel
             _msg.ShowSuccess("Configuração salva. O dashboard foi atualizado.", "Sucesso");
             // Replaces the current screen instead of pushing a new one, so going back does not
             // return to this settings screen.
-            NavigationService.NavigateReplacing<Dashboard.DashboardViewModel>();
+            NavigationService.NavigateReplacing<DashboardViewModel>();
         }
         catch (Exception ex)
         {

@@ -125,7 +125,7 @@ public class ContasReceberViewModel : BaseViewModel
         CancelarTituloCommand = new AsyncRelayCommand(async _ => await ExecutarCancelarTitulo(), _ => TemSelecao && TituloSelecionado?.Status == "aberto");
         SelecionarClienteCommand = new AsyncRelayCommand(async _ => await ExecutarSelecionarCliente());
         // Falls back to the dashboard when there is no history to go back to.
-        VoltarCommand = new RelayCommand(_ => { if (NavigationService.CanGoBack) NavigationService.GoBack(); else NavigationService.NavigateTo<Dashboard.DashboardViewModel>(); });
+        VoltarCommand = new RelayCommand(_ => { if (NavigationService.CanGoBack) NavigationService.GoBack(); else NavigationService.NavigateTo<DashboardViewModel>(); });
         AnexarPrintCommand = new AsyncRelayCommand(async _ => await ExecutarAnexarPrint());
         AbrirAnexoCommand = new RelayCommand(param => ExecutarAbrirAnexo(param as CobrancaAnexo));
         ExcluirAnexoCommand = new AsyncRelayCommand(async param => await ExecutarExcluirAnexo(param as CobrancaAnexo));
