@@ -43,7 +43,9 @@ namespace ERP.Virtual.Views
         private void MainView_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
         {
             // Força fechamento completo da aplicação
-            if (App.AtualizacaoEmAndamento) return;
+            // An update, or a logout (user already cleared, LoginView already open), closes
+            // without asking and without ending the app here.
+            if (App.AtualizacaoEmAndamento || App.UsuarioLogado == null) return;
             if (MessageBox.Show("Deseja realmente sair do sistema?", "Confirmar Saída",
                 MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.No)
             {
