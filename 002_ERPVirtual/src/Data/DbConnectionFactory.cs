@@ -10,15 +10,17 @@ namespace ERP.Virtual.Data;
 /// </summary>
 public class DbConnectionFactory : IDbConnectionFactory
 {
+    private string? _connectionString;
+
     public IDbConnection CreateConnection() => CreateNpgsqlConnection();
 
     public NpgsqlConnection CreateNpgsqlConnection() => new(GetConnectionString());
 
     /// <summary>
-    /// The saved string is read on every call, so a connection saved after start-up is used at
-    /// once. Without one, this throws instead of returning an empty string.
+    /// The saved string is read on first use and kept. Without one, this throws instead of
+    /// returning an empty string.
     /// </summary>
     public string GetConnectionString()
-        => ConfiguracaoConexao.CarregarConnString()
+        => _connectionString ??= ConfiguracaoConexao.CarregarConnString()
            ?? throw new InvalidOperationException("Conexão com o banco de dados não configurada.");
 }

@@ -14,7 +14,8 @@ namespace ERP.Virtual.Helpers;
 public static class AppFolders
 {
     public static string RaizLocal => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ERP.Virtual");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+        "ERP.Virtual");
 
     private static string? _raiz;
     public static string Raiz => _raiz ?? RaizLocal;
