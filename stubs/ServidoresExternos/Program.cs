@@ -5,8 +5,8 @@
 // made at start, chosen by SNI) and a CONNECT forwarder to that TLS port for HTTPS_PROXY. Requests are answered
 // by Host header and path (SOAP by the action of the Content-Type), from state kept in memory.
 //
-//   dotnet run --project stubs/ServidoresExternos -- [--porta-http 5101] [--porta-proxy 5102]
-//       [--porta-https 5103] [--ca ca-servidores-externos.pem] [--dados <pasta>] [--atualizacoes <pasta>]
+//   dotnet ServidoresExternos.dll [--porta-http 5101] [--porta-proxy 5102] [--porta-https 5103]
+//       [--ca ca-servidores-externos.pem] [--dados <pasta>] [--atualizacoes <pasta>]     (port 0: any free one)
 using System.Net;
 using System.Security.Authentication;
 using System.Text.Encodings.Web;
