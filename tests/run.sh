@@ -9,6 +9,8 @@ export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 # ── What a new machine may lack ────────────────────────────────────────────────
 pacotes=()
 ls -d /usr/lib/postgresql/*/bin >/dev/null 2>&1 || pacotes+=(postgresql)
+command -v pdftotext >/dev/null || pacotes+=(poppler-utils)
+test -d /usr/share/fonts/truetype/dejavu || pacotes+=(fonts-dejavu-core)
 if [ ${#pacotes[@]} -gt 0 ]; then
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${pacotes[@]}" >/dev/null
 fi
