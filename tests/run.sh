@@ -11,6 +11,7 @@ pacotes=()
 ls -d /usr/lib/postgresql/*/bin >/dev/null 2>&1 || pacotes+=(postgresql)
 command -v pdftotext >/dev/null || pacotes+=(poppler-utils)
 test -d /usr/share/fonts/truetype/dejavu || pacotes+=(fonts-dejavu-core)
+/usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null || pacotes+=(python3-aiosmtpd)
 if [ ${#pacotes[@]} -gt 0 ]; then
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${pacotes[@]}" >/dev/null
 fi
@@ -26,7 +27,9 @@ PG_PORTA=$(livre)
 PG_SENHA="teste_$(date +%s%N)"
 mkdir -p "$PGDATA"; echo "$PG_SENHA" > "$TMP/pwfile"
 [ "$(id -u)" = 0 ] && chown -R postgres "$TMP"
+PIDS=()
 parar() {
+    for p in "${PIDS[@]}"; do kill "$p" 2>/dev/null || true; done
     como_pg "$PGBIN/pg_ctl" -D "$PGDATA" -m immediate stop >/dev/null 2>&1 || true
     rm -rf "$TMP"
 }
@@ -37,8 +40,26 @@ como_pg "$PGBIN/pg_ctl" -D "$PGDATA" -w -l "$TMP/pg.log" \
 export PGHOST=127.0.0.1 PGPORT=$PG_PORTA PGUSER=postgres PGPASSWORD=$PG_SENHA
 export ERP_TESTE_PG="Host=127.0.0.1;Port=$PG_PORTA;Username=postgres;Password=$PG_SENHA;Database=postgres"
 
-# ── Build and test ─────────────────────────────────────────────────────────────
+# ── SMTP sink on loopback: each message becomes a file in $ERP_TESTE_SMTP_PASTA/new ──
+export ERP_TESTE_SMTP_PORTA=$(livre) ERP_TESTE_SMTP_PASTA="$TMP/emails"
+/usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$ERP_TESTE_SMTP_PORTA" -c aiosmtpd.handlers.Mailbox "$ERP_TESTE_SMTP_PASTA" &
+PIDS+=($!)
+
+# ── Build ──────────────────────────────────────────────────────────────────────
 dotnet build stubs/MaterialDesignThemes -nologo -v q
 dotnet build stubs/Microsoft.Xaml.Behaviors -nologo -v q
 dotnet build stubs/QuestPDF -nologo -v q
+dotnet build stubs/ServidoresExternos -c Release -nologo -v q
+
+# ── Stand-ins for the outside servers (stubs/ServidoresExternos) ───────────────
+export ERP_TESTE_ATUALIZACOES="$TMP/atualizacoes"; mkdir -p "$ERP_TESTE_ATUALIZACOES"
+dotnet stubs/ServidoresExternos/bin/Release/net10.0/ServidoresExternos.dll --porta-http 0 --porta-proxy 0 \
+    --porta-https 0 --ca "$TMP/ca.pem" --atualizacoes "$ERP_TESTE_ATUALIZACOES" > "$TMP/servidores.log" 2>&1 &
+PIDS+=($!)
+for _ in $(seq 100); do grep -q pronto "$TMP/servidores.log" && break; sleep 0.2; done
+pronto=$(grep pronto "$TMP/servidores.log") || { cat "$TMP/servidores.log"; exit 1; }
+export ERP_TESTE_SERVIDOR=$(sed -E 's/.* http=([^ ]+).*/\1/' <<<"$pronto")
+export HTTPS_PROXY=$(sed -E 's/.* proxy=([^ ]+).*/\1/' <<<"$pronto") SSL_CERT_FILE="$TMP/ca.pem" NO_PROXY=127.0.0.1,localhost
+
+# ── Tests ──────────────────────────────────────────────────────────────────────
 dotnet test tests/ERP.Virtual.Updater.Tests -nologo -v q
