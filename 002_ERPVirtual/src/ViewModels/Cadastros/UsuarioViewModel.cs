@@ -420,8 +420,7 @@ namespace ERP.Virtual.ViewModels.Cadastros
         /// </summary>
         public async Task AbrirMeuPerfilAsync()
         {
-            // Id is nullable, so both null and Guid.Empty are rejected before .Value is read
-            // below.
+            // A missing user and Guid.Empty are both rejected before the Id is read below.
             if (App.UsuarioLogado?.Id == null || App.UsuarioLogado.Id == Guid.Empty)
             {
                 MessageService.ShowWarning("Não foi possível identificar o usuário logado.", "Aviso");
@@ -436,7 +435,7 @@ namespace ERP.Virtual.ViewModels.Cadastros
             }
 
             // Sempre busca dados frescos do banco para garantir sincronização
-            var usuarioFresco = await _usuarioRepository.BuscarPorId(App.UsuarioLogado.Id.Value);
+            var usuarioFresco = await _usuarioRepository.BuscarPorId(App.UsuarioLogado.Id);
             if (usuarioFresco == null)
             {
                 MessageService.ShowWarning("Não foi possível carregar os dados do usuário logado.", "Aviso");

@@ -367,7 +367,7 @@ namespace ERP.Virtual.ViewModels.Estoque
                 FiltroDataInicio,
                 FiltroDataFim,
                 FiltroTipoMovimento,
-                top: 500);
+                limite: 500);
             Movimentos = new ObservableCollection<EstoqueMovimento>(movs);
         }
 
