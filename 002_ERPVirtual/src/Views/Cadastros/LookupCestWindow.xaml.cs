@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace ERP.Virtual.Views.Cadastros
 {
@@ -83,20 +82,14 @@ namespace ERP.Virtual.Views.Cadastros
             TxtContador.Text = $"{total} registro(s)";
         }
 
-        // ── confirmação ───────────────────────────────────────────────────
-        private void GridCest_MouseDoubleClick(object sender, MouseButtonEventArgs e)
-            => Confirmar();
-
-        private void BtnConfirmar_Click(object sender, RoutedEventArgs e)
-            => Confirmar();
-
+        // ── confirmação (duplo clique na lista ou botão Confirmar) ─────────
         private void BtnCancelar_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = false;
             Close();
         }
 
-        private void Confirmar()
+        private void Confirmar_Click(object sender, RoutedEventArgs e)
         {
             if (GridCest.SelectedItem is CestItem item)
             {
