@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds the solution's projects and runs every test. Starts what the tests need on loopback (a throwaway
-# PostgreSQL cluster) and stops it at the end, whatever happens.
+# PostgreSQL cluster, the SMTP sink and the outside-server stand-ins) and stops them at the end, whatever happens.
+# With arguments, runs only `dotnet test <arguments>` in that environment (e.g. one project and a --filter).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
@@ -61,5 +62,10 @@ pronto=$(grep pronto "$TMP/servidores.log") || { cat "$TMP/servidores.log"; exit
 export ERP_TESTE_SERVIDOR=$(sed -E 's/.* http=([^ ]+).*/\1/' <<<"$pronto")
 export HTTPS_PROXY=$(sed -E 's/.* proxy=([^ ]+).*/\1/' <<<"$pronto") SSL_CERT_FILE="$TMP/ca.pem" NO_PROXY=127.0.0.1,localhost
 
+# The ERP keeps its per-machine files (saved connection, logs, licence) under LocalApplicationData.
+export XDG_DATA_HOME="$TMP/dados"
+
 # ── Tests ──────────────────────────────────────────────────────────────────────
+if [ $# -gt 0 ]; then dotnet test "$@"; exit; fi
 dotnet test tests/ERP.Virtual.Updater.Tests -nologo -v q
+dotnet test tests/ERP.Virtual.Tests -nologo -v q
