@@ -25,9 +25,9 @@ public static class ApplicationServiceCollectionExtensions
         services.AddTransient<IAtualizacaoService, AtualizacaoService>();
         services.AddTransient<IClienteUnidadeService, ClienteUnidadeService>();
 
-        // Transient: each MainView (one per login) gets its own shell, so nothing from the
-        // previous session's screens or menus carries over.
-        services.AddTransient<MainViewModel>();
+        // Singleton: the shell is one (EmpresaViewModel reloads its company header through it).
+        // Each login sends it back to the Dashboard, which reloads the user's menus (LoginView).
+        services.AddSingleton<MainViewModel>();
         services.AddTransient<DashboardViewModel>();
 
         return services;
