@@ -89,6 +89,15 @@ public class DatabaseProvisioner
         Progresso("Aplicando as migrations...");
         await Task.Run(() => new MigrationRunner(erp.ConnectionString, versao, Progresso).AplicarMigrations(pasta));
 
+        // Npgsql loaded this connection string's types before the migrations created the enums
+        // (status_registro...) and keeps them for the process: reload, or this first start cannot
+        // read those columns.
+        await using (var conn = new NpgsqlConnection(erp.ConnectionString))
+        {
+            await conn.OpenAsync();
+            await conn.ReloadTypesAsync();
+        }
+
         ConfiguracaoConexao.SalvarConnString(erp.ConnectionString);
         Progresso("Banco de dados pronto.");
     }
