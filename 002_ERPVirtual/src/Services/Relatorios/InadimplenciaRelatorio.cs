@@ -42,7 +42,7 @@ namespace ERP.Virtual.Services.Relatorios
                        data_vencimento,
                        titulo, parcela,
                        saldo,
-                       (CURRENT_DATE - data_vencimento) AS dias_atraso
+                       (CURRENT_DATE - data_vencimento::date) AS dias_atraso
                   FROM contas_receber
                  WHERE empresa_id = @EmpresaId
                    AND status IN ('aberto','parcial')
