@@ -90,7 +90,7 @@ namespace ERP.Virtual.Services.Relatorios
                 // always agree.
                 res.Linhas.Add(new Dictionary<string, object>
                 {
-                    ["dia"]       = row["dia"],
+                    ["dia"]       = ((DateOnly)row["dia"]).ToDateTime(TimeOnly.MinValue),
                     ["entrada"]   = entrada,
                     ["saida"]     = saida,
                     ["saldo_dia"] = saldoDia,
