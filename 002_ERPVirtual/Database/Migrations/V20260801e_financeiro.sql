@@ -180,7 +180,7 @@ CREATE TABLE baixas_financeiras (
     usuario_nome    text,
     created_at      timestamp DEFAULT NOW(),
     data_estorno    timestamp,
-    estornada       boolean,
+    estornada       boolean DEFAULT FALSE,
     motivo_estorno  text
 );
 
