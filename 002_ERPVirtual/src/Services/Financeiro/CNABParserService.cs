@@ -21,8 +21,8 @@ namespace ERP.Virtual.Services.Financeiro
                 if (!File.Exists(caminhoArquivo))
                 { resultado.Erro = $"Arquivo não encontrado: {caminhoArquivo}"; return resultado; }
 
-                // Read as code page 1252; on .NET 8 this needs the CodePages encoding provider
-                // registered, otherwise the exception is caught below and returned as an error.
+                // Read as code page 1252, which .NET serves only once the CodePages provider is registered.
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 var linhas = File.ReadAllLines(caminhoArquivo, Encoding.GetEncoding(1252));
                 if (linhas.Length == 0)
                 { resultado.Erro = "Arquivo CNAB vazio."; return resultado; }
@@ -275,9 +275,9 @@ namespace ERP.Virtual.Services.Financeiro
         {
             s = Limpar(s);
             if (string.IsNullOrWhiteSpace(s)) return 0;
-            // A plain parse accepts signs and separators and keeps the absolute value; only if
-            // that fails is the implied-cents rule used.
-            if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal v))
+            // A value written with a separator is parsed plainly, keeping the absolute value; digits
+            // alone carry implied cents.
+            if (s.IndexOfAny(new[] { '.', ',' }) >= 0 && decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal v))
                 return Math.Abs(v);
             return ParseDecimalCNAB(s);
         }
