@@ -329,12 +329,12 @@ public class ConciliacaoBancariaViewModel : BaseViewModel
 
             foreach (var pendente in pendentes)
             {
-                // A pending entry matches the first linked statement row that is still
+                // A pending entry matches the first other linked statement row that is still
                 // unreconciled, has the same Tipo and exactly the same Valor, and is dated at most
                 // 3 days apart in either direction. Example: an entry on the 10th matches a row
                 // dated the 7th to the 13th, but not one on the 14th.
                 var match = extratosVinc.FirstOrDefault(b =>
-                    !b.Conciliado &&
+                    b.Id != pendente.Id && !b.Conciliado &&
                     b.Tipo == pendente.Tipo &&
                     b.Valor == pendente.Valor &&
                     Math.Abs((b.DataMovimento - pendente.DataMovimento).TotalDays) <= 3);
