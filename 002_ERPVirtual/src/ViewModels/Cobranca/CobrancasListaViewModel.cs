@@ -163,7 +163,6 @@ public class CobrancasListaViewModel : BaseViewModel
             // Mapeia filtro de UI para status do banco
             string? statusFiltro = FiltroStatusSelecionado switch
             {
-                "Pagas" => "confirmado",
                 "Vencidas" => "vencida",
                 "Canceladas" => "cancelada",
                 _ => null
@@ -180,6 +179,9 @@ public class CobrancasListaViewModel : BaseViewModel
             // "Em aberto" = PENDENTE OU VENCIDA — frontend trata separado no filtro local
             if (FiltroStatusSelecionado == "Em aberto")
                 lista = lista.Where(c => c.EmAberto).ToList();
+            // "Pagas" = recebido OU confirmado, também no filtro local
+            else if (FiltroStatusSelecionado == "Pagas")
+                lista = lista.Where(c => c.FoiPaga).ToList();
 
             // Filtro de busca local (cliente nome, CPF, nº pedido)
             if (!string.IsNullOrWhiteSpace(TextoBusca))
