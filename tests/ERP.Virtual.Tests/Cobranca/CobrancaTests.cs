@@ -2,6 +2,7 @@ using System.Net;
 using System.Reflection;
 using ERP.Virtual.Data;
 using ERP.Virtual.Models.Cobranca;
+using ERP.Virtual.Models.Comercial;
 using ERP.Virtual.Repositories.Cobranca;
 using ERP.Virtual.Services.Cobranca;
 using Dapper;
@@ -21,27 +22,40 @@ public class CobrancaTests(ErpFixture erp)
     private ICobrancaRepository Repo => erp.Obter<ICobrancaRepository>();
 
     [Fact]
-    public async Task GerarParaContaReceber_RegistraNoAsaasComPix_DetalheEListaComFiltros()
+    public async Task GerarParaPedido_RegistraNoAsaasComPixEEventos_DetalheListaEOutraDoPedidoSoDepoisDeCancelar()
     {
         await CobrancaDados.Configurar(erp, _empresa);
-        var r = await CobrancaDados.GerarParaContaReceber(erp, _empresa, 250m);
+        var servico = erp.Obter<ICobrancaService>();
+        var pedido = new PedidoVenda
+        {
+            Id = Guid.NewGuid(), EmpresaId = _empresa, Numero = 4242, ClienteId = Guid.NewGuid(),
+            ClienteNome = "Cliente Pedido Testes", ClienteCpfCnpj = "123.456.789-09", ValorTotal = 250m
+        };
+        var r = await servico.GerarParaPedidoAsync(pedido, FormaPagamentoCobranca.BoletoPix, "Testes");
         Assert.True(r.Sucesso, r.Mensagem);
 
+        // DetalheCobrancaViewModel: a cobrança com os links e o PIX, e os eventos do mais novo ao mais antigo.
         var c = (await Repo.BuscarPorId(r.Cobranca.Id))!;
-        Assert.Equal(("gerada", 250m, r.Cobranca.ContaReceberId), (c.Status, c.ValorTotal, c.ContaReceberId));
+        Assert.Equal(("gerada", 250m, 4242, "Pedido nº 4242", DateTime.Today.AddDays(7)),
+            (c.Status, c.ValorTotal, c.PedidoNumero, c.Descricao, c.DataVencimento));
         Assert.StartsWith("pay_", c.AsaasPaymentId);
         Assert.StartsWith("cus_", c.AsaasCustomerId);
         Assert.StartsWith("https://sandbox.asaas.com/i/", c.AsaasInvoiceUrl);
         Assert.StartsWith("https://sandbox.asaas.com/b/pdf/", c.AsaasBankSlipUrl);
         Assert.StartsWith("000201", c.PixQrCode);
-        Assert.NotNull(Convert.FromBase64String(c.PixQrCodeImage!));
-        Assert.Equal(c.DataVencimento, c.PixExpiracao!.Value.Date);
+        Assert.NotEmpty(Convert.FromBase64String(c.PixQrCodeImage!));
+        Assert.Equal(new[] { "enviada", "gerada" }, (await Repo.ListarEventos(c.Id)).Select(e => e.Tipo));
 
         // BuscarCommand: a data de emissão vai de DataInicio até DataFim + 1 dia (exclusivo), status opcional.
-        Assert.Contains(await Repo.Listar(_empresa, null, DateTime.Today, DateTime.Today.AddDays(1)), x => x.Id == c.Id);
+        Assert.Equal(c.Id, Assert.Single(await Repo.Listar(_empresa, null, DateTime.Today, DateTime.Today.AddDays(1))).Id);
         Assert.Single(await Repo.Listar(_empresa, "gerada"));
         Assert.Empty(await Repo.Listar(_empresa, "cancelada"));
         Assert.Empty(await Repo.Listar(_empresa, null, DateTime.Today.AddDays(1), DateTime.Today.AddDays(2)));
+
+        var repetida = await servico.GerarParaPedidoAsync(pedido, FormaPagamentoCobranca.BoletoPix, "Testes");
+        Assert.Equal((false, "Este pedido já possui cobrança ativa."), (repetida.Sucesso, repetida.Mensagem));
+        Assert.True(await servico.CancelarAsync(c.Id, "Refazer", "Testes"));
+        Assert.True((await servico.GerarParaPedidoAsync(pedido, FormaPagamentoCobranca.Pix, "Testes")).Sucesso);
     }
 
     [Fact]
