@@ -18,7 +18,7 @@ namespace ERP.Virtual.Repositories.Financeiro
             tipo_conta AS tipoconta, titular, cnpj_titular AS cnpjtitular,
             saldo_inicial AS saldoinicial, saldo_atual AS saldoatual, data_saldo AS datasaldo, limite_credito AS limitecredito,
             carteira, convenio, cedente, posto, variacao_carteira AS variacaocarteira, modalidade,
-            aceita_lancamento AS aceitalancamento, observacoes, status::text AS status,
+            aceita_lancamento AS aceitalancamento, observacoes, status,
             created_at AS createdat, updated_at AS updatedat, criado_por AS criadopor, alterado_por AS alteradopor
             FROM bancos";
 

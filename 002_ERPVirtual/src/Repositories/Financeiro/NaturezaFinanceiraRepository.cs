@@ -17,7 +17,7 @@ public class NaturezaFinanceiraRepository : INaturezaFinanceiraRepository
     }
 
     private const string SelectBase = @"SELECT id, codigo, empresa_id AS empresaid, descricao, tipo, grupo,
-            conta_contabil AS contacontabil, status::text AS status, created_at AS createdat, updated_at AS updatedat,
+            conta_contabil AS contacontabil, status, created_at AS createdat, updated_at AS updatedat,
             criado_por AS criadopor, alterado_por AS alteradopor FROM naturezas_financeiras";
 
     public async Task<IEnumerable<NaturezaFinanceira>> ListarPorEmpresa(Guid empresaId)
