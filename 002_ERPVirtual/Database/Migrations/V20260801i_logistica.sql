@@ -21,7 +21,7 @@ CREATE TABLE romaneios (
     alterado_por          text,
     created_at            timestamp DEFAULT NOW(),
     data_fechamento       timestamp,
-    updated_at            timestamp
+    updated_at            timestamp DEFAULT NOW()
 );
 
 CREATE TABLE romaneios_itens (
@@ -68,7 +68,7 @@ CREATE TABLE rotas_entrega (
     data_fim_real       timestamp,
     data_inicio_real    timestamp,
     motivo_cancelamento text,
-    updated_at          timestamp
+    updated_at          timestamp DEFAULT NOW()
 );
 
 CREATE TABLE entregas_itens (
