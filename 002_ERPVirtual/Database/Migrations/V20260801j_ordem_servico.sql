@@ -52,7 +52,7 @@ CREATE TABLE ordens_servico (
 
 CREATE TABLE itens_produto_os (
     id                      uuid PRIMARY KEY,
-    ordem_servico_id        uuid,
+    ordem_servico_id        uuid REFERENCES ordens_servico (id) ON DELETE CASCADE,
     produto_id              uuid,
     sequencia               integer,
     quantidade              numeric,
@@ -65,7 +65,7 @@ CREATE TABLE itens_produto_os (
 
 CREATE TABLE itens_servico_os (
     id               uuid PRIMARY KEY,
-    ordem_servico_id uuid,
+    ordem_servico_id uuid REFERENCES ordens_servico (id) ON DELETE CASCADE,
     servico_id       uuid,
     sequencia        integer,
     descricao        text,
@@ -77,7 +77,7 @@ CREATE TABLE itens_servico_os (
 
 CREATE TABLE historico_os (
     id               uuid PRIMARY KEY,
-    ordem_servico_id uuid,
+    ordem_servico_id uuid REFERENCES ordens_servico (id) ON DELETE CASCADE,
     usuario_id       uuid,
     status_anterior  status_ordem_servico,
     status_novo      status_ordem_servico,
@@ -96,7 +96,7 @@ CREATE TABLE checklist_item_oficina (
 
 CREATE TABLE ordem_servico_detalhe_oficina (
     id                   uuid PRIMARY KEY,
-    ordem_servico_id     uuid,
+    ordem_servico_id     uuid REFERENCES ordens_servico (id) ON DELETE CASCADE,
     placa                text,
     veiculo_marca        text,
     veiculo_modelo       text,
