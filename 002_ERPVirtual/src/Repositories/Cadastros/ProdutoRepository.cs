@@ -133,11 +133,11 @@ namespace ERP.Virtual.Repositories.Cadastros
 
             // Lista de tabelas e colunas que podem estar vinculadas a um produto
             var tabelasParaVerificar = new[] {
-                ("itens_pedido_venda", "produto_id"),
-                ("itens_pedido_compra", "produto_id"),
-                ("itens_nota_fiscal", "produto_id"),
-                ("movimentos_estoque", "produto_id"),
-                ("itens_orcamento", "produto_id")
+                ("pedidos_venda_itens", "produto_id"),
+                ("pedidos_compra_itens", "produto_id"),
+                ("notas_fiscais_itens", "produto_id"),
+                ("estoque_movimentos", "produto_id"),
+                ("orcamentos_itens", "produto_id")
             };
 
             // All the checks share one connection and stop at the first table that has a row for
@@ -775,7 +775,7 @@ namespace ERP.Virtual.Repositories.Cadastros
                        pf.codigo_no_fornecedor, pf.preco_custo, pf.lead_time,
                        pf.lote_minimo, pf.principal, pf.data_ultima_compra,
                        pf.criado_em, pf.atualizado_em,
-                       f.codigo AS fornecedor_codigo,
+                       f.codigo::text AS fornecedor_codigo,
                        COALESCE(f.nome_fantasia, f.razao_social) AS fornecedor_nome
                 FROM produto_fornecedores pf
                 JOIN fornecedores f ON f.id = pf.fornecedor_id
