@@ -287,9 +287,8 @@ public class PedidoCompra : INotifyPropertyChanged, IDataErrorInfo
     public void RecalcularTotais()
     {
         var itensAtivos = Itens.Where(i => i.StatusItem != "cancelado").ToList();
-        ValorProdutos = itensAtivos.Sum(i => i.ValorTotal);
-        // Item IPI is already inside each item's ValorTotal. It is added again in ValorTotal
-        // below, so the order total includes IPI twice.
+        // Item IPI is already inside each item's ValorTotal and is added once in ValorTotal below.
+        ValorProdutos = itensAtivos.Sum(i => i.ValorTotal - i.ValorIpi);
         ValorIpi = itensAtivos.Sum(i => i.ValorIpi);
 
         // With a percentage of zero, a manually entered ValorDesconto is kept rather than reset to
