@@ -326,6 +326,7 @@ public class ContratoRepository : IContratoRepository
                 item.ContratoId = c.Id;
                 await InserirItemInterno(conn, t, item);
             }
+            await GravarAditivos(conn, t, c);
 
             await t.CommitAsync();
             return true;
@@ -388,6 +389,7 @@ public class ContratoRepository : IContratoRepository
                 item.ContratoId = c.Id;
                 await InserirItemInterno(conn, t, item);
             }
+            await GravarAditivos(conn, t, c);
 
             await t.CommitAsync();
             return true;
@@ -514,11 +516,31 @@ public class ContratoRepository : IContratoRepository
     {
         using var conn = new NpgsqlConnection(_connectionString);
         await conn.OpenAsync();
+        return await InserirAditivoInterno(conn, null, a);
+    }
 
+    /// <summary>
+    /// The addenda travel with the contract like its items: the saved set replaces the stored one
+    /// in the same transaction.
+    /// </summary>
+    private async Task GravarAditivos(NpgsqlConnection conn, NpgsqlTransaction t, ContratoParceria c)
+    {
+        using var cmdDel = new NpgsqlCommand("DELETE FROM contratos_parceria_aditivos WHERE contrato_id = @id", conn, t);
+        cmdDel.Parameters.AddWithValue("@id", c.Id);
+        await cmdDel.ExecuteNonQueryAsync();
+        foreach (var aditivo in c.Aditivos)
+        {
+            aditivo.ContratoId = c.Id;
+            await InserirAditivoInterno(conn, t, aditivo);
+        }
+    }
+
+    private async Task<bool> InserirAditivoInterno(NpgsqlConnection conn, NpgsqlTransaction? t, ContratoAditivo a)
+    {
         var sql = @"INSERT INTO contratos_parceria_aditivos (id, contrato_id, numero_aditivo, data_aditivo, descricao, clausulas)
                     VALUES (@id, @contratoId, @numero, @data, @descricao, @clausulas)";
 
-        using var cmd = new NpgsqlCommand(sql, conn);
+        using var cmd = new NpgsqlCommand(sql, conn, t);
         // An empty Id is replaced by a new Guid, but only in the parameter. NumeroAditivo is
         // stored as given, so this method does not check it for duplicates or for being next in
         // sequence.
