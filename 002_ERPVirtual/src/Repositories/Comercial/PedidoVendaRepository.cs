@@ -38,7 +38,11 @@ namespace ERP.Virtual.Repositories.Comercial
                    entrega_bairro, entrega_cidade, entrega_uf,
                    status, motivo_bloqueio, motivo_cancelamento, numero_nf, COALESCE(gerado_financeiro, false) AS gerado_financeiro, aprovado_por,
                    observacao, observacao_interna,
-                   created_at, updated_at, criado_por, alterado_por
+                   created_at, updated_at, criado_por, alterado_por,
+                   (SELECT c.id FROM condicoes_pagamento c
+                     WHERE c.empresa_id = pedidos_venda.empresa_id
+                       AND c.codigo = TRIM(SPLIT_PART(pedidos_venda.condicao_pagamento, ' - ', 1))
+                     LIMIT 1) AS condicao_pagamento_id
             FROM pedidos_venda";
 
         /// <summary>
@@ -609,6 +613,7 @@ namespace ERP.Virtual.Repositories.Comercial
             TipoPedido = r.GetString(r.GetOrdinal("tipo_pedido")),
             TipoFrete = r.GetString(r.GetOrdinal("tipo_frete")),
             CondicaoPagamento = GetNullableString(r, "condicao_pagamento"),
+            CondicaoPagamentoId = GetNullableGuid(r, "condicao_pagamento_id"),
             TabelaPreco = GetNullableString(r, "tabela_preco"),
             Moeda = r.GetString(r.GetOrdinal("moeda")),
             DataEmissao = r.GetDateTime(r.GetOrdinal("data_emissao")),
