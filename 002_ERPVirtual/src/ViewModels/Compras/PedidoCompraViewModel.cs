@@ -647,12 +647,13 @@ public class PedidoCompraViewModel : BaseViewModel
             if (await _pedidoRepo.AlterarStatus(PedidoSelecionado.Id, "cancelado",
                 "Cancelado pelo usuário", usuario))
             {
-                // Only approved or partially received orders have had stock and payable effects to
-                // undo. Open orders are only marked cancelled.
+                // Only approved or partially received orders can have payable effects to undo, and
+                // stock only when it was entered (GeradoEstoque). Open orders are only marked cancelled.
                 if (statusAnterior == "aprovado" || statusAnterior == "recebido_parcial")
                 {
                     // Reverter entrada de estoque
-                    await ReverterEntradaEstoque(PedidoSelecionado, usuario);
+                    if (PedidoSelecionado.GeradoEstoque)
+                        await ReverterEntradaEstoque(PedidoSelecionado, usuario);
 
                     // Cancelar títulos a pagar (automático)
                     foreach (var titulo in titulosVinculados.Where(t => t.Status == "aberto"))
