@@ -82,7 +82,7 @@ public class PedidoVendaTests(ErpFixture erp)
     }
 
     [Fact]
-    public async Task PedidoVenda_AprovarBloquearCancelarReabrir_EstoqueETitulosAcompanham()
+    public async Task PedidoVenda_AprovarReabrirBloquearCancelar_EstoqueETitulosAcompanham()
     {
         var cond = new CondicaoPagamento
         {
@@ -120,11 +120,6 @@ public class PedidoVendaTests(ErpFixture erp)
         Assert.Equal(new[] { (117m, DateTime.Today.AddDays(28)), (117m, DateTime.Today.AddDays(56)) },
             titulos.Select(t => (t.ValorOriginal, t.DataVencimento)));
 
-        // Bloquear grava o motivo; desbloquear volta a aberto.
-        Assert.True(await Repo.AlterarStatus(pedido.Id, "bloqueado", "Bloqueado manualmente", "teste"));
-        Assert.Equal(("bloqueado", "Bloqueado manualmente"), await Repo.BuscarPorId(pedido.Id) is { } b ? (b.Status, b.MotivoBloqueio) : default);
-        Assert.True(await Repo.AlterarStatus(pedido.Id, "aprovado", null, "teste"));
-
         // Reabrir: estorna o estoque, cancela os títulos abertos e limpa o sinalizador do financeiro.
         Assert.True(await Repo.AlterarStatus(pedido.Id, "aberto", "Reaberto pelo usuário", "teste"));
         await Movimentar(pedido, arm.Id, "E");
@@ -134,6 +129,12 @@ public class PedidoVendaTests(ErpFixture erp)
         Assert.Equal(("aberto", false), (reaberto.Status, reaberto.GeradoFinanceiro));
         Assert.Equal(2m, (await Cenario.Saldo(erp, p1.Id, arm.Id))!.Quantidade);
         Assert.All(await Titulos.ListarPorDocumento("PV", pedido.Id), t => Assert.Equal("cancelado", t.Status));
+
+        // Bloquear grava o motivo; desbloquear volta a aberto.
+        Assert.True(await Repo.AlterarStatus(pedido.Id, "bloqueado", "Bloqueado manualmente", "teste"));
+        Assert.Equal(("bloqueado", "Bloqueado manualmente"), await Repo.BuscarPorId(pedido.Id) is { } b ? (b.Status, b.MotivoBloqueio) : default);
+        Assert.True(await Repo.AlterarStatus(pedido.Id, "aberto", null, "teste"));
+        Assert.Equal("aberto", (await Repo.BuscarPorId(pedido.Id))!.Status);
 
         // Cancelar grava data e motivo.
         Assert.True(await Repo.AlterarStatus(pedido.Id, "cancelado", "Cancelado pelo usuário", "teste"));

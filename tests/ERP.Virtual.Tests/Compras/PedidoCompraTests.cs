@@ -60,6 +60,14 @@ public class PedidoCompraTests(ErpFixture erp)
 
         Assert.True(await Repo.Excluir(pedido.Id));
         Assert.Null(await Repo.BuscarPorId(pedido.Id));
+
+        // O que a tela recusa antes de salvar.
+        var vazio = new PedidoCompra();
+        Assert.Equal("Fornecedor é obrigatório.", vazio.Validar());
+        vazio.FornecedorId = Guid.NewGuid();
+        Assert.Equal("Adicione pelo menos um item.", vazio.Validar());
+        vazio.Itens.Add(new PedidoCompraItem { Quantidade = 0 });
+        Assert.Equal("Todos os itens devem ter quantidade maior que zero.", vazio.Validar());
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using ERP.Virtual.Models.Estoque;
 using ERP.Virtual.Repositories.Cadastros;
 using ERP.Virtual.Repositories.Estoque;
 using Xunit;
@@ -20,6 +21,10 @@ public class EstoqueTests(ErpFixture erp)
         await Cenario.Movimentar(erp, "E", p.Id, a.Id, 10, 20m);
         await Cenario.Movimentar(erp, "S", p.Id, a.Id, 5, 0m);
         await Cenario.Movimentar(erp, "T", p.Id, a.Id, 5, 15m, b.Id);
+
+        // O que a tela recusa antes de gravar: transferência para o próprio armazém, quantidade zero.
+        Assert.False(new EstoqueMovimento { ProdutoId = p.Id, ArmazemId = a.Id, ArmazemDestinoId = a.Id, Tipo = "T", Quantidade = 1 }.IsValid());
+        Assert.False(new EstoqueMovimento { ProdutoId = p.Id, ArmazemId = a.Id, Tipo = "S", Quantidade = 0 }.IsValid());
 
         var saldoA = (await Cenario.Saldo(erp, p.Id, a.Id))!;
         var saldoB = (await Cenario.Saldo(erp, p.Id, b.Id))!;
