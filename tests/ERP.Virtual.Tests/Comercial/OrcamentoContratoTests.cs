@@ -139,7 +139,10 @@ public class OrcamentoContratoTests(ErpFixture erp)
         Assert.Single((await Contratos.BuscarPorId(contrato.Id))!.Aditivos);
 
         Assert.True(await Contratos.AlterarStatus(contrato.Id, "vigente", null, "teste"));
-        Assert.Contains(await Contratos.ListarPorStatus("vigente"), c => c.Id == contrato.Id);
+        Assert.Contains(await Contratos.ListarPorEmpresa(erp.Empresa.Id), c => c.Id == contrato.Id && c.Status == "vigente");
+        // O aviso da tela: vigentes que vencem dentro do prazo dado.
+        Assert.Contains(await Contratos.ListarVigentesComVencimentoProximo(erp.Empresa.Id, 400), c => c.Id == contrato.Id);
+        Assert.DoesNotContain(await Contratos.ListarVigentesComVencimentoProximo(erp.Empresa.Id, 30), c => c.Id == contrato.Id);
         // Um contrato fora de rascunho não é excluído.
         Assert.False(await Contratos.Excluir(contrato.Id));
         Assert.True(await Contratos.AlterarStatus(contrato.Id, "suspenso", "Inadimplência", "teste"));

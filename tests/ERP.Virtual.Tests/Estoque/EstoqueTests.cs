@@ -37,6 +37,8 @@ public class EstoqueTests(ErpFixture erp)
         var s = Assert.Single(saldos);
         Assert.Equal((p.Codigo, p.Nome, b.Descricao, 5m), (s.ProdutoCodigo, s.ProdutoDescricao, s.ArmazemDescricao, s.Quantidade));
         Assert.Equal(2, (await Repo.ListarSaldosPorProduto(erp.Empresa.Id, p.Id)).Count());
+        // Resumos da tela (engolem erros e dão 0): valor do estoque da empresa inclui os 225 deste produto.
+        Assert.True(await Repo.ObterValorTotalEstoque(erp.Empresa.Id) >= 225m);
 
         // Movimentos: a transferência aparece no destino; filtros de tipo e período.
         var movs = (await Repo.ListarMovimentos(erp.Empresa.Id, p.Id, b.Id)).ToList();
