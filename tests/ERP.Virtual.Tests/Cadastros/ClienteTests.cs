@@ -70,8 +70,9 @@ public class ClienteTests(ErpFixture erp)
         var comPedido = Cliente(erp);
         await _clientes.Inserir(livre);
         await _clientes.Inserir(comPedido);
+        // Os vínculos ficam em outra empresa: as listas da empresa dos testes não veem essas linhas incompletas.
         await Sql(erp, "INSERT INTO orcamentos (id, empresa_id, cliente_id) VALUES (@Id, @E, @C)",
-            new { Id = Guid.NewGuid(), E = erp.Empresa.Id, C = comPedido.Id });
+            new { Id = Guid.NewGuid(), E = Guid.NewGuid(), C = comPedido.Id });
 
         Assert.False(await _clientes.PossuiVinculos(livre.Id));
         Assert.True(await _clientes.ExcluirFisico(livre.Id));

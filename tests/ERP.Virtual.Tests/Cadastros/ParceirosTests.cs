@@ -67,7 +67,7 @@ public class ParceirosTests(ErpFixture erp)
 
         Assert.False(await repo.PossuiVinculos(transportadora.Id));
         await Sql(erp, "INSERT INTO pedidos_venda (id, empresa_id, transportadora_id) VALUES (@Id, @E, @T)",
-            new { Id = Guid.NewGuid(), E = erp.Empresa.Id, T = transportadora.Id });
+            new { Id = Guid.NewGuid(), E = Guid.NewGuid(), T = transportadora.Id });
         Assert.True(await repo.PossuiVinculos(transportadora.Id));
     }
 
@@ -90,7 +90,7 @@ public class ParceirosTests(ErpFixture erp)
         Assert.DoesNotContain(await repo.ListarAtivos(erp.Empresa.Id), v => v.Id == vendedor.Id);
 
         await Sql(erp, "INSERT INTO orcamentos (id, empresa_id, vendedor_id) VALUES (@Id, @E, @V)",
-            new { Id = Guid.NewGuid(), E = erp.Empresa.Id, V = vendedor.Id });
+            new { Id = Guid.NewGuid(), E = Guid.NewGuid(), V = vendedor.Id });
         Assert.True(await repo.PossuiVinculos(vendedor.Id));
         Assert.False(await repo.PossuiVinculos(livre.Id));
         Assert.True(await repo.ExcluirFisico(livre.Id));
