@@ -81,9 +81,9 @@ public static class CteXmlBuilder
         signedXml.SignedInfo!.SignatureMethod = "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
         signedXml.SignedInfo.CanonicalizationMethod = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
 
-        // Must match the Id attribute written on infCte ("CTe" + key), or the reference cannot be
-        // resolved.
-        var reference = new System.Security.Cryptography.Xml.Reference("#CTe" + chave);
+        // The Id of the element signed, the first child of the root: infCte ("CTe" + key) or, for
+        // an event, infEvento ("ID" + tpEvento + key + nSeq).
+        var reference = new System.Security.Cryptography.Xml.Reference("#" + ((XmlElement)doc.DocumentElement!.FirstChild!).GetAttribute("Id"));
         reference.DigestMethod = "http://www.w3.org/2000/09/xmldsig#sha1";
         // The enveloped transform removes the Signature element from the digest; without it the
         // digest would cover its own signature.

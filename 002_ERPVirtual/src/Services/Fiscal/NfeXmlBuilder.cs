@@ -92,10 +92,9 @@ namespace ERP.Virtual.Services.Fiscal
             signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
             signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl;
 
-            // This points at the infNFe Id attribute ("NFe" + 44 digits). If the Id format in
-            // WriteInfNFe changes, this URI must change with it, or ComputeSignature finds no
-            // element.
-            var reference = new Reference("#NFe" + chave);
+            // This points at the Id of the element signed, the first child of the root: infNFe
+            // ("NFe" + 44 digits) or, for an event, infEvento ("ID" + tpEvento + chave + nSeq).
+            var reference = new Reference("#" + ((XmlElement)doc.DocumentElement!.FirstChild!).GetAttribute("Id"));
             reference.DigestMethod = SignedXml.XmlDsigSHA1Url;
             // The enveloped transform excludes the Signature element itself from the digest. This
             // is needed because the signature is appended inside the document being signed.

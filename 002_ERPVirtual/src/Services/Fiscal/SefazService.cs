@@ -400,11 +400,13 @@ public class SefazService : ISefazService
             {
                 string protocolo = Xval(doc, "//*[local-name()='nProt']") ?? string.Empty;
                 string chaveRet  = Xval(doc, "//*[local-name()='chNFe']") ?? string.Empty;
+                // XML autorizado = a NF-e assinada que foi enviada + o protNFe devolvido (nfeProc).
+                string protNFe   = doc.SelectSingleNode("//*[local-name()='protNFe']")?.OuterXml ?? string.Empty;
                 return new SefazResult(
                     Sucesso:         true,
                     Protocolo:       protocolo,
                     ChaveAcesso:     chaveRet,
-                    XmlAutorizado:   soapResp,
+                    XmlAutorizado:   $"<nfeProc xmlns=\"{NfeXmlBuilder.NS}\" versao=\"4.00\">{xmlNfe.Trim()}{protNFe}</nfeProc>",
                     Mensagem:        "Autorizado",
                     CodigoStatus:    cStat,
                     MotivoRejeicao:  null,
@@ -539,8 +541,8 @@ internal static class AssinaturaHelper
 {
     public static string SignEvento(string xmlEvento, Empresa empresa)
     {
-        // Returns the event unchanged when no certificate is configured; the empty string passed
-        // to Sign is used as it stands.
+        // Returns the event unchanged when no certificate is configured; Sign references the
+        // infEvento Id, so no key is passed.
         if (!CertificadoService.TemCertificadoConfigurado(empresa))
             return xmlEvento;
 
