@@ -186,14 +186,14 @@ public class CartaCorrecaoService : ICartaCorrecaoService
         };
 
         signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
-        signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
+        signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl;
 
         // Signs only the element whose Id matches; the enveloped transform removes the appended
         // Signature from its own digest.
         var reference = new Reference("#" + idEvento);
         reference.DigestMethod = SignedXml.XmlDsigSHA1Url;
         reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
-        reference.AddTransform(new XmlDsigExcC14NTransform());
+        reference.AddTransform(new XmlDsigC14NTransform());
         signedXml.AddReference(reference);
 
         var keyInfo = new KeyInfo();
