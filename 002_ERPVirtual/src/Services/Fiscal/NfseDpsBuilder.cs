@@ -36,7 +36,7 @@ namespace ERP.Virtual.Services.Fiscal
         private static string BuildDpsXml(NotaFiscalServico nfse, Empresa empresa)
         {
             var sb = new StringBuilder();
-            var writer = new StringWriter(sb);
+            var writer = new Utf8StringWriter(sb);
             var settings = new XmlWriterSettings { Indent = false, Encoding = Encoding.UTF8, OmitXmlDeclaration = false };
             using var xml = XmlWriter.Create(writer, settings);
 
@@ -319,6 +319,12 @@ namespace ERP.Virtual.Services.Fiscal
         /// A null input gives an empty string. Every non-digit is removed, so "12.345.678/0001-90"
         /// becomes "12345678000190".
         /// </summary>
+        /// <summary>O StringWriter padrão faz o XmlWriter declarar encoding="utf-16"; a DPS vai e fica em UTF-8.</summary>
+        private sealed class Utf8StringWriter(StringBuilder sb) : StringWriter(sb)
+        {
+            public override Encoding Encoding => Encoding.UTF8;
+        }
+
         private static string LimparNumerico(string s) => System.Text.RegularExpressions.Regex.Replace(s ?? "", @"[^\d]", "");
         /// <summary>
         /// s must not be null, so callers substitute "" or a default first. Values of max
