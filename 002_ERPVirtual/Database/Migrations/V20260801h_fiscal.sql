@@ -314,7 +314,7 @@ CREATE TABLE cte (
     atualizado_em              timestamp,
     criado_por                 text,
     alterado_por               text,
-    ativo                      boolean,
+    ativo                      boolean DEFAULT TRUE,
     codigo_retorno             text,
     data_autorizacao           timestamp,
     data_cancelamento          timestamp,
