@@ -697,11 +697,12 @@ namespace ERP.Virtual.Services.Fiscal
                 linhas.Add(r9900.ParaLinha());
             }
 
-            // With 7 entries in contagemPor9900, the 9001 plus 7 lines make 8 and QTD_LIN_9 is 9.
+            // With 7 entries in contagemPor9900, the 9001 plus 7 lines make 8 and QTD_LIN_9 is 10.
             var registro9990 = new Registro9990
             {
-                // Total = 9001 + registros 9900 gerados + 9990 contando ele próprio.
-                QtdLinhas9 = linhas.Count + 1
+                // Total = 9001 + registros 9900 gerados + 9990 contando ele próprio + o 9999 que
+                // fecha o arquivo (o leiaute conta o 9999 no bloco 9).
+                QtdLinhas9 = linhas.Count + 2
             };
             linhas.Add(registro9990.ParaLinha());
 
