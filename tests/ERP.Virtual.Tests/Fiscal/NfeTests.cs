@@ -70,6 +70,28 @@ public class NfeTests(ErpFixture erp)
     }
 
     [Fact]
+    public async Task TransmitirLote_NotasMarcadas_AutorizaEmOrdemPulaJaAutorizadaEAvancaNumeracao()
+    {
+        var empresa = await NovaFilialAsync(erp);
+        var lote = new[] { await NovaNotaAsync(erp, empresa), await NovaNotaAsync(erp, empresa), await NovaNotaAsync(erp, empresa) };
+        await TransmitirAsync(erp, lote[1], empresa);
+
+        // O laço do Transmitir lote: por número, relendo o status do banco antes de cada envio.
+        foreach (var nf in lote.OrderBy(n => n.Numero))
+            if ((await Notas.ObterPorId(nf.Id))!.Status != "autorizada")
+                Assert.True((await TransmitirAsync(erp, nf, empresa)).Resultado.Sucesso);
+
+        var notas = (await Notas.ListarPorEmpresa(empresa.Id)).OrderBy(n => n.Numero).ToList();
+        Assert.Equal(new[] { 1, 2, 3 }, notas.Select(n => n.Numero));
+        Assert.All(notas, n => Assert.Equal("autorizada", n.Status));
+        Assert.Equal(3, notas.Select(n => n.ChaveAcesso).Distinct().Count());
+        Assert.Equal(4, (await erp.Obter<Repositories.Cadastros.IEmpresaRepository>().BuscarPorId(empresa.Id))!.ProximoNumeroNfe);
+        // Reenvio de uma nota já autorizada: a SEFAZ acusa duplicidade e a nota fica rejeitada.
+        var (reenviada, r) = await TransmitirAsync(erp, notas[0], empresa);
+        Assert.Equal(("204", "rejeitada"), (r.CodigoStatus, reenviada.Status));
+    }
+
+    [Fact]
     public async Task GerarDanfe_NotaAutorizada_PdfTrazEmitenteNumeroChaveEItem()
     {
         var empresa = await NovaFilialAsync(erp);
