@@ -135,7 +135,11 @@ public class NfeValidacaoService : INfeValidacaoService
 
         try
         {
-            using var reader = XmlReader.Create(new StringReader(xmlNfe), settings);
+            // The signed NFe comes without its xmlns (NfeXmlBuilder drops it for the envelope), so
+            // the NF-e namespace is the reader's default; otherwise no element matches the schema.
+            var nsm = new XmlNamespaceManager(new NameTable());
+            nsm.AddNamespace(string.Empty, "http://www.portalfiscal.inf.br/nfe");
+            using var reader = XmlReader.Create(new StringReader(xmlNfe), settings, new XmlParserContext(null, nsm, null, XmlSpace.None));
             // Validation happens while reading, so the whole document must be consumed or later
             // errors would never be reported.
             while (reader.Read()) { /* percorre o documento inteiro para disparar eventos */ }
