@@ -217,6 +217,41 @@ public class NfeTests(ErpFixture erp)
         Assert.Contains("<SignatureValue>", xml);
     }
 
+    [Fact]
+    public async Task ValidarXml_SchemaNaPasta_NotaAssinadaPassaESemAssinaturaReprova()
+    {
+        var empresa = await NovaFilialAsync(erp);
+        var nf = await NovaNotaAsync(erp, empresa);
+        var validacao = (NfeValidacaoService)erp.Obter<INfeValidacaoService>();
+        // Schema mínimo do teste: NFe = infNFe seguido da assinatura.
+        var xsd = Path.Combine(AppFolders.NFeSchemas, "nfe_v4.00.xsd");
+        File.WriteAllText(xsd, """
+            <xs:schema xmlns:xs="http://www.w3.org/2001/XMLSchema" targetNamespace="http://www.portalfiscal.inf.br/nfe" elementFormDefault="qualified">
+              <xs:element name="NFe"><xs:complexType><xs:sequence>
+                <xs:element name="infNFe"><xs:complexType><xs:sequence><xs:any processContents="skip" maxOccurs="unbounded"/></xs:sequence><xs:anyAttribute processContents="skip"/></xs:complexType></xs:element>
+                <xs:any namespace="http://www.w3.org/2000/09/xmldsig#" processContents="skip"/>
+              </xs:sequence></xs:complexType></xs:element>
+            </xs:schema>
+            """);
+        validacao.RecarregarSchemas();
+        try
+        {
+            var assinada = validacao.Validar(NfeXmlBuilder.BuildAndSign(nf, empresa));
+            Assert.True(assinada.Valido);
+            Assert.Empty(assinada.Erros);
+            Assert.Null(assinada.MensagemSistema);
+
+            var semAssinatura = validacao.Validar(NfeXmlBuilder.BuildXml(nf, empresa, nf.ChaveAcesso));
+            Assert.False(semAssinatura.Valido);
+            Assert.Contains(semAssinatura.Erros, e => e.StartsWith("Erro") && e.Contains("NFe"));
+        }
+        finally
+        {
+            File.Delete(xsd);
+            validacao.RecarregarSchemas();
+        }
+    }
+
     private static string TextoDoPdf(string pdf)
     {
         // Na ordem do desenho (-raw) e sem espaços: textos quebrados em linhas voltam a ficar juntos.
