@@ -1,5 +1,3 @@
-using Dapper;
-using ERP.Virtual.Data;
 using ERP.Virtual.Models.Cadastros;
 
 namespace ERP.Virtual.Tests.Cadastros;
@@ -26,19 +24,6 @@ internal static class CadastrosDados
     }
 
     public static string Unico(string prefixo) => $"{prefixo} {Guid.NewGuid().ToString("N")[..8]}";
-
-    /// <summary>Executa SQL no banco do programa (para montar vínculos que outros módulos gravam).</summary>
-    public static async Task Sql(ErpFixture erp, string sql, object? param = null)
-    {
-        using var conn = erp.Obter<IDbConnectionFactory>().CreateConnection();
-        await conn.ExecuteAsync(sql, param);
-    }
-
-    public static async Task<T> Valor<T>(ErpFixture erp, string sql, object? param = null)
-    {
-        using var conn = erp.Obter<IDbConnectionFactory>().CreateConnection();
-        return await conn.ExecuteScalarAsync<T>(sql, param)!;
-    }
 
     /// <summary>Como ClienteViewModel.ExecutarIncluirAsync e ExecutarSalvarAsync montam o cliente.</summary>
     public static Cliente Cliente(ErpFixture erp, string? cpfCnpj = null) => new()

@@ -8,6 +8,7 @@ using ERP.Virtual.Repositories.Fiscal;
 using ERP.Virtual.Services.Email;
 using ERP.Virtual.Services.Fiscal;
 using Xunit;
+using static ERP.Virtual.Tests.Apoio;
 using static ERP.Virtual.Tests.Cadastros.CadastrosDados;
 
 namespace ERP.Virtual.Tests.Cadastros;
@@ -76,9 +77,7 @@ public class EmpresaTests(ErpFixture erp)
     [Fact]
     public async Task CertificadoA1_GravadoNaEmpresa_CarregaComASenhaERecusaOutra()
     {
-        using var rsa = RSA.Create(2048);
-        var pedido = new CertificateRequest("CN=EMPRESA TESTES LTDA:11222333000181", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using var gerado = pedido.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var gerado = CertificadoAutoassinado("EMPRESA TESTES LTDA:11222333000181");
         var pfx = gerado.Export(X509ContentType.Pfx, "senha-a1");
         Assert.Equal(0x30, pfx[0]); // a checagem de EmpresaViewModel.ExecutarSelecionarCertificado
 
@@ -106,9 +105,7 @@ public class EmpresaTests(ErpFixture erp)
     [Fact]
     public async Task CertificadoA3_LocalizadoPeloThumbprintNoRepositorioDoUsuario()
     {
-        using var rsa = RSA.Create(2048);
-        using var token = new CertificateRequest("CN=TOKEN A3 TESTES", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var token = CertificadoAutoassinado("TOKEN A3 TESTES");
         using var loja = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         loja.Open(OpenFlags.ReadWrite);
         loja.Add(token);
@@ -173,8 +170,7 @@ public class EmpresaTests(ErpFixture erp)
 
         Assert.True(resultado.Sucesso, resultado.MensagemErro);
         Assert.False(incompleto.Sucesso);
-        var pasta = Path.Combine(ErpFixture.Variavel("ERP_TESTE_SMTP_PASTA"), "new");
-        Assert.Single(Directory.GetFiles(pasta), a => File.ReadAllText(a).Contains(destino));
+        Assert.Single(Emails(), m => m.Contains(destino));
         var log = (await erp.Obter<IEmailEnvioLogRepository>().ListarPorEmpresaAsync(filial.Id)).ToList();
         Assert.Equal([("Incompleto", false), ("Teste de conexão SMTP — ERP.Virtual", true)],
             log.Select(l => (l.Assunto!, l.Sucesso)).OrderBy(l => l.Item2));

@@ -1,6 +1,7 @@
 using ERP.Virtual.Models.Cadastros;
 using ERP.Virtual.Repositories.Cadastros;
 using Xunit;
+using static ERP.Virtual.Tests.Apoio;
 using static ERP.Virtual.Tests.Cadastros.CadastrosDados;
 
 namespace ERP.Virtual.Tests.Cadastros;

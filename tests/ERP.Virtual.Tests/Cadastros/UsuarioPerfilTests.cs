@@ -2,6 +2,7 @@ using ERP.Virtual.Models.Cadastros;
 using ERP.Virtual.Repositories.Cadastros;
 using ERP.Virtual.Services;
 using Xunit;
+using static ERP.Virtual.Tests.Apoio;
 using static ERP.Virtual.Tests.Cadastros.CadastrosDados;
 
 namespace ERP.Virtual.Tests.Cadastros;

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using ERP.Virtual.Models.Cadastros;
 using ERP.Virtual.Models.Estoque;
 using ERP.Virtual.Models.Fiscal;
@@ -63,15 +62,4 @@ internal static class Cenario
 
     public static async Task<EstoqueSaldo?> Saldo(ErpFixture erp, Guid produtoId, Guid armazemId)
         => await erp.Obter<IEstoqueRepository>().ObterSaldo(produtoId, armazemId);
-
-    /// <summary>O texto do PDF como o usuário o lê (pdftotext -layout).</summary>
-    public static string TextoPdf(string caminho)
-    {
-        using var p = Process.Start(new ProcessStartInfo("pdftotext", $"-layout \"{caminho}\" -")
-        { RedirectStandardOutput = true })!;
-        var texto = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
-        return texto;
-    }
 }

@@ -181,7 +181,7 @@ public class PedidoVendaTests(ErpFixture erp)
         var (pedido, p1, _) = await Novo();
         var completo = (await Repo.BuscarPorId(pedido.Id))!;
 
-        var texto = Cenario.TextoPdf(PedidoVendaPdfService.GerarPdf(completo, erp.Empresa));
+        var texto = Apoio.TextoPdf(PedidoVendaPdfService.GerarPdf(completo, erp.Empresa));
 
         Assert.Contains(pedido.NumeroFormatado, texto);
         Assert.Contains("Cliente Ômega", texto, StringComparison.OrdinalIgnoreCase);

@@ -128,7 +128,7 @@ public class PedidoCompraTests(ErpFixture erp)
         var p = await Cenario.Produto(erp);
         var pedido = (await Repo.BuscarPorId((await Novo((p, 3, 7m, 0m))).Id))!;
 
-        var texto = Cenario.TextoPdf(PedidoCompraPdfService.GerarPdf(pedido, erp.Empresa));
+        var texto = Apoio.TextoPdf(PedidoCompraPdfService.GerarPdf(pedido, erp.Empresa));
 
         Assert.Contains(pedido.NumeroFormatado, texto);
         Assert.Contains("Fornecedor Alfa Ltda", texto);

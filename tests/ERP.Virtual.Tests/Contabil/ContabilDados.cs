@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using Dapper;
-using ERP.Virtual.Data;
 using ERP.Virtual.Models.Contabil;
 using ERP.Virtual.Repositories.Contabil;
 
@@ -38,19 +35,5 @@ internal static class ContabilDados
             });
         await repo.Inserir(lanc);
         return lanc;
-    }
-
-    public static async Task Executar(ErpFixture erp, string sql, object parametros)
-    {
-        using var conn = erp.Obter<IDbConnectionFactory>().CreateConnection();
-        await conn.ExecuteAsync(sql, parametros);
-    }
-
-    public static string TextoPdf(string caminho)
-    {
-        var p = Process.Start(new ProcessStartInfo("pdftotext", $"-layout \"{caminho}\" -") { RedirectStandardOutput = true })!;
-        var texto = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return texto;
     }
 }

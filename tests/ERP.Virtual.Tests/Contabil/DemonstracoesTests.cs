@@ -4,6 +4,7 @@ using ERP.Virtual.Repositories.Contabil;
 using ERP.Virtual.Services.Contabil;
 using ERP.Virtual.Services.Relatorios.Exportadores;
 using Xunit;
+using static ERP.Virtual.Tests.Apoio;
 using static ERP.Virtual.Tests.Contabil.ContabilDados;
 
 namespace ERP.Virtual.Tests.Contabil;

@@ -8,6 +8,7 @@ using ERP.Virtual.Repositories.Cadastros;
 using ERP.Virtual.Repositories.Configuracoes;
 using ERP.Virtual.Services.Contador;
 using Xunit;
+using static ERP.Virtual.Tests.Apoio;
 using static ERP.Virtual.Tests.Contabil.ContabilDados;
 
 namespace ERP.Virtual.Tests.Contador;
@@ -39,19 +40,19 @@ public class ContadorEnvioTests(ErpFixture erp)
             new { Id = Guid.NewGuid(), Numero = 104, Status = "autorizada", Emissao = new DateTime(2026, 3, 1), Chave = (string?)(raiz + "3"), Total = 50m, Fin = "1", Canc = (DateTime?)null },
         };
         foreach (var n in notas)
-            await Executar(erp, @"INSERT INTO notas_fiscais (id, empresa_id, numero, serie, modelo, status, data_emissao, chave_acesso,
+            await Sql(erp, @"INSERT INTO notas_fiscais (id, empresa_id, numero, serie, modelo, status, data_emissao, chave_acesso,
                     valor_produtos, valor_total, finalidade_emissao, destinatario_nome, data_cancelamento, motivo_cancelamento)
                 VALUES (@Id, @Empresa, @Numero, '1', '55', @Status, @Emissao, @Chave, @Total, @Total, @Fin, 'Cliente ' || @Numero, @Canc, 'Erro de digitação')",
                 new { n.Id, Empresa = empresa.Id, n.Numero, n.Status, n.Emissao, n.Chave, n.Total, n.Fin, n.Canc });
         foreach (var (nota, cfop, cst, valor) in new[] { (0, "5102", "00", 600m), (0, "5405", "60", 400m), (1, "1202", "00", 500m) })
-            await Executar(erp, "INSERT INTO notas_fiscais_itens (id, nota_fiscal_id, cfop, cst, valor_total) VALUES (@Id, @Nota, @Cfop, @Cst, @Valor)",
+            await Sql(erp, "INSERT INTO notas_fiscais_itens (id, nota_fiscal_id, cfop, cst, valor_total) VALUES (@Id, @Nota, @Cfop, @Cst, @Valor)",
                 new { Id = Guid.NewGuid(), Nota = notas[nota].Id, Cfop = cfop, Cst = cst, Valor = valor });
-        await Executar(erp, @"INSERT INTO nfse (id, empresa_id, numero, status, data_emissao, valor_servico, valor_iss, xml_nfse, xml_dps, data_cancelamento, motivo_cancelamento) VALUES
+        await Sql(erp, @"INSERT INTO nfse (id, empresa_id, numero, status, data_emissao, valor_servico, valor_iss, xml_nfse, xml_dps, data_cancelamento, motivo_cancelamento) VALUES
                 (@A, @Empresa, 7, 'autorizada', '2026-02-11', 250, 12.50, '<NFSe>7</NFSe>', NULL, NULL, NULL),
                 (@B, @Empresa, 8, 'autorizada', '2026-02-12', 100, 5, NULL, '<DPS>8</DPS>', NULL, NULL),
                 (@C, @Empresa, 9, 'cancelada', '2026-01-30', 80, 4, NULL, NULL, '2026-02-20', 'Serviço não prestado')",
             new { A = Guid.NewGuid(), B = Guid.NewGuid(), C = Guid.NewGuid(), Empresa = empresa.Id });
-        await Executar(erp, "INSERT INTO ordens_servico (id, empresa_id, numero, status, data_faturamento, valor_pecas) VALUES (@Id, @Empresa, 1, 'faturada', '2026-02-25', 150)",
+        await Sql(erp, "INSERT INTO ordens_servico (id, empresa_id, numero, status, data_faturamento, valor_pecas) VALUES (@Id, @Empresa, 1, 'faturada', '2026-02-25', 150)",
             new { Id = Guid.NewGuid(), Empresa = empresa.Id });
         return (empresa, chave);
     }
@@ -101,8 +102,7 @@ public class ContadorEnvioTests(ErpFixture erp)
         Assert.True(res.Sucesso, res.MensagemErro);
         Assert.Equal(AppFolders.ContadorEnvios(empresa.Id, 2026, 2), res.PastaArtefatos);
         Assert.Equal([res.CaminhoZip, res.CaminhoPdf], Directory.GetFiles(res.PastaArtefatos).Order());
-        var mensagem = Directory.GetFiles(Path.Combine(ErpFixture.Variavel("ERP_TESTE_SMTP_PASTA"), "new"))
-            .Select(File.ReadAllText).Single(m => m.Contains(destinatario));
+        var mensagem = Emails().Single(m => m.Contains(destinatario));
         Assert.Contains("copia-" + destinatario, mensagem);
         var anexos = Regex.Matches(mensagem, @"name=""?(?<nome>[\w.-]+)""?[\s\S]*?\r?\n\r?\n(?<b64>[A-Za-z0-9+/=\r\n]+)")
             .DistinctBy(m => m.Groups["nome"].Value)

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using ERP.Virtual.Models.Cadastros;
 using ERP.Virtual.Models.Fiscal;
@@ -36,9 +35,7 @@ internal static class FiscalDados
     /// <summary>Certificado A1 autoassinado (RSA 2048) em PFX com senha, como o cadastro de empresa guarda.</summary>
     public static byte[] CertificadoA1(string titular, string senha)
     {
-        using var rsa = RSA.Create(2048);
-        var pedido = new CertificateRequest($"CN={titular}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using var cert = pedido.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var cert = Apoio.CertificadoAutoassinado(titular);
         return cert.Export(X509ContentType.Pkcs12, senha);
     }
 

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using ERP.Virtual.Helpers;
@@ -255,23 +254,15 @@ public class NfeTests(ErpFixture erp)
     private static string TextoDoPdf(string pdf)
     {
         // Na ordem do desenho (-raw) e sem espaços: textos quebrados em linhas voltam a ficar juntos.
-        var p = Process.Start(new ProcessStartInfo("pdftotext", $"-raw \"{pdf}\" -") { RedirectStandardOutput = true })!;
-        var texto = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return string.Concat(texto.Where(c => !char.IsWhiteSpace(c)));
+        return string.Concat(Apoio.TextoPdf(pdf, "-raw").Where(c => !char.IsWhiteSpace(c)));
     }
 
     private static async Task<string> EsperarEmailAsync(string marca)
     {
-        var pasta = Path.Combine(ErpFixture.Variavel("ERP_TESTE_SMTP_PASTA"), "new");
         for (int i = 0; i < 50; i++)
         {
-            if (Directory.Exists(pasta))
-                foreach (var arquivo in Directory.GetFiles(pasta))
-                {
-                    var texto = await File.ReadAllTextAsync(arquivo);
-                    if (texto.Contains(marca)) return texto;
-                }
+            var texto = Apoio.Emails().FirstOrDefault(m => m.Contains(marca));
+            if (texto != null) return texto;
             await Task.Delay(100);
         }
         throw new Xunit.Sdk.XunitException("E-mail não chegou ao SMTP de teste.");

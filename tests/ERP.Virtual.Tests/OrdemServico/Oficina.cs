@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using ERP.Virtual.Models.Cadastros;
 using ERP.Virtual.Models.Estoque;
@@ -27,9 +26,7 @@ internal sealed class Oficina
     public static async Task<Oficina> Criar(ErpFixture erp, decimal saldoPeca = 10)
     {
         var cnpj = "4" + Random.Shared.NextInt64(1_000_000_000_000, 9_999_999_999_999);
-        using var rsa = RSA.Create(2048);
-        using var cert = new CertificateRequest($"CN=OFICINA TESTES:{cnpj}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var cert = Apoio.CertificadoAutoassinado($"OFICINA TESTES:{cnpj}");
         var empresas = erp.Obter<IEmpresaRepository>();
         var empresa = new Empresa
         {

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Dapper;
 using ERP.Virtual.Data;
 using ERP.Virtual.Helpers;
@@ -140,19 +139,11 @@ public class OrdemServicoTests(ErpFixture erp)
 
         var pdf = OrdemServicoPdfService.GerarPdf(lida, oficina.Empresa, oficina.Cliente, await oficina.Ordens.ListarHistorico(os.Id));
 
-        var texto = Pdftotext(pdf);
+        var texto = Apoio.TextoPdf(pdf);
         Assert.Contains("ORDEM DE SERVIÇO", texto);
         Assert.Contains($"Nº {os.Numero}", texto);
         foreach (var esperado in new[] { "OFICINA TESTES LTDA", "Ana Cliente da Silva", "PASTILHA DE FREIO", "Troca de pastilhas",
                      "XYZ9A87", "Triângulo", "Freio rangendo", "Aberta → Em Análise", $"R$ {350m:N2}" })
             Assert.Contains(esperado, texto);
-    }
-
-    private static string Pdftotext(string pdf)
-    {
-        using var processo = Process.Start(new ProcessStartInfo("pdftotext", ["-layout", pdf, "-"]) { RedirectStandardOutput = true })!;
-        var texto = processo.StandardOutput.ReadToEnd();
-        processo.WaitForExit();
-        return texto;
     }
 }

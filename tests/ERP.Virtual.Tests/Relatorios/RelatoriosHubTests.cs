@@ -2,6 +2,7 @@ using ClosedXML.Excel;
 using ERP.Virtual.Models.Relatorios;
 using ERP.Virtual.Services.Relatorios;
 using Xunit;
+using static ERP.Virtual.Tests.Apoio;
 using static ERP.Virtual.Tests.Contabil.ContabilDados;
 
 namespace ERP.Virtual.Tests.Relatorios;
@@ -63,7 +64,7 @@ public class RelatoriosHubTests(ErpFixture erp)
     {
         var cr2 = Guid.NewGuid();
         var unidade = Random.Shared.Next(1_000_000, int.MaxValue);
-        await Executar(erp, @"
+        await Sql(erp, @"
             INSERT INTO cliente_unidade (id, nome_morador) VALUES (@Unidade, 'Morador 12');
             INSERT INTO contas_receber (id, empresa_id, titulo, parcela, cliente_nome, data_vencimento, valor_original, valor_pago, saldo, status, cliente_unidade_id) VALUES
               (gen_random_uuid(), @E, 'CR-1', 1, 'Ana',   '2030-06-10', 1000, 0,   1000, 'aberto', NULL),
@@ -103,7 +104,7 @@ public class RelatoriosHubTests(ErpFixture erp)
     [Fact]
     public async Task Comercial_VendasPorClienteProdutoEPeriodo_SemCanceladosEComFiltroDeStatus()
     {
-        await Executar(erp, @"
+        await Sql(erp, @"
             INSERT INTO pedidos_venda (id, empresa_id, numero, cliente_nome, vendedor_nome, status, valor_total, data_emissao) VALUES
               (gen_random_uuid(), @E, 1, 'Ana', 'Vic', 'faturado', 800, '2030-06-05'),
               (gen_random_uuid(), @E, 2, 'Ana', 'Vic', 'aberto', 50, '2030-06-30 23:00'),
@@ -128,7 +129,7 @@ public class RelatoriosHubTests(ErpFixture erp)
     [Fact]
     public async Task Estoque_PosicaoMovimentacoesECurvaAbc_ComTotaisEClasses()
     {
-        await Executar(erp, @"
+        await Sql(erp, @"
             INSERT INTO produtos (id, empresa_id, codigo, nome) VALUES (@P1, @E, 'PAR', 'Parafuso'), (gen_random_uuid(), @E, 'ARR', 'Arruela');
             INSERT INTO estoque_saldos (id, produto_id, quantidade, reservado, custo_medio) VALUES
               (gen_random_uuid(), @P1, 10, 2, 1.50), (gen_random_uuid(), @P1, 5, 0, 1.50);
@@ -158,7 +159,7 @@ public class RelatoriosHubTests(ErpFixture erp)
     [Fact]
     public async Task FiscalCompras_NotasEmitidasEPedidosDeCompra_ComFiltroDeStatus()
     {
-        await Executar(erp, @"
+        await Sql(erp, @"
             INSERT INTO notas_fiscais (id, empresa_id, numero, serie, destinatario_nome, valor_produtos, valor_icms, valor_total, status, data_emissao) VALUES
               (gen_random_uuid(), @E, 201, '1', 'Ana', 900, 162, 1000, 'autorizada', '2030-06-05'),
               (gen_random_uuid(), @E, 202, '1', 'Bruno', 100, 18, 120, 'cancelada', '2030-06-06'),

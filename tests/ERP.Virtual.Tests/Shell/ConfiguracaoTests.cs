@@ -45,8 +45,7 @@ public class ConfiguracaoTests(ErpFixture erp)
         var destino = $"{ShellDados.Unico("destino")}@cliente.test";
         var envio = await erp.Obter<IEmailService>().EnviarPorEmpresaAsync(empresa, [destino], "Teste de SMTP — ERP.Virtual", "<p>ok</p>");
         Assert.True(envio.Sucesso, envio.MensagemErro);
-        var caixa = Path.Combine(ErpFixture.Variavel("ERP_TESTE_SMTP_PASTA"), "new");
-        Assert.Single(Directory.GetFiles(caixa), f => File.ReadAllText(f).Contains(destino));
+        Assert.Single(Apoio.Emails(), m => m.Contains(destino));
     }
 
     [Fact]
