@@ -51,6 +51,8 @@ dotnet build stubs/MaterialDesignThemes -nologo -v q
 dotnet build stubs/Microsoft.Xaml.Behaviors -nologo -v q
 dotnet build stubs/QuestPDF -nologo -v q
 dotnet build stubs/ServidoresExternos -c Release -nologo -v q
+# Everything the tests run is restored and built here, before the stand-ins' proxy below is set.
+dotnet build ERP.Virtual.sln -nologo -v q
 
 # ── Stand-ins for the outside servers (stubs/ServidoresExternos) ───────────────
 export ERP_TESTE_ATUALIZACOES="$TMP/atualizacoes"; mkdir -p "$ERP_TESTE_ATUALIZACOES"
@@ -66,6 +68,6 @@ export HTTPS_PROXY=$(sed -E 's/.* proxy=([^ ]+).*/\1/' <<<"$pronto") SSL_CERT_FI
 export XDG_DATA_HOME="$TMP/dados"
 
 # ── Tests ──────────────────────────────────────────────────────────────────────
-if [ $# -gt 0 ]; then dotnet test "$@"; exit; fi
-dotnet test tests/ERP.Virtual.Updater.Tests -nologo -v q
-dotnet test tests/ERP.Virtual.Tests -nologo -v q
+if [ $# -gt 0 ]; then dotnet test --no-restore "$@"; exit; fi
+dotnet test tests/ERP.Virtual.Updater.Tests --no-build -nologo -v q
+dotnet test tests/ERP.Virtual.Tests --no-build -nologo -v q
