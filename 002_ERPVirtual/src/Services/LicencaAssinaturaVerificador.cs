@@ -98,18 +98,16 @@ public static class LicencaAssinaturaVerificador
         if (string.IsNullOrWhiteSpace(serial) || string.IsNullOrWhiteSpace(assinaturaBase64))
             return false;
 
-        // Janela de validade contra o relogio do cliente
-        var assinadoEm = DateTimeOffset.FromUnixTimeSeconds(assinadoEmUnix);
-        // FromUnixTimeSeconds throws for out-of-range values; this line sits outside the try
-        // block.
-        var diffDias = (DateTimeOffset.UtcNow - assinadoEm).TotalDays;
-        // Rejects signatures older than 40 days and tolerates up to one day of client clock
-        // running behind the signing time; e.g. signed 41 days ago gives diffDias 41 and fails.
-        if (diffDias > JanelaValidadeDiasAssinatura || diffDias < -1)
-            return false;
-
         try
         {
+            // Janela de validade contra o relogio do cliente
+            var assinadoEm = DateTimeOffset.FromUnixTimeSeconds(assinadoEmUnix);
+            var diffDias = (DateTimeOffset.UtcNow - assinadoEm).TotalDays;
+            // Rejects signatures older than 40 days and tolerates up to one day of client clock
+            // running behind the signing time; e.g. signed 41 days ago gives diffDias 41 and fails.
+            if (diffDias > JanelaValidadeDiasAssinatura || diffDias < -1)
+                return false;
+
             using var ecdsa = ECDsa.Create();
             ecdsa.ImportSubjectPublicKeyInfo(
                 Convert.FromBase64String(ChavePublicaSpkiBase64),
@@ -128,8 +126,8 @@ public static class LicencaAssinaturaVerificador
         }
         catch
         {
-            // Bad Base64, key import errors or malformed signatures all count as invalid instead
-            // of throwing to the caller.
+            // Bad Base64, key import errors, malformed signatures or an out-of-range signing time
+            // all count as invalid instead of throwing to the caller.
             return false;
         }
     }

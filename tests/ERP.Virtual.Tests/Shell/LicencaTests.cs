@@ -77,8 +77,10 @@ public class LicencaTests(ErpFixture erp)
         }
     }
 
-    [Fact]
-    public async Task ServidorInacessivel_EstadoLocalSemAssinaturaValida_NaoLibera()
+    [Theory]
+    [InlineData(null)]
+    [InlineData(long.MaxValue)] // hora de assinatura fora do intervalo de DateTimeOffset
+    public async Task ServidorInacessivel_EstadoLocalSemAssinaturaValida_NaoLibera(long? assinadoEm)
     {
         var servidor = ErpFixture.Variavel("ERP_TESTE_SERVIDOR");
         LicencaService.SalvarSerialLocal("SERIAL-OFFLINE");
@@ -90,7 +92,7 @@ public class LicencaTests(ErpFixture erp)
             Modulos = new[] { "Fiscal" },
             Valido = true,
             Assinatura = Convert.ToBase64String(new byte[64]),
-            AssinadoEm = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+            AssinadoEm = assinadoEm ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
         }))));
         ErpFixture.DefinirConfiguracao(new() { ["LicencaServerUrl"] = "http://127.0.0.1:9" });
         try
