@@ -843,6 +843,9 @@ public class MainViewModel : BaseViewModel
             case "Contratos de Parceria":
                 AbrirSeAutorizado<ContratoViewModel>("Contratos", "Contratos de Parceria", "Handshake", nameof(AbrirContratosCommand));
                 break;
+            case "Perfis de Acesso":
+                AbrirSeAutorizado<PerfilAcessoViewModel>("Perfis de Acesso", "Perfis de Acesso", "ShieldAccount", nameof(AbrirPerfisCommand));
+                break;
             case "Armazéns":
             case "Armazens":
                 AbrirSeAutorizado<ArmazemViewModel>("Armazéns", "Armazéns", "Warehouse", nameof(AbrirArmazensCommand));
@@ -850,6 +853,30 @@ public class MainViewModel : BaseViewModel
             case "Estoque":
             case "Controle de Estoque":
                 AbrirSeAutorizado<EstoqueViewModel>("Estoque", "Controle de Estoque", "PackageVariant", nameof(AbrirEstoqueCommand));
+                break;
+            case "Inventário Físico":
+                AbrirSeAutorizado<InventarioViewModel>("Estoque", "Inventário Físico", "ClipboardListOutline", nameof(AbrirInventarioCommand));
+                break;
+            case "Contas a Receber":
+                AbrirSeAutorizado<Financeiro.ContasReceberViewModel>("Financeiro", "Contas a Receber", "CashPlus", nameof(AbrirContasReceberCommand));
+                break;
+            case "Contas a Pagar":
+                AbrirSeAutorizado<Financeiro.ContasPagarViewModel>("Financeiro", "Contas a Pagar", "CashMinus", nameof(AbrirContasPagarCommand));
+                break;
+            case "Fluxo de Caixa":
+                AbrirSeAutorizado<Financeiro.FluxoCaixaViewModel>("Financeiro", "Fluxo de Caixa", "ChartLine", nameof(AbrirFluxoCaixaCommand));
+                break;
+            case "Bancos / Portadores":
+                AbrirSeAutorizado<Financeiro.BancoViewModel>("Financeiro", "Bancos / Portadores", "Bank", nameof(AbrirBancosCommand));
+                break;
+            case "Conciliação Bancária":
+                AbrirSeAutorizado<Financeiro.ConciliacaoBancariaViewModel>("Financeiro", "Conciliação Bancária", "BankCheck", nameof(AbrirConciliacaoCommand));
+                break;
+            case "Cobranças":
+                AbrirSeAutorizado<Cobranca.CobrancasListaViewModel>("Financeiro", "Cobranças", "CashMultiple", nameof(AbrirCobrancasCommand));
+                break;
+            case "Pedidos de Compra":
+                AbrirSeAutorizado<Compras.PedidoCompraViewModel>("Compras", "Pedidos de Compra", "CartArrowDown", nameof(AbrirPedidoCompraCommand));
                 break;
             case "Roteirização":
             case "Roteirização Inteligente":
@@ -871,20 +898,24 @@ public class MainViewModel : BaseViewModel
                 AbrirSeAutorizado<Fiscal.CfopTributoViewModel>("Fiscal", "CFOP / Regras Tributárias", "TagMultiple", nameof(AbrirCfopTributosCommand));
                 break;
             case "NFS-e":
+            case "NFS-e — Nota Fiscal de Serviços":
                 // The display name recorded here is the short "NFS-e" and not the long title the
                 // menu command records. This call re-registers the access under "NFS-e", which is
                 // also a case label, so the card keeps resolving.
                 AbrirSeAutorizado<Fiscal.NfseViewModel>("Fiscal", "NFS-e", "FileDocumentOutline", nameof(AbrirNfseCommand));
                 break;
             case "CT-e":
+            case "CT-e — Conhecimento de Transporte":
                 AbrirSeAutorizado<Fiscal.CteViewModel>("Fiscal", "CT-e", "TruckFast", nameof(AbrirCteCommand));
                 break;
             case "SPED":
+            case "SPED — Escrituração Digital":
                 AbrirSeAutorizado<Fiscal.SpedViewModel>("Fiscal", "SPED", "FileCertificate", nameof(AbrirSpedCommand));
                 break;
             case "Entrada NF-e":
             case "DF-e":
             case "Entrada NF-e de Compra":
+            case "Entrada NF-e de Compra (DF-e)":
                 AbrirSeAutorizado<Fiscal.DistribuicaoDFeViewModel>("Fiscal", "Entrada NF-e de Compra (DF-e)", "CloudDownloadOutline", nameof(AbrirDfeEntradaCommand));
                 break;
             case "Contador":
@@ -948,10 +979,8 @@ public class MainViewModel : BaseViewModel
                 AbrirSeAutorizadoAdministracao<Ferramentas.BackupViewModel>("Backup", "DatabaseSync", nameof(AbrirBackupCommand));
                 break;
 
-            // Any ModuloNome not listed above lands here, including screens such as Inventário,
-            // Cobranças, Compras and Perfis that have menu commands but no case. Adding a command
-            // that records a new name needs a matching case, or clicking its card shows this
-            // message.
+            // Any ModuloNome not listed above lands here. Adding a command that records a new
+            // name needs a matching case, or clicking its card shows this message.
             default:
                 MessageService.ShowInfo(
                     $"Módulo '{acesso.ModuloNome}' em desenvolvimento.",
