@@ -508,7 +508,7 @@ public class MainViewModel : BaseViewModel
     /// previous value until the repository call returns, and any failure leaves it and the files
     /// root unchanged.
     /// </summary>
-    private async Task CarregarConfiguracoesAsync()
+    public async Task CarregarConfiguracoesAsync()
     {
         try
         {

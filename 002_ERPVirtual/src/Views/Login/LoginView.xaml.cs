@@ -109,8 +109,12 @@ namespace ERP.Virtual.Views.Login
             App.EmpresaAtual = await empresaRepo.BuscarPorId(usuario.EmpresaId)
                                ?? await empresaRepo.BuscarMatriz();
 
-            // The shell survives a logout: the next user starts on the Dashboard with their own menus.
-            App.GetService<ViewModels.MainViewModel>().AbrirDashboardCommand.Execute(null);
+            // The shell survives a logout: the next user starts on the Dashboard with their own menus,
+            // their company's settings, files root and branding.
+            var shell = App.GetService<ViewModels.MainViewModel>();
+            await shell.CarregarConfiguracoesAsync();
+            await shell.CarregarDadosEmpresaAsync();
+            shell.AbrirDashboardCommand.Execute(null);
             var main = new MainView();
             // Dialogs across the app take Application.Current.MainWindow as owner.
             Application.Current.MainWindow = main;
