@@ -1,5 +1,6 @@
 using ERP.Virtual.Models.Logistica;
 using ERP.Virtual.Repositories.Logistica;
+using ERP.Virtual.Services.Logistica;
 using Xunit;
 
 namespace ERP.Virtual.Tests.Logistica;
@@ -49,7 +50,7 @@ public class RomaneioTests(ErpFixture erp)
 
         // Alterar reescreve os itens na ordem da grade
         romaneio.Itens.RemoveAt(0);
-        romaneio.Itens.Add(new RomaneioItem { RomaneioId = romaneio.Id, ClienteNome = "Mercado C", QuantidadeVolumes = 1, PesoKg = 1, Conferido = true });
+        romaneio.Itens.Add(new RomaneioItem { RomaneioId = romaneio.Id, ClienteNome = "Mercado C", Endereco = "Rua das Flores, 10", QuantidadeVolumes = 1, PesoKg = 1, Conferido = true });
         romaneio.Motorista = "Pedro";
         romaneio.TotalVolumes = 4;
         await _romaneios.Atualizar(romaneio);
@@ -61,6 +62,11 @@ public class RomaneioTests(ErpFixture erp)
         Assert.Equal(("Pedro", 4), (alterado!.Motorista, alterado.TotalVolumes));
         var itens = (await _romaneios.ListarItensPorRomaneio(romaneio.Id)).ToList();
         Assert.Equal([(1, "Mercado B", false), (2, "Mercado C", true)], itens.Select(i => (i.Sequencia, i.ClienteNome, i.Conferido)));
+        foreach (var item in itens) alterado.Itens.Add(item);
+        var texto = Apoio.TextoPdf(RomaneioPdfService.GerarPdf(alterado));
+        foreach (var esperado in new[] { "Nº 000001", "Transportes Rápidos", "Pedro", "Furgão", "Mercado B", "Jales/SP",
+                     "Mercado C — Rua das Flores, 10", "Volumes: 4", $"Peso total: {14.75m:N2} kg" })
+            Assert.Contains(esperado, texto);
         Assert.Equal(2, (await SalvarNovo(("Mercado D", 1, 1))).Numero);
     }
 

@@ -371,13 +371,7 @@ public class RomaneioViewModel : BaseViewModel
             // come from the stored header.
             RomaneioSelecionado.Itens.Clear();
             foreach (var it in itens) RomaneioSelecionado.Itens.Add(it);
-            RunOnUI(() =>
-                MessageService.ShowInfo(
-                    $"Impressão do Romaneio #{RomaneioSelecionado.NumeroFormatado}\n" +
-                    $"Total de volumes: {RomaneioSelecionado.TotalVolumes}\n" +
-                    $"Peso total: {RomaneioSelecionado.PesoTotalKg:N2} kg\n\n" +
-                    "Integre com RomaneioPdfService (mesmo padrão do PedidoVendaPdfService).",
-                    "Informação"));
+            Services.Logistica.RomaneioPdfService.GerarEAbrir(RomaneioSelecionado);
         }, "Gerando romaneio...");
     }
 }
