@@ -26,7 +26,7 @@ CREATE TABLE romaneios (
 
 CREATE TABLE romaneios_itens (
     id                  uuid PRIMARY KEY,
-    romaneio_id         uuid,
+    romaneio_id         uuid REFERENCES romaneios (id) ON DELETE CASCADE,
     sequencia           integer,
     cliente_id          uuid,
     cliente_nome        text,

@@ -92,6 +92,7 @@ public class RomaneioTests(ErpFixture erp)
         Assert.Equal([cancelado.Id], (await _romaneios.ListarPorEmpresa(_empresaId, "cancelado")).Select(r => r.Id));
         await _romaneios.Excluir(cancelado.Id);
         Assert.Null(await _romaneios.ObterPorId(cancelado.Id));
+        Assert.Empty(await _romaneios.ListarItensPorRomaneio(cancelado.Id));
         Assert.Equal([expedido.Id], (await _romaneios.ListarPorEmpresa(_empresaId, "todos")).Select(r => r.Id));
     }
 }

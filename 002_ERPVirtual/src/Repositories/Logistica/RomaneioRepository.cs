@@ -250,8 +250,8 @@ public class RomaneioRepository : IRomaneioRepository
         await using var conn = new Npgsql.NpgsqlConnection(_connectionString);
         await conn.OpenAsync();
         // Only manifests in 'aberto' or 'cancelado' can be deleted. For other statuses or an
-        // unknown id, nothing is removed and no error is raised. Delivery lines are not deleted by
-        // this statement.
+        // unknown id, nothing is removed and no error is raised. Delivery lines go with their
+        // manifest through the foreign key's ON DELETE CASCADE.
         var cmd = new Npgsql.NpgsqlCommand("DELETE FROM romaneios WHERE id=@id AND status IN ('aberto','cancelado')", conn);
         cmd.Parameters.Add(new Npgsql.NpgsqlParameter("@id", id));
         await cmd.ExecuteNonQueryAsync();
