@@ -3,6 +3,7 @@ using ERP.Virtual.Models.Cadastros;
 using ERP.Virtual.Models.Comercial;
 using ERP.Virtual.Models.Financeiro;
 using ERP.Virtual.Repositories.Comercial;
+using ERP.Virtual.Repositories.Estoque;
 using ERP.Virtual.Repositories.Financeiro;
 using ERP.Virtual.Repositories.Fiscal;
 using ERP.Virtual.Services.Reports;
@@ -45,10 +46,16 @@ public class PedidoVendaTests(ErpFixture erp)
         return (pedido, p1, p2);
     }
 
+    /// <summary>Baixa (S) e estorno (E) do pedido: a saída ao custo médio do saldo, o estorno ao custo dessa saída.</summary>
     private async Task Movimentar(PedidoVenda pedido, Guid armazem, string tipo)
     {
+        var estoque = erp.Obter<IEstoqueRepository>();
         foreach (var item in await Repo.ListarItensPorPedido(pedido.Id))
-            await Cenario.Movimentar(erp, tipo, item.ProdutoId, armazem, item.Quantidade, item.PrecoUnitario, documentoTipo: "PV", documentoId: pedido.Id);
+        {
+            var custo = tipo == "S" ? (await estoque.ObterSaldo(item.ProdutoId, armazem))?.CustoMedio ?? 0
+                : (await estoque.ListarMovimentos(erp.Empresa.Id, item.ProdutoId, armazem, tipo: "S")).First(m => m.DocumentoId == pedido.Id).CustoUnitario;
+            await Cenario.Movimentar(erp, tipo, item.ProdutoId, armazem, item.Quantidade, custo, documentoTipo: "PV", documentoId: pedido.Id);
+        }
     }
 
     [Fact]
@@ -92,7 +99,7 @@ public class PedidoVendaTests(ErpFixture erp)
         await erp.Obter<ICondicaoPagamentoRepository>().Inserir(cond);
         var arm = await Cenario.Armazem(erp);
         var (pedido, p1, _) = await Novo($"{cond.Codigo} - {cond.Descricao}");
-        await Movimentar(pedido, arm.Id, "E");
+        foreach (var i in pedido.Itens) await Cenario.Movimentar(erp, "E", i.ProdutoId, arm.Id, i.Quantidade, 60m);
 
         // Aprovar: status, saída de estoque e títulos pela condição do pedido (ExecutarAlterarStatus + GerarContasReceber).
         Assert.True(await Repo.AlterarStatus(pedido.Id, "aprovado", null, "Gerente"));
@@ -127,7 +134,8 @@ public class PedidoVendaTests(ErpFixture erp)
         Assert.True(await Repo.AtualizarFinanceiroGerado(pedido.Id, false, "teste"));
         var reaberto = (await Repo.BuscarPorId(pedido.Id))!;
         Assert.Equal(("aberto", false), (reaberto.Status, reaberto.GeradoFinanceiro));
-        Assert.Equal(2m, (await Cenario.Saldo(erp, p1.Id, arm.Id))!.Quantidade);
+        // O estorno volta ao custo médio de antes da venda, não ao preço (100).
+        Assert.Equal((2m, 60m), await Cenario.Saldo(erp, p1.Id, arm.Id) is { } s ? (s.Quantidade, s.CustoMedio) : default);
         Assert.All(await Titulos.ListarPorDocumento("PV", pedido.Id), t => Assert.Equal("cancelado", t.Status));
 
         // Bloquear grava o motivo; desbloquear volta a aberto.

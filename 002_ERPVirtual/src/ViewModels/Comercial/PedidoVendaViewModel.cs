@@ -1496,7 +1496,7 @@ namespace ERP.Virtual.ViewModels.Comercial
                     }
 
                     // Items are read again from the repository, so unsaved grid edits are not
-                    // used. The unit price is recorded as the movement cost.
+                    // used. The balance's average cost is recorded as the movement cost.
                     var mov = new EstoqueMovimento
                     {
                         Id = Guid.NewGuid(),
@@ -1505,7 +1505,7 @@ namespace ERP.Virtual.ViewModels.Comercial
                         ArmazemId = armazem.Id,
                         Tipo = "S",
                         Quantidade = item.Quantidade,
-                        CustoUnitario = item.PrecoUnitario,
+                        CustoUnitario = (await _estoqueRepo.ObterSaldo(item.ProdutoId, armazem.Id))?.CustoMedio ?? 0,
                         DocumentoTipo = "PV",
                         DocumentoId = pedido.Id,
                         DocumentoNumero = pedido.NumeroFormatado,
@@ -1577,6 +1577,10 @@ namespace ERP.Virtual.ViewModels.Comercial
                         armazem = armazemEncontrado;
                     }
 
+                    // The goods come back at the cost this order's latest outflow took from the
+                    // balance; with no such outflow, at the balance's average cost.
+                    var saida = (await _estoqueRepo.ListarMovimentos(empresaId, item.ProdutoId, armazem.Id, tipo: "S"))
+                        .FirstOrDefault(m => m.DocumentoId == pedido.Id);
                     var mov = new EstoqueMovimento
                     {
                         Id = Guid.NewGuid(),
@@ -1585,7 +1589,7 @@ namespace ERP.Virtual.ViewModels.Comercial
                         ArmazemId = armazem.Id,
                         Tipo = "E",
                         Quantidade = item.Quantidade,
-                        CustoUnitario = item.PrecoUnitario,
+                        CustoUnitario = saida?.CustoUnitario ?? (await _estoqueRepo.ObterSaldo(item.ProdutoId, armazem.Id))?.CustoMedio ?? 0,
                         DocumentoTipo = "PV",
                         DocumentoId = pedido.Id,
                         DocumentoNumero = pedido.NumeroFormatado,
