@@ -88,11 +88,15 @@ public class OrcamentoContratoTests(ErpFixture erp)
     public async Task Orcamento_ConverterEmPedidoERegistrarPerda_PedidoVinculadoEMotivo()
     {
         var orc = await Novo();
+        // O item cancelado no orçamento fica fora do pedido: produtos 200, desconto 20, frete 20, IPI 10.
+        orc.Itens[1].StatusItem = "cancelado";
+        orc.RecalcularTotais();
+        Assert.True(await Orcamentos.Atualizar(orc));
         var pedido = (await Orcamentos.ConverterEmPedido(orc.Id, "teste"))!;
 
         var pedidoLido = (await erp.Obter<IPedidoVendaRepository>().BuscarPorId(pedido.Id))!;
-        Assert.Equal(("aberto", "Cliente Beta", 255m, 2), (pedidoLido.Status, pedidoLido.ClienteNome, pedidoLido.ValorTotal, pedidoLido.Itens.Count));
-        Assert.Equal(new[] { 200m, 50m }, pedidoLido.Itens.Select(i => i.ValorTotal));
+        Assert.Equal(("aberto", "Cliente Beta", 210m, 1), (pedidoLido.Status, pedidoLido.ClienteNome, pedidoLido.ValorTotal, pedidoLido.Itens.Count));
+        Assert.Equal(new[] { 200m }, pedidoLido.Itens.Select(i => i.ValorTotal));
         var convertido = (await Orcamentos.BuscarPorId(orc.Id))!;
         Assert.Equal(("convertido", pedido.Id, pedido.Numero), (convertido.Status, convertido.PedidoGeradoId, convertido.PedidoGeradoNumero));
         Assert.Equal(orc.Id, (await Orcamentos.BuscarPorPedidoGeradoId(pedido.Id))?.Id);

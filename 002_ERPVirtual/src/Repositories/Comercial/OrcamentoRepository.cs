@@ -696,9 +696,9 @@ namespace ERP.Virtual.Repositories.Comercial
                 CriadoPor = usuario
             };
 
-            // Each quotation item becomes an order item with a fresh id, the same item code and
-            // prices, and status "pendente". The item's own observation is not copied.
-            foreach (var itemOrc in orc.Itens)
+            // Each quotation item not cancelled becomes an order item with a fresh id, the same
+            // item code and prices, and status "pendente". The item's own observation is not copied.
+            foreach (var itemOrc in orc.Itens.Where(i => i.StatusItem != "cancelado"))
             {
                 pedido.Itens.Add(new PedidoVendaItem
                 {
