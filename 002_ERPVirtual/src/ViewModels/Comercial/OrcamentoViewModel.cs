@@ -991,8 +991,8 @@ public class OrcamentoViewModel : BaseViewModel
             var origem = await _orcamentoRepo.BuscarPorId(orc.Id);
             if (origem == null) return;
 
-            // Totals are copied as they are, not recalculated, so they match the copied item
-            // values. The validity window restarts at 30 days from today.
+            // Totals are recalculated from the copied items once they are added. The validity
+            // window restarts at 30 days from today.
             var novoOrc = new Orcamento
             {
                 Id = Guid.NewGuid(),
@@ -1030,10 +1030,9 @@ public class OrcamentoViewModel : BaseViewModel
                 CreatedAt = DateTime.Now
             };
 
-            // Every source line is copied, including cancelled ones, and each is reset to
-            // "pendente" with its original Item number. A new Id keeps the copies separate from
-            // the source rows.
-            foreach (var item in origem.Itens)
+            // Every source line not cancelled is copied, reset to "pendente" with its original
+            // Item number. A new Id keeps the copies separate from the source rows.
+            foreach (var item in origem.Itens.Where(i => i.StatusItem != "cancelado"))
             {
                 novoOrc.Itens.Add(new OrcamentoItem
                 {
@@ -1063,6 +1062,7 @@ public class OrcamentoViewModel : BaseViewModel
                     CreatedAt = DateTime.Now
                 });
             }
+            novoOrc.RecalcularTotais();
 
             // The insert result is not checked. The success message shows even if the repository
             // returns false.
