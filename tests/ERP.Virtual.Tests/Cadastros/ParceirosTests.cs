@@ -67,8 +67,10 @@ public class ParceirosTests(ErpFixture erp)
         Assert.DoesNotContain(await repo.ListarAtivas(erp.Empresa.Id), t => t.Id == transportadora.Id);
 
         Assert.False(await repo.PossuiVinculos(transportadora.Id));
-        await Sql(erp, "INSERT INTO pedidos_venda (id, empresa_id, transportadora_id) VALUES (@Id, @E, @T)",
-            new { Id = Guid.NewGuid(), E = Guid.NewGuid(), T = transportadora.Id });
+        // Cliente com a transportadora pelo código, como ClienteViewModel a grava.
+        var cliente = Cliente(erp);
+        cliente.CodigoTransportadora = codigo.ToString("D6");
+        await erp.Obter<IClienteRepository>().Inserir(cliente);
         Assert.True(await repo.PossuiVinculos(transportadora.Id));
     }
 
@@ -90,8 +92,10 @@ public class ParceirosTests(ErpFixture erp)
         Assert.Equal((vendedor.Id, 3.5m, "Noroeste", "inativo"), (lido.Id, lido.PercentualComissao, lido.Regiao, lido.Status));
         Assert.DoesNotContain(await repo.ListarAtivos(erp.Empresa.Id), v => v.Id == vendedor.Id);
 
-        await Sql(erp, "INSERT INTO orcamentos (id, empresa_id, vendedor_id) VALUES (@Id, @E, @V)",
-            new { Id = Guid.NewGuid(), E = Guid.NewGuid(), V = vendedor.Id });
+        // Cliente com o vendedor pelo código, como ClienteViewModel o grava.
+        var cliente = Cliente(erp);
+        cliente.CodigoVendedor = codigo.ToString("D6");
+        await erp.Obter<IClienteRepository>().Inserir(cliente);
         Assert.True(await repo.PossuiVinculos(vendedor.Id));
         Assert.False(await repo.PossuiVinculos(livre.Id));
         Assert.True(await repo.ExcluirFisico(livre.Id));

@@ -231,7 +231,8 @@ namespace ERP.Virtual.Repositories.Cadastros
             using var conn = new NpgsqlConnection(_connectionString);
             await conn.OpenAsync();
             var tabelas = new[] { ("pedidos_venda", "transportadora_id"), ("notas_fiscais", "transportadora_id"),
-                                   ("clientes", "codigo_transportadora"), ("pedidos_compra", "transportadora_id") };
+                                   ("clientes", "(SELECT t.id FROM transportadoras t WHERE t.codigo::text = LTRIM(clientes.codigo_transportadora, '0'))"),
+                                   ("pedidos_compra", "transportadora_id") };
             foreach (var (tabela, coluna) in tabelas)
             {
                 // Any exception from one table's query is swallowed and the loop moves on to the

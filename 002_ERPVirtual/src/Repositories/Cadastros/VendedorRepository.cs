@@ -214,7 +214,7 @@ public class VendedorRepository : IVendedorRepository
         var tabelas = new[]
         {
                 ("pedidos_venda", "vendedor_id"),
-                ("clientes", "codigo_vendedor"),
+                ("clientes", "(SELECT v.id FROM vendedores v WHERE v.codigo::text = LTRIM(clientes.codigo_vendedor, '0'))"),
                 ("notas_fiscais", "vendedor_id"),
                 ("orcamentos", "vendedor_id")
             };
