@@ -1,4 +1,6 @@
+using ERP.Virtual.Models.Auditoria;
 using ERP.Virtual.Models.Cadastros;
+using ERP.Virtual.Repositories.Administracao;
 using ERP.Virtual.Repositories.Cadastros;
 using ERP.Virtual.Services;
 using Xunit;
@@ -91,6 +93,12 @@ public class UsuarioPerfilTests(ErpFixture erp)
 
         Assert.Equal((true, true), (await _usuarios.PossuiOrdemServicoAberta(tecnico.Id), await _usuarios.PossuiVinculos(tecnico.Id)));
         Assert.Equal((false, false), (await _usuarios.PossuiOrdemServicoAberta(livre.Id), await _usuarios.PossuiVinculos(livre.Id)));
+        // Quem já tem registro no log do sistema também fica vinculado.
+        var comLog = Usuario(erp);
+        await _usuarios.Inserir(comLog);
+        await erp.Obter<ILogSistemaRepository>().Inserir(new LogSistema { DataHora = DateTime.Now, EmpresaId = erp.Empresa.Id,
+            UsuarioId = comLog.Id, UsuarioNome = comLog.Nome, Nivel = "INFO", Categoria = "Login", Acao = "Entrou no sistema" });
+        Assert.True(await _usuarios.PossuiVinculos(comLog.Id));
 
         livre.Status = "inativo";
         await _usuarios.Atualizar(livre);

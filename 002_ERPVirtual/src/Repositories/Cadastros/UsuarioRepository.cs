@@ -461,10 +461,9 @@ namespace ERP.Virtual.Repositories.Cadastros
             
             // Verifica vínculos em tabelas comuns
             var tabelasVinculo = new[] {
-                ("log_auditoria", "usuario_id"),
-                ("pedidos_venda", "usuario_id"),
-                ("notas_fiscais", "usuario_id"),
-                ("movimentos_caixa", "usuario_id"),
+                ("log_sistema", "usuario_id"),
+                ("estoque_movimentos", "usuario_id"),
+                ("historico_os", "usuario_id"),
                 ("ordens_servico", "tecnico_id")
             };
             
