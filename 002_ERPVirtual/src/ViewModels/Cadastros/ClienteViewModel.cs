@@ -878,7 +878,8 @@ namespace ERP.Virtual.ViewModels.Cadastros
             {
                 var cpfCnpj = Helpers.Formatters.ApenasNumeros(ClienteAtual.CpfCnpj);
                 
-                if (!string.IsNullOrEmpty(cpfCnpj) && !Helpers.Validators.ValidarCpfCnpj(cpfCnpj))
+                // O CPF 000.000.000-00 (Consumidor Final) passa; a inclusão o aceita uma única vez.
+                if (!string.IsNullOrEmpty(cpfCnpj) && cpfCnpj != "00000000000" && !Helpers.Validators.ValidarCpfCnpj(cpfCnpj))
                 {
                     MessageService.ShowWarning("O CPF/CNPJ informado é inválido.", "Aviso");
                     return false;
