@@ -303,7 +303,7 @@ public class ConciliacaoBancariaViewModel : BaseViewModel
     {
         // The pending list is taken before any awaits, and its count is the base for "still
         // pending". If nothing is pending, the method returns before any repository call.
-        var pendentes = Movimentos.Where(m => !m.Conciliado).ToList();
+        var pendentes = Movimentos.Where(m => !m.Conciliado && m.Origem is "ofx" or "cnab").ToList();
         if (pendentes.Count == 0)
         {
             MessageService.ShowInfo("Não há movimentos pendentes para conciliar.", "Informação");
@@ -319,8 +319,8 @@ public class ConciliacaoBancariaViewModel : BaseViewModel
             var extratos = (await _movRepo.ListarPorBanco(
                 BancoSelecionado!.Id, DataInicio, DataFim)).ToList();
 
-            // Only statement rows linked to a receivable or payable can be matched. Unlinked rows
-            // never reconcile anything automatically.
+            // Only the imported statement lines (OFX/CNAB) are pending here, and they can match only
+            // settlement rows, the ones linked to a receivable or payable.
             var extratosVinc = extratos
                 .Where(m => m.ContaReceberId.HasValue || m.ContaPagarId.HasValue)
                 .ToList();
@@ -329,7 +329,7 @@ public class ConciliacaoBancariaViewModel : BaseViewModel
 
             foreach (var pendente in pendentes)
             {
-                // A pending entry matches the first other linked statement row that is still
+                // A pending entry matches the first linked settlement row that is still
                 // unreconciled, has the same Tipo and exactly the same Valor, and is dated at most
                 // 3 days apart in either direction. Example: an entry on the 10th matches a row
                 // dated the 7th to the 13th, but not one on the 14th.
