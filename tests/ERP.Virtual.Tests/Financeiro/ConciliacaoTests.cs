@@ -103,10 +103,11 @@ public class ConciliacaoTests(ErpFixture erp)
         var cnab240 = Path.Combine(pasta, "retorno240.ret");
         await File.WriteAllLinesAsync(cnab240, [
             Linha(240, (0, "00100000"), (72, "EMPRESA TESTES LTDA"), (143, ontem.ToString("ddMMyyyy"))),
-            Linha(240, (0, "00100013"), (13, "T"), (15, "06"), (47, "NN777"), (77, ontem.ToString("ddMMyyyy")), (85, "000000000020000"), (105, "DOC240")),
+            Linha(240, (0, "00100013"), (13, "T"), (15, "06"), (37, "NN777"), (73, ontem.ToString("ddMMyyyy")), (81, "000000000020000"), (105, "DOC240")),
             Linha(240, (0, "00100013"), (13, "U"), (77, "000000000019850")),
-            Linha(240, (0, "00100013"), (13, "T"), (15, "02"), (47, "NN778"), (77, ontem.ToString("ddMMyyyy")), (85, "000000000030000"), (105, "DOC241")),
-            Linha(240, (0, "00100013"), (13, "U"), (77, "000000000030000"))]);
+            Linha(240, (0, "00100013"), (13, "T"), (15, "02"), (37, "NN778"), (73, ontem.ToString("ddMMyyyy")), (81, "000000000030000"), (105, "DOC241")),
+            Linha(240, (0, "00100013"), (13, "U"), (77, "000000000030000")),
+            Linha(240, (0, "00100013"), (13, "T"), (15, "06"), (37, "NN779"), (73, ontem.ToString("ddMMyyyy")), (81, "000000000064000"), (96, "001"), (105, "DOC242"))]);
 
         var parser = new CNABParserService();
         var r400 = parser.Parse(cnab400, _empresa, banco.Id);
@@ -117,9 +118,10 @@ public class ConciliacaoTests(ErpFixture erp)
         Assert.Equal(("CNAB240", "001", ontem), (r240.Formato, r240.CodigoBanco, r240.DataGeracao));
 
         var repo = erp.Obter<IMovimentacaoBancariaRepository>();
-        Assert.Equal((2, 0), await repo.InserirLote(r400.Movimentos.Concat(r240.Movimentos)));
+        Assert.Equal((3, 0), await repo.InserirLote(r400.Movimentos.Concat(r240.Movimentos)));
         var movimentos = await repo.ListarPorBanco(banco.Id);
-        Assert.Equal(new[] { ("DOC123", 150m), ("DOC240", 198.50m) }, movimentos.Select(m => (m.Documento!, m.Valor)).Order());
+        Assert.Equal(new[] { ("DOC123", 150m), ("DOC240", 198.50m), ("DOC242", 640m) }, movimentos.Select(m => (m.Documento!, m.Valor)).Order());
+        Assert.Equal("CNAB 240 Retorno — Ocorr. 06 — NN779", movimentos.Single(m => m.Documento == "DOC242").Historico);
         Assert.All(movimentos, m => Assert.Equal(("C", "cnab", ontem), (m.Tipo, m.Origem, m.DataMovimento)));
 
         var outro = Path.Combine(pasta, "outro.txt");

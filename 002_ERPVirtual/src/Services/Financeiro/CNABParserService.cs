@@ -187,9 +187,9 @@ namespace ERP.Virtual.Services.Financeiro
             try
             {
                 string codOc    = Fatiar(linha, 15, 17);
-                string nossoNum = Fatiar(linha, 47, 77);
-                string venc     = Fatiar(linha, 77, 85);
-                string valor    = Fatiar(linha, 85, 100);
+                string nossoNum = Fatiar(linha, 37, 57);
+                string venc     = Fatiar(linha, 73, 81);
+                string valor    = Fatiar(linha, 81, 96);
                 string seuNum   = Fatiar(linha, 105, 130);
 
                 if (!EhOcorrenciaLiquidacao240(codOc)) return null;
