@@ -26,18 +26,19 @@ public class CobrancaTests(ErpFixture erp)
     {
         await CobrancaDados.Configurar(erp, _empresa);
         var servico = erp.Obter<ICobrancaService>();
+        var cliente = await Fiscal.FiscalDados.NovoClienteAsync(erp, _empresa, email: "pedido@cliente.example");
         var pedido = new PedidoVenda
         {
-            Id = Guid.NewGuid(), EmpresaId = _empresa, Numero = 4242, ClienteId = Guid.NewGuid(),
+            Id = Guid.NewGuid(), EmpresaId = _empresa, Numero = 4242, ClienteId = cliente.Id,
             ClienteNome = "Cliente Pedido Testes", ClienteCpfCnpj = "123.456.789-09", ValorTotal = 250m
         };
         var r = await servico.GerarParaPedidoAsync(pedido, FormaPagamentoCobranca.BoletoPix, "Testes");
         Assert.True(r.Sucesso, r.Mensagem);
 
-        // DetalheCobrancaViewModel: a cobrança com os links e o PIX, e os eventos do mais novo ao mais antigo.
+        // DetalheCobrancaViewModel: a cobrança com o e-mail do cliente, os links e o PIX, e os eventos do mais novo ao mais antigo.
         var c = (await Repo.BuscarPorId(r.Cobranca.Id))!;
-        Assert.Equal(("gerada", 250m, 4242, "Pedido nº 4242", DateTime.Today.AddDays(7)),
-            (c.Status, c.ValorTotal, c.PedidoNumero, c.Descricao, c.DataVencimento));
+        Assert.Equal(("gerada", 250m, 4242, "Pedido nº 4242", DateTime.Today.AddDays(7), "pedido@cliente.example"),
+            (c.Status, c.ValorTotal, c.PedidoNumero, c.Descricao, c.DataVencimento, c.ClienteEmail));
         Assert.StartsWith("pay_", c.AsaasPaymentId);
         Assert.StartsWith("cus_", c.AsaasCustomerId);
         Assert.StartsWith("https://sandbox.asaas.com/i/", c.AsaasInvoiceUrl);

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using ERP.Virtual.Models.Cobranca;
 using ERP.Virtual.Models.Cobranca.Asaas;
 using ERP.Virtual.Models.Comercial;
+using ERP.Virtual.Repositories.Cadastros;
 using ERP.Virtual.Repositories.Cobranca;
 
 namespace ERP.Virtual.Services.Cobranca
@@ -21,17 +22,20 @@ namespace ERP.Virtual.Services.Cobranca
         private readonly ICobrancaRepository           _repo;
         private readonly ICobrancaConfigRepository     _repoCfg;
         private readonly ICobrancaProviderFactory      _providerFactory;
+        private readonly IClienteRepository            _repoCliente;
         private readonly ILogger<CobrancaService>      _logger;
 
         public CobrancaService(
             ICobrancaRepository      repo,
             ICobrancaConfigRepository repoCfg,
             ICobrancaProviderFactory  providerFactory,
+            IClienteRepository        repoCliente,
             ILogger<CobrancaService>  logger)
         {
             _repo             = repo;
             _repoCfg          = repoCfg;
             _providerFactory  = providerFactory;
+            _repoCliente      = repoCliente;
             _logger           = logger;
         }
 
@@ -65,6 +69,7 @@ namespace ERP.Virtual.Services.Cobranca
                 ClienteId       = pedido.ClienteId,
                 ClienteNome     = pedido.ClienteNome,
                 ClienteCpfCnpj  = pedido.ClienteCpfCnpj ?? "",
+                ClienteEmail    = (await _repoCliente.BuscarPorId(pedido.ClienteId))?.Email,
                 FormaPagamento  = formaPagamento,
                 Parcelas        = 1,
                 ValorTotal      = pedido.ValorTotal,
