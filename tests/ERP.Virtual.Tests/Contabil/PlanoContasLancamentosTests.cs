@@ -63,7 +63,7 @@ public class PlanoContasLancamentosTests(ErpFixture erp)
         Assert.Equal([(caixa.Id, "D", 110.10m, 0), (receita.Id, "C", 100m, 1), (juros.Id, "C", 10.10m, 2)],
             lido.Partidas.Select(p => (p.ContaId, p.Tipo, p.Valor, p.Ordem)));
         Assert.Equal(centro.Id, lido.Partidas[0].CentroCustoId);
-        Assert.Equal([2, 1], (await repo.Listar(empresa, new DateTime(2026, 3, 1), new DateTime(2026, 3, 31))).Select(l => l.Numero));
+        Assert.Equal([(2, 3), (1, 2)], (await repo.Listar(empresa, new DateTime(2026, 3, 1), new DateTime(2026, 3, 31))).Select(l => (l.Numero, l.Partidas.Count)));
         Assert.Empty(await repo.Listar(empresa, new DateTime(2026, 4, 1), new DateTime(2026, 4, 30)));
 
         Assert.True(await repo.Cancelar(primeiro.Id));

@@ -65,6 +65,8 @@ public class LancamentoContabilRepository : ILancamentoContabilRepository
                    criado_por AS criadopor, alterado_por AS alteradopor
             FROM lancamento_contabil WHERE empresa_id = @EmpresaId AND data_competencia BETWEEN @Ini AND @Fim ORDER BY numero DESC",
             new { EmpresaId = empresaId, Ini = ini.Date, Fim = fim.Date }).ConfigureAwait(false);
+        // Each entry carries its lines, read through BuscarPorId, so the selected entry shows them.
+        foreach (var l in lista) l.Partidas = (await BuscarPorId(l.Id).ConfigureAwait(false))!.Partidas;
         return lista.AsList();
     }
 
