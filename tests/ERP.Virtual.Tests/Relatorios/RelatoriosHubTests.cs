@@ -68,32 +68,46 @@ public class RelatoriosHubTests(ErpFixture erp)
             INSERT INTO cliente_unidade (id, nome_morador) VALUES (@Unidade, 'Morador 12');
             INSERT INTO contas_receber (id, empresa_id, titulo, parcela, cliente_nome, data_vencimento, valor_original, valor_pago, saldo, status, cliente_unidade_id) VALUES
               (gen_random_uuid(), @E, 'CR-1', 1, 'Ana',   '2030-06-10', 1000, 0,   1000, 'aberto', NULL),
-              (@Cr2,              @E, 'CR-2', 1, 'Bruno', '2030-06-10', 500,  200, 300,  'parcial', @Unidade),
-              (gen_random_uuid(), @E, 'CR-3', 1, 'Ana',   '2030-06-20', 400,  400, 0,    'pago', NULL),
+              (@Cr2,              @E, 'CR-2', 1, 'Bruno', '2030-06-10', 500,  200, 300,  'baixado_parcial', @Unidade),
+              (@Cr3,              @E, 'CR-3', 1, 'Ana',   '2030-06-20', 400,  400, 0,    'baixado', NULL),
               (gen_random_uuid(), @E, 'CR-4', 1, 'Carla', '2030-07-01', 100,  0,   100,  'aberto', NULL),
               (gen_random_uuid(), @E, 'CR-5', 2, 'Davi',  CURRENT_DATE - 10, 250, 0, 250, 'aberto', NULL),
-              (gen_random_uuid(), @E, 'CR-6', 1, 'Eva',   CURRENT_DATE - 5,  80, 80, 0,   'pago', NULL);
+              (gen_random_uuid(), @E, 'CR-6', 1, 'Eva',   CURRENT_DATE - 5,  80, 80, 0,   'baixado', NULL);
             INSERT INTO contas_pagar (id, empresa_id, titulo, parcela, fornecedor_nome, data_vencimento, valor_original, valor_pago, saldo, status) VALUES
               (gen_random_uuid(), @E, 'CP-1', '1', 'Fornecedor X', '2030-06-15', 700, 0,   700, 'aberto'),
-              (gen_random_uuid(), @E, 'CP-2', '1', 'Fornecedor Y', '2030-06-15', 300, 300, 0,   'pago');
+              (gen_random_uuid(), @E, 'CP-2', '1', 'Fornecedor Y', '2030-06-15', 300, 300, 0,   'baixado');
             INSERT INTO baixas_financeiras (id, empresa_id, titulo_id, tipo_titulo, data_baixa, valor_baixa, valor_juros, valor_multa, valor_desconto, valor_acrescimo, valor_total, forma_pagamento, estornada) VALUES
               (gen_random_uuid(), @E, @Cr2, 'CR', '2030-06-12', 200, 5, 2, 1, 0, 206, 'PIX', FALSE),
-              (gen_random_uuid(), @E, @Cr2, 'CR', '2030-06-13', 50,  0, 0, 0, 0, 50,  'PIX', TRUE);",
-            new { E = _empresa, Cr2 = cr2, Unidade = unidade });
+              (gen_random_uuid(), @E, @Cr2, 'CR', '2030-06-13', 50,  0, 0, 0, 0, 50,  'PIX', TRUE),
+              (gen_random_uuid(), @E, @Cr3, 'CR', '2030-06-18', 250, 0, 0, 0, 0, 250, 'PIX', FALSE),
+              (gen_random_uuid(), @E, @Cr3, 'CR', '2030-06-20', 150, 0, 0, 0, 0, 150, 'PIX', FALSE);",
+            new { E = _empresa, Cr2 = cr2, Cr3 = Guid.NewGuid(), Unidade = unidade });
 
         var receber = await Gerar("contas_receber", "Todos");
         Assert.Equal(["CR-1", "CR-2", "CR-3"], receber.Linhas.Select(l => l["titulo"]));
         Assert.Equal(["3", "R$ 1.900,00", "R$ 600,00", "R$ 1.300,00"], receber.Totalizadores.Select(t => t.Valor));
-        Assert.Equal(["CR-1"], (await Gerar("contas_receber", "aberto")).Linhas.Select(l => l["titulo"]));
-        Assert.Equal(["CP-1"], (await Gerar("contas_pagar", "aberto")).Linhas.Select(l => l["titulo"]));
+        // Cada status que a tela oferece (depois de "Todos") acha os títulos gravados com ele.
+        async Task<List<string>> PorStatus(string codigo)
+        {
+            var titulos = new List<string>();
+            foreach (var s in _hub.ListarDefinicoes().Single(d => d.Codigo == codigo).OpcoesStatus.Skip(1))
+            {
+                var r = await _hub.ExecutarAsync(codigo, new FiltroRelatorio { EmpresaId = _empresa, DataInicio = Ini, DataFim = Fim, Status = s });
+                titulos.Add(string.Join(",", r.Linhas.Select(l => l["titulo"])));
+            }
+            return titulos;
+        }
+        Assert.Equal(["CR-1", "CR-2", "CR-3", ""], await PorStatus("contas_receber"));
+        Assert.Equal(["CP-1", "", "CP-2", ""], await PorStatus("contas_pagar"));
         Assert.Equal("R$ 700,00", (await Gerar("contas_pagar", "Todos")).Totalizadores[^1].Valor);
 
         var inadimplencia = await Gerar("inadimplencia");
         Assert.Equal([["Davi", "CR-5", 10m, 250m]], Valores(inadimplencia, "cliente_nome", "titulo", "dias_atraso", "saldo"));
 
         var baixas = await Gerar("baixas_titulos");
-        Assert.Equal([["CR-2", "Morador 12", 200m, 5m, 2m, 1m, 206m, "PIX"]],
+        Assert.Equal([["CR-2", "Morador 12", 200m, 5m, 2m, 1m, 206m, "PIX"], ["CR-3", "Ana", 250m, 0m, 0m, 0m, 250m, "PIX"], ["CR-3", "Ana", 150m, 0m, 0m, 0m, 150m, "PIX"]],
             Valores(baixas, "titulo", "cliente_morador", "valor_baixa", "valor_juros", "valor_multa", "valor_desconto", "valor_total", "forma_pagamento"));
+        Assert.Equal(["3", "R$ 900,00", "R$ 606,00"], baixas.Totalizadores.Take(3).Select(t => t.Valor));
 
         var fluxo = await Gerar("fluxo_caixa");
         Assert.Equal([[new DateTime(2030, 6, 10), 1300m, 0m, 1300m], [new DateTime(2030, 6, 15), 0m, 700m, 600m]],

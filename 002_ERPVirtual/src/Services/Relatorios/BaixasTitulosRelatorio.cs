@@ -36,6 +36,7 @@ public class BaixasTitulosRelatorio : IRelatorio
         // so a settlement dated exactly on DataFim is listed.
         var rows = (await db.QueryAsync(@"
                 SELECT b.data_baixa,
+                       b.titulo_id,
                        cr.titulo,
                        cr.parcela,
                        COALESCE(cu.nome_morador, cr.cliente_nome) AS cliente_morador,
@@ -79,6 +80,7 @@ public class BaixasTitulosRelatorio : IRelatorio
         };
 
         decimal tOrig = 0, tBaixa = 0, tJuros = 0, tMulta = 0, tDesconto = 0, tAcrescimo = 0, tReceb = 0;
+        var titulosSomados = new HashSet<object>();
         foreach (var raw in rows)
         {
             // Dapper returns dynamic rows that can be read as a dictionary keyed by the column
@@ -86,7 +88,8 @@ public class BaixasTitulosRelatorio : IRelatorio
             IDictionary<string, object?> d = raw;
             // A NULL amount adds zero to the total, but the row keeps the null, so the exporter
             // leaves that cell empty.
-            tOrig += System.Convert.ToDecimal(d["valor_original"] ?? 0m);
+            // A title settled in several parts adds its original value only once.
+            if (titulosSomados.Add(d["titulo_id"]!)) tOrig += System.Convert.ToDecimal(d["valor_original"] ?? 0m);
             tBaixa += System.Convert.ToDecimal(d["valor_baixa"] ?? 0m);
             tJuros += System.Convert.ToDecimal(d["valor_juros"] ?? 0m);
             tMulta += System.Convert.ToDecimal(d["valor_multa"] ?? 0m);

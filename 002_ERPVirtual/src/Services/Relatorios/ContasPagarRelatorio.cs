@@ -26,7 +26,7 @@ namespace ERP.Virtual.Services.Relatorios
             Icone = "CashMinus",
             UsaPeriodo = true,
             UsaStatus = true,
-            OpcoesStatus = new List<string> { "Todos", "aberto", "parcial", "pago", "cancelado" }
+            OpcoesStatus = new List<string> { "Todos", "aberto", "baixado_parcial", "baixado", "cancelado" }
         };
 
         public async Task<ResultadoRelatorio> GerarAsync(FiltroRelatorio f)
