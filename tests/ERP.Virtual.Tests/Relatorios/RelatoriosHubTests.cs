@@ -72,7 +72,8 @@ public class RelatoriosHubTests(ErpFixture erp)
               (@Cr3,              @E, 'CR-3', 1, 'Ana',   '2030-06-20', 400,  400, 0,    'baixado', NULL),
               (gen_random_uuid(), @E, 'CR-4', 1, 'Carla', '2030-07-01', 100,  0,   100,  'aberto', NULL),
               (gen_random_uuid(), @E, 'CR-5', 2, 'Davi',  CURRENT_DATE - 10, 250, 0, 250, 'aberto', NULL),
-              (gen_random_uuid(), @E, 'CR-6', 1, 'Eva',   CURRENT_DATE - 5,  80, 80, 0,   'baixado', NULL);
+              (gen_random_uuid(), @E, 'CR-6', 1, 'Eva',   CURRENT_DATE - 5,  80, 80, 0,   'baixado', NULL),
+              (gen_random_uuid(), @E, 'CR-7', 1, 'Eva',   CURRENT_DATE - 3,  90, 50, 40,  'baixado_parcial', NULL);
             INSERT INTO contas_pagar (id, empresa_id, titulo, parcela, fornecedor_nome, data_vencimento, valor_original, valor_pago, saldo, status) VALUES
               (gen_random_uuid(), @E, 'CP-1', '1', 'Fornecedor X', '2030-06-15', 700, 0,   700, 'aberto'),
               (gen_random_uuid(), @E, 'CP-2', '1', 'Fornecedor Y', '2030-06-15', 300, 300, 0,   'baixado');
@@ -102,7 +103,7 @@ public class RelatoriosHubTests(ErpFixture erp)
         Assert.Equal("R$ 700,00", (await Gerar("contas_pagar", "Todos")).Totalizadores[^1].Valor);
 
         var inadimplencia = await Gerar("inadimplencia");
-        Assert.Equal([["Davi", "CR-5", 10m, 250m]], Valores(inadimplencia, "cliente_nome", "titulo", "dias_atraso", "saldo"));
+        Assert.Equal([["Davi", "CR-5", 10m, 250m], ["Eva", "CR-7", 3m, 40m]], Valores(inadimplencia, "cliente_nome", "titulo", "dias_atraso", "saldo"));
 
         var baixas = await Gerar("baixas_titulos");
         Assert.Equal([["CR-2", "Morador 12", 200m, 5m, 2m, 1m, 206m, "PIX"], ["CR-3", "Ana", 250m, 0m, 0m, 0m, 250m, "PIX"], ["CR-3", "Ana", 150m, 0m, 0m, 0m, 150m, "PIX"]],

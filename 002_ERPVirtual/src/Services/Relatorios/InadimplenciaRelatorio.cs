@@ -45,7 +45,7 @@ namespace ERP.Virtual.Services.Relatorios
                        (CURRENT_DATE - data_vencimento::date) AS dias_atraso
                   FROM contas_receber
                  WHERE empresa_id = @EmpresaId
-                   AND status IN ('aberto','parcial')
+                   AND status IN ('aberto','baixado_parcial')
                    AND data_vencimento < CURRENT_DATE
                  ORDER BY cliente_nome, data_vencimento", new { f.EmpresaId }))
                 .ToList();
