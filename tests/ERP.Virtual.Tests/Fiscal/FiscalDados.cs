@@ -103,7 +103,10 @@ internal static class FiscalDados
         return cliente;
     }
 
-    /// <summary>Nota em digitação com um item, gravada como o Salvar da tela (cabeçalho, depois os itens).</summary>
+    /// <summary>
+    /// Nota em digitação com um item, como na tela: o produto entra com quantidade 1, a quantidade é trocada no grid,
+    /// os totais são os do cabeçalho, e o Salvar grava o cabeçalho e depois os itens.
+    /// </summary>
     public static async Task<NotaFiscal> NovaNotaAsync(ErpFixture erp, Empresa empresa, Cliente? cliente = null,
         decimal quantidade = 2, decimal preco = 500, DateTime? emissao = null, string cfop = "5102")
     {
@@ -137,19 +140,16 @@ internal static class FiscalDados
             Cfop = cfop,
             Cst = "00",
             Origem = "0",
-            Quantidade = quantidade,
+            Quantidade = 1,
             ValorUnitario = preco,
-            ValorTotal = quantidade * preco,
+            ValorTotal = preco,
             AliquotaIcms = 18m,
             AliquotaPis = 1.65m,
             AliquotaCofins = 7.6m,
         };
-        item.BaseIcms = item.BasePis = item.BaseCofins = item.ValorTotal;
-        item.ValorIcms = Math.Round(item.ValorTotal * 0.18m, 2);
-        item.ValorPis = Math.Round(item.ValorTotal * 0.0165m, 2);
-        item.ValorCofins = Math.Round(item.ValorTotal * 0.076m, 2);
+        item.Quantidade = quantidade;
         nf.Itens.Add(item);
-        nf.ValorProdutos = nf.ValorTotal = item.ValorTotal;
+        nf.ValorProdutos = nf.ValorTotal = item.Quantidade * item.ValorUnitario;
         nf.ValorIcms = item.ValorIcms;
         nf.ValorPis = item.ValorPis;
         nf.ValorCofins = item.ValorCofins;

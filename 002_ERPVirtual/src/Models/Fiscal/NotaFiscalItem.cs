@@ -3,6 +3,9 @@ namespace ERP.Virtual.Models.Fiscal;
 /// <summary>
 /// Item (det) da NF-e. Escolher a TES (TesId) avisa a tela, que copia CFOP, CST/CSOSN e
 /// alíquotas da regra; esses campos também avisam para o grid mostrar o que foi aplicado.
+/// O total é refeito de quantidade, preço e desconto, e as bases e valores de ICMS, IPI, PIS e
+/// COFINS do total e das alíquotas, sempre que um deles muda; valores lidos do banco ou trazidos
+/// do pedido valem até lá.
 /// </summary>
 public class NotaFiscalItem : ModeloObservavel
 {
@@ -17,6 +20,10 @@ public class NotaFiscalItem : ModeloObservavel
     private decimal _aliquotaIpi;
     private decimal _aliquotaPis;
     private decimal _aliquotaCofins;
+    private decimal _quantidade;
+    private decimal _valorUnitario;
+    private decimal _valorDesconto;
+    private decimal _valorTotal;
 
     // ═══════════════════════════════════════
     // IDENTIFICAÇÃO
@@ -49,15 +56,15 @@ public class NotaFiscalItem : ModeloObservavel
     // ═══════════════════════════════════════
     // VALORES
     // ═══════════════════════════════════════
-    public decimal Quantidade { get; set; }
-    public decimal ValorUnitario { get; set; }
+    public decimal Quantidade { get => _quantidade; set { if (SetProperty(ref _quantidade, value)) RecalcularTotal(); } }
+    public decimal ValorUnitario { get => _valorUnitario; set { if (SetProperty(ref _valorUnitario, value)) RecalcularTotal(); } }
     public decimal PercentualDesconto { get; set; }
-    public decimal ValorDesconto { get; set; }
-    public decimal ValorTotal { get; set; }
+    public decimal ValorDesconto { get => _valorDesconto; set { if (SetProperty(ref _valorDesconto, value)) RecalcularTotal(); } }
+    public decimal ValorTotal { get => _valorTotal; set { if (SetProperty(ref _valorTotal, value)) Recalcular(); } }
 
     // ICMS próprio
     public decimal BaseIcms { get; set; }
-    public decimal AliquotaIcms { get => _aliquotaIcms; set => SetProperty(ref _aliquotaIcms, value); }
+    public decimal AliquotaIcms { get => _aliquotaIcms; set { if (SetProperty(ref _aliquotaIcms, value)) Recalcular(); } }
     public decimal ValorIcms { get; set; }
     public decimal ReducaoBaseIcms { get; set; }
 
@@ -83,12 +90,30 @@ public class NotaFiscalItem : ModeloObservavel
 
     // IPI, PIS, COFINS
     public decimal BaseIpi { get; set; }
-    public decimal AliquotaIpi { get => _aliquotaIpi; set => SetProperty(ref _aliquotaIpi, value); }
+    public decimal AliquotaIpi { get => _aliquotaIpi; set { if (SetProperty(ref _aliquotaIpi, value)) Recalcular(); } }
     public decimal ValorIpi { get; set; }
     public decimal BasePis { get; set; }
-    public decimal AliquotaPis { get => _aliquotaPis; set => SetProperty(ref _aliquotaPis, value); }
+    public decimal AliquotaPis { get => _aliquotaPis; set { if (SetProperty(ref _aliquotaPis, value)) Recalcular(); } }
     public decimal ValorPis { get; set; }
     public decimal BaseCofins { get; set; }
-    public decimal AliquotaCofins { get => _aliquotaCofins; set => SetProperty(ref _aliquotaCofins, value); }
+    public decimal AliquotaCofins { get => _aliquotaCofins; set { if (SetProperty(ref _aliquotaCofins, value)) Recalcular(); } }
     public decimal ValorCofins { get; set; }
+
+    /// <summary>Quantidade vezes preço menos o desconto, em duas casas: 10 × 12,40 dá 124,00.</summary>
+    private void RecalcularTotal() => ValorTotal = Math.Round(Quantidade * ValorUnitario - ValorDesconto, 2);
+
+    /// <summary>
+    /// Cada valor é o total do item vezes a alíquota em percentual, em duas casas: 124,00 a 19,5%
+    /// de ICMS dá 24,18. ICMS e IPI ficam com base zero quando a alíquota não é positiva.
+    /// </summary>
+    private void Recalcular()
+    {
+        BaseIcms    = AliquotaIcms > 0 ? ValorTotal : 0;
+        ValorIcms   = Math.Round(BaseIcms * AliquotaIcms / 100m, 2);
+        BaseIpi     = AliquotaIpi > 0 ? ValorTotal : 0;
+        ValorIpi    = Math.Round(BaseIpi * AliquotaIpi / 100m, 2);
+        BasePis     = BaseCofins = ValorTotal;
+        ValorPis    = Math.Round(BasePis * AliquotaPis / 100m, 2);
+        ValorCofins = Math.Round(BaseCofins * AliquotaCofins / 100m, 2);
+    }
 }
