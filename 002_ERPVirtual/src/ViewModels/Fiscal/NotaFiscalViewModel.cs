@@ -790,9 +790,9 @@ public class NotaFiscalViewModel : BaseViewModel
             }
 
             // Transmission, cancellation, correction letter, DANFE, e-mail and XML check all use
-            // BuscarMatriz, while creating a note uses the current EmpresaId first; a branch's own
-            // settings are not used when sending.
-            var empresa = await _empresaRepo.BuscarMatriz();
+            // the note's own company, so a branch's note goes out with the branch's CNPJ and
+            // certificate.
+            var empresa = await _empresaRepo.BuscarPorId(NotaSelecionada.EmpresaId);
             if (empresa is null)
             {
                 MessageService.ShowWarning("Empresa não configurada.", "Aviso");
@@ -945,7 +945,7 @@ public class NotaFiscalViewModel : BaseViewModel
                 return;
             }
 
-            var empresa = await _empresaRepo.BuscarMatriz();
+            var empresa = await _empresaRepo.BuscarPorId(NotaSelecionada.EmpresaId);
             if (empresa is null)
             {
                 MessageService.ShowWarning("Empresa não configurada.", "Aviso");
@@ -1050,7 +1050,7 @@ public class NotaFiscalViewModel : BaseViewModel
     private async Task ExecutarCartaCorrecao()
     {
         if (NotaSelecionada is null) return;
-        var empresa = await _empresaRepo.BuscarMatriz();
+        var empresa = await _empresaRepo.BuscarPorId(NotaSelecionada.EmpresaId);
         if (empresa is null)
         {
             MessageService.ShowWarning("Empresa não configurada.", "Aviso");
@@ -1077,7 +1077,7 @@ public class NotaFiscalViewModel : BaseViewModel
         if (NotaSelecionada is null) return;
         await ExecuteAsync(async () =>
         {
-            var empresa = await _empresaRepo.BuscarMatriz();
+            var empresa = await _empresaRepo.BuscarPorId(NotaSelecionada.EmpresaId);
             if (empresa is null)
             {
                 RunOnUI(() => MessageService.ShowWarning("Empresa nao configurada.", "Aviso"));
@@ -1122,7 +1122,7 @@ public class NotaFiscalViewModel : BaseViewModel
         if (NotaSelecionada is null) return;
         await ExecuteAsync(async () =>
         {
-            var empresa = await _empresaRepo.BuscarMatriz();
+            var empresa = await _empresaRepo.BuscarPorId(NotaSelecionada.EmpresaId);
             if (empresa is null) { RunOnUI(() => MessageService.ShowWarning("Empresa não configurada.", "Aviso")); return; }
 
             string? destinatario = null;
@@ -1159,7 +1159,7 @@ public class NotaFiscalViewModel : BaseViewModel
     private async Task ExecutarValidarXml()
     {
         if (NotaSelecionada is null) return;
-        var empresa = await _empresaRepo.BuscarMatriz();
+        var empresa = await _empresaRepo.BuscarPorId(NotaSelecionada.EmpresaId);
         if (empresa is null) { MessageService.ShowWarning("Empresa não configurada.", "Aviso"); return; }
         if (string.IsNullOrWhiteSpace(empresa.InscricaoEstadual))
         {
@@ -1312,8 +1312,8 @@ public class NotaFiscalViewModel : BaseViewModel
             return;
         }
 
-        // Confirmação final
-        var empresa = await _empresaRepo.BuscarMatriz();
+        // Confirmação final. A lista só traz notas da empresa atual: a empresa da primeira é a de todas.
+        var empresa = await _empresaRepo.BuscarPorId(transmissiveis[0].EmpresaId);
         if (empresa is null) { MessageService.ShowWarning("Empresa não configurada.", "Aviso"); return; }
         if (!empresa.CertificadoCarregado)
         {
