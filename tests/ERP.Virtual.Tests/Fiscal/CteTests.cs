@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using ERP.Virtual.Models.Cadastros;
 using ERP.Virtual.Models.Fiscal;
 using ERP.Virtual.Repositories.Cadastros;
@@ -49,13 +50,19 @@ public class CteTests(ErpFixture erp)
         var autorizado = (await Repo.ObterPorId(cte.Id))!;
         Assert.Equal(("autorizada", r.Protocolo, 44), (autorizado.Status, autorizado.Protocolo, autorizado.ChaveAcesso.Length));
         Assert.Contains(r.Protocolo, autorizado.XmlAutorizado);
+        // O XML autorizado é o cteProc: o CT-e assinado e o protCTe.
+        var proc = XElement.Parse(autorizado.XmlAutorizado);
+        Assert.Equal(new[] { "cteProc", "CTe", "protCTe" }, new[] { proc }.Concat(proc.Elements()).Select(e => e.Name.LocalName));
         Assert.Equal("100", (await Servico.ConsultarAsync(autorizado.ChaveAcesso, empresa)).CodigoStatus);
 
         var c = await Servico.CancelarAsync(autorizado.ChaveAcesso, autorizado.Protocolo, "Carga não foi embarcada", empresa);
         Assert.True(c.Sucesso, c.Mensagem);
+        Assert.Matches("^1[0-9]{14}$", c.Protocolo);
         await Repo.AlterarStatus(cte.Id, "cancelada", c.Protocolo, null, "Carga não foi embarcada", "teste");
 
-        Assert.Equal("cancelada", (await Repo.ObterPorId(cte.Id))!.Status);
+        var cancelado = (await Repo.ObterPorId(cte.Id))!;
+        Assert.Equal(("cancelada", c.Protocolo, "Carga não foi embarcada", (string?)null),
+            (cancelado.Status, cancelado.ProtocoloCancelamento, cancelado.MotivoCancelamento, cancelado.MotivoRejeicao));
         var consulta = await Servico.ConsultarAsync(autorizado.ChaveAcesso, empresa);
         Assert.Equal((false, "101"), (consulta.Sucesso, consulta.CodigoStatus));
     }

@@ -137,7 +137,9 @@ public class NfeTests(ErpFixture erp)
         var r = await sefaz.CancelarAsync(nf.ChaveAcesso!, nf.Protocolo!, "Cliente desistiu da compra", empresa);
         Assert.True(r.Sucesso, r.Mensagem);
         Assert.Equal("135", r.CodigoStatus);
+        Assert.Matches("^1[0-9]{14}$", r.Protocolo);
         await Notas.AlterarStatus(nf.Id, "cancelada", r.Protocolo, null, "Cliente desistiu da compra", "teste");
+        Assert.Equal(r.Protocolo, await Apoio.Valor<string>(erp, "SELECT protocolo_cancelamento FROM notas_fiscais WHERE id = @Id", new { nf.Id }));
 
         Assert.Equal("cancelada", (await Notas.ObterPorId(nf.Id))!.Status);
         Assert.Equal("101", (await sefaz.ConsultarAsync(nf.ChaveAcesso!, empresa)).CodigoStatus);

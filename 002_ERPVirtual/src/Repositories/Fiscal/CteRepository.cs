@@ -248,7 +248,7 @@ public class CteRepository : ICteRepository
         var sql = "UPDATE cte SET status = @s, atualizado_em = NOW(), alterado_por = @u";
         if (!string.IsNullOrEmpty(protocolo)) sql += ", protocolo = @p";
         if (!string.IsNullOrEmpty(chave)) sql += ", chave_acesso = @c";
-        if (!string.IsNullOrEmpty(motivo)) sql += ", motivo_rejeicao = @m";
+        if (!string.IsNullOrEmpty(motivo)) sql += status == "cancelada" ? ", motivo_cancelamento = @m" : ", motivo_rejeicao = @m";
         // Only the exact strings "autorizada" and "cancelada" stamp the authorization or
         // cancellation time; any other status leaves both dates untouched.
         if (status == "autorizada") sql += ", data_autorizacao = NOW()";

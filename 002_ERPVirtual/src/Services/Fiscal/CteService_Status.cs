@@ -106,7 +106,7 @@ public class CteService : ICteService
             string resposta = await SefazService.PostSoap(url, soap, empresa, SA_AUT);
             // The key from the request is a fallback; on success the chCTe returned by the service
             // takes precedence.
-            var result = ParseRespostaAutorizacao(resposta, cte.ChaveAcesso ?? "");
+            var result = ParseRespostaAutorizacao(resposta, cte.ChaveAcesso ?? "", xmlCte);
 
             if (result.Sucesso && !string.IsNullOrWhiteSpace(result.XmlAutorizado))
             {
@@ -284,7 +284,7 @@ public class CteService : ICteService
 
     // ── PARSE RESPOSTAS ──────────────────────────────────────────
 
-    private static CteResult ParseRespostaAutorizacao(string soapResp, string chave)
+    private static CteResult ParseRespostaAutorizacao(string soapResp, string chave, string xmlCte)
     {
         try
         {
@@ -301,13 +301,15 @@ public class CteService : ICteService
             string motivo = Xval(doc, "//*[local-name()='infProt']/*[local-name()='xMotivo']")
                          ?? Xval(doc, "//*[local-name()='xMotivo']") ?? "Sem resposta";
 
-            // 100 is the only code treated as authorised; the whole SOAP reply is then stored as
-            // the authorised XML.
+            // 100 is the only code treated as authorised; the signed CT-e sent plus the protCTe
+            // returned (cteProc) is then stored as the authorised XML.
             if (cStat == "100")
             {
                 string protocolo = Xval(doc, "//*[local-name()='nProt']") ?? "";
                 string chaveRet = Xval(doc, "//*[local-name()='chCTe']") ?? chave;
-                return new CteResult(true, protocolo, chaveRet, soapResp, "Autorizado", cStat, null, raw);
+                string protCTe = doc.SelectSingleNode("//*[local-name()='protCTe']")?.OuterXml ?? "";
+                string cteProc = $"<cteProc xmlns=\"{CteXmlBuilder.NS_CTE}\" versao=\"4.00\">{xmlCte.Trim()}{protCTe}</cteProc>";
+                return new CteResult(true, protocolo, chaveRet, cteProc, "Autorizado", cStat, null, raw);
             }
             return new CteResult(false, "", chave, "", motivo, cStat, motivo, raw);
         }
@@ -331,7 +333,8 @@ public class CteService : ICteService
             string motivo = Xval(doc, "//*[local-name()='infEvento']/*[local-name()='xMotivo']") ?? "Erro";
             // cStat 135 = cancelamento confirmado; cStat 155 = após prazo (cancelado fora do prazo)
             bool ok = cStat == "135" || cStat == "155";
-            return new CteResult(ok, "", chave, "", motivo, cStat);
+            string nProt = Xval(doc, "//*[local-name()='infEvento']/*[local-name()='nProt']") ?? "";
+            return new CteResult(ok, nProt, chave, "", motivo, cStat);
         }
         catch { return new CteResult(false, "", chave, "", "Erro ao processar resposta", "999"); }
     }

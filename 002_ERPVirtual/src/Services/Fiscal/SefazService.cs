@@ -441,7 +441,8 @@ public class SefazService : ISefazService
             // 135 and 155 both count as a successful cancel; any other code, or a missing
             // infEvento cStat that becomes "999", counts as failure.
             bool ok = cStat == "135" || cStat == "155";
-            return new SefazResult(ok, string.Empty, chave, string.Empty, xMot, cStat, null);
+            string nProt = Xval(doc, "//*[local-name()='infEvento']/*[local-name()='nProt']") ?? string.Empty;
+            return new SefazResult(ok, nProt, chave, string.Empty, xMot, cStat, null);
         }
         catch
         {
