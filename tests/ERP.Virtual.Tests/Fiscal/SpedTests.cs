@@ -22,6 +22,9 @@ public class SpedTests(ErpFixture erp)
         await Autorizada(await NovaNotaAsync(erp, empresa, cliente, 1, 1000, marco.AddDays(5))); // débito 180
         await Autorizada(await NovaNotaAsync(erp, empresa, null, 1, 500, marco, cfop: "1102"));  // crédito 90
         await NovaNotaAsync(erp, empresa, cliente, 1, 700, marco);                                // em digitação
+        var cancelada = await NovaNotaAsync(erp, empresa, cliente, 1, 800, marco.AddDays(2));     // só o C100, COD_SIT 02
+        await Autorizada(cancelada);
+        await erp.Obter<INotaFiscalRepository>().AlterarStatus(cancelada.Id, "cancelada", "135250000000002", null, "Cliente desistiu", "teste");
         await Autorizada(await NovaNotaAsync(erp, empresa, cliente, 1, 900, marco.AddMonths(1))); // outro mês
         var periodos = erp.Obter<ISpedPeriodoApuracaoRepository>();
         var periodo = await periodos.AbrirPeriodo(empresa.Id, 2025, 3, PerfilApresentacaoSped.A);
@@ -37,7 +40,8 @@ public class SpedTests(ErpFixture erp)
         Assert.StartsWith($"|0000|017|0|01032025|31032025|{empresa.RazaoSocial}|{empresa.Cnpj}||SP|", linhas[0]);
         Assert.EndsWith("|A|1|", linhas[0]);
         int Qtd(string reg) => linhas.Count(l => l.StartsWith($"|{reg}|"));
-        Assert.Equal((3, 3, 3, 1), (Qtd("C100"), Qtd("C170"), Qtd("C190"), Qtd("0150")));
+        Assert.Equal((4, 3, 3, 1), (Qtd("C100"), Qtd("C170"), Qtd("C190"), Qtd("0150")));
+        Assert.Contains(linhas, l => l.StartsWith($"|C100|1|0|C{cliente.Codigo}|55|02|1|{cancelada.Numero}|"));
         Assert.Contains($"|C100|1|0|C{cliente.Codigo}|55|00|1|", linhas.First(l => l.StartsWith("|C100|")));
         Assert.Contains("|E110|360,00|0,00|0,00|0,00|90,00|0,00|0,00|0,00|0,00|270,00|0,00|270,00|0,00|0,00|", linhas);
         // Cada bloco fecha com a própria contagem; o 9900 conta cada registro; o 9999, o arquivo.

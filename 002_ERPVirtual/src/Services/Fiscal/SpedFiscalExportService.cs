@@ -358,8 +358,8 @@ namespace ERP.Virtual.Services.Fiscal
 
         /// <summary>
         /// Núcleo compartilhado entre GerarBlocoCAsync, ListarDivergenciasCstAsync,
-        /// ListarComposicaoApuracaoIcmsAsync e o Bloco E: percorre as NFs autorizadas do
-        /// período uma vez só e devolve linhas prontas para arquivo + lista de divergências
+        /// ListarComposicaoApuracaoIcmsAsync e o Bloco E: percorre as NFs autorizadas, canceladas e
+        /// denegadas do período uma vez só e devolve linhas prontas para arquivo + lista de divergências
         /// + dados de composição do ICMS (para geração do E110).
         /// </summary>
         private async Task<(List<string> linhasDocumentos, List<SpedDivergenciaCst> divergencias, List<ComposicaoIcmsC190> composicaoIcms)> MontarBlocoCAsync(Empresa empresa, SpedPeriodoApuracao periodo)
@@ -372,7 +372,7 @@ namespace ERP.Virtual.Services.Fiscal
 
             var nfs = await _notaFiscalRepository.ListarPorEmpresa(
                 empresa.Id,
-                "autorizada",
+                null,
                 dataInicial,
                 dataFinal,
                 null);
@@ -380,6 +380,7 @@ namespace ERP.Virtual.Services.Fiscal
             // Notes are written in issue date order and then by number, so the same period always
             // produces the same line order.
             var notas = nfs
+                .Where(n => n.Status == "autorizada" || n.Status == "cancelada" || n.Status == "denegada")
                 .OrderBy(n => n.DataEmissao)
                 .ThenBy(n => n.Numero);
 
@@ -458,6 +459,8 @@ namespace ERP.Virtual.Services.Fiscal
                     ValorCofinsSt = 0m
                 };
                 linhasDocumentos.Add(registroC100.ParaLinha());
+                // Cancelada (02) ou denegada (04): só o C100, sem C170/C190 e fora do E110.
+                if (registroC100.CodSituacao == "02" || registroC100.CodSituacao == "04") continue;
 
                 // Acumuladores por trio CST_ICMS+CFOP+alíquota — formam o C190 (resumo por
                 // CST/CFOP/alíquota do documento fiscal), para NF-e de entrada ou saída.
