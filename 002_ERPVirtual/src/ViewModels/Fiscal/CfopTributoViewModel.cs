@@ -254,13 +254,14 @@ namespace ERP.Virtual.ViewModels.Fiscal
             }
 
             // Punctuation such as "5.102" is accepted. Only the digit count is checked, and the
-            // text as typed is what gets saved, not digitsOnly.
+            // digits alone are what gets saved ("5102").
             var digitsOnly = new string(Atual.Cfop.Where(char.IsDigit).ToArray());
             if (digitsOnly.Length != 4)
             {
                 MessageService.ShowWarning($"O CFOP deve conter exatamente 4 dígitos (ex: 5102).\nDigitado: '{Atual.Cfop}'.", "Aviso");
                 return;
             }
+            Atual.Cfop = digitsOnly;
 
             if (string.IsNullOrWhiteSpace(Atual.Descricao))
             {
