@@ -115,7 +115,7 @@ CREATE TABLE notas_fiscais (
 
 CREATE TABLE notas_fiscais_itens (
     id                  uuid PRIMARY KEY,
-    nota_fiscal_id      uuid,
+    nota_fiscal_id      uuid REFERENCES notas_fiscais (id) ON DELETE CASCADE,
     item                integer,
     produto_id          uuid,
     produto_codigo      text,

@@ -74,6 +74,7 @@ public class NfePedidoVendaTests(ErpFixture erp)
             await Pedidos.AlterarStatus(pedido.Id, "aprovado", "NF-e excluída — pedido liberado para refaturamento.", "teste");
 
         Assert.Null(await Notas.ObterPorId(nf.Id));
+        Assert.Empty(await Notas.ListarItensPorNota(nf.Id));
         Assert.Equal("aprovado", (await Pedidos.BuscarPorId(pedido.Id))!.Status);
 
         var autorizada = await NotaAutorizadaAsync(erp, empresa);
