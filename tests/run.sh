@@ -47,12 +47,9 @@ export ERP_TESTE_SMTP_PORTA=$(livre) ERP_TESTE_SMTP_PASTA="$TMP/emails"
 PIDS+=($!)
 
 # ── Build ──────────────────────────────────────────────────────────────────────
-dotnet build stubs/MaterialDesignThemes -nologo -v q
-dotnet build stubs/Microsoft.Xaml.Behaviors -nologo -v q
-dotnet build stubs/QuestPDF -nologo -v q
-dotnet build stubs/ServidoresExternos -c Release -nologo -v q
-# Everything the tests run is restored and built here, before the stand-ins' proxy below is set.
+# Everything the tests run (the stubs included) is restored and built here, before the stand-ins' proxy below is set.
 dotnet build ERP.Virtual.sln -nologo -v q
+dotnet build stubs/ServidoresExternos -c Release -nologo -v q
 
 # ── Stand-ins for the outside servers (stubs/ServidoresExternos) ───────────────
 export ERP_TESTE_ATUALIZACOES="$TMP/atualizacoes"; mkdir -p "$ERP_TESTE_ATUALIZACOES"
