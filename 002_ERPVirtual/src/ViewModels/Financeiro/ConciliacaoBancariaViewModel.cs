@@ -334,7 +334,7 @@ public class ConciliacaoBancariaViewModel : BaseViewModel
                 // 3 days apart in either direction. Example: an entry on the 10th matches a row
                 // dated the 7th to the 13th, but not one on the 14th.
                 var match = extratosVinc.FirstOrDefault(b =>
-                    b.Id != pendente.Id && !b.Conciliado &&
+                    !b.Conciliado &&
                     b.Tipo == pendente.Tipo &&
                     b.Valor == pendente.Valor &&
                     Math.Abs((b.DataMovimento - pendente.DataMovimento).TotalDays) <= 3);
