@@ -496,15 +496,12 @@ public class MainViewModel : BaseViewModel
         // Carrega menus dinâmicos (Mais Acessados / Últimos Acessados)
         _ = CarregarMenusDinamicosAsync();
 
-        // Carrega dados da empresa em segundo plano
-        _ = CarregarDadosEmpresaAsync();
-
-        // Carrega configuracoes gerais em segundo plano (menu fixo, pasta base, timeout...)
-        _ = CarregarConfiguracoesAsync();
+        // Dados da empresa e configuracoes gerais (menu fixo, pasta base, timeout...) são
+        // carregados a cada login, pela tela de login.
     }
 
     /// <summary>
-    /// This is started without await from the constructor. App.ConfiguracaoSistema stays at its
+    /// The login screen awaits this at each login. App.ConfiguracaoSistema stays at its
     /// previous value until the repository call returns, and any failure leaves it and the files
     /// root unchanged.
     /// </summary>
@@ -659,8 +656,7 @@ public class MainViewModel : BaseViewModel
     public async Task CarregarDadosEmpresaAsync()
     {
         // Any failure while loading the company, including a decode error on the logo, leaves the
-        // default branding in place. The method is started without await from the constructor, so
-        // an exception here would otherwise go unobserved.
+        // default branding in place.
         try
         {
             var empresaRepo = App.GetService<IEmpresaRepository>();
