@@ -65,8 +65,19 @@ public class LancamentoContabilRepository : ILancamentoContabilRepository
                    criado_por AS criadopor, alterado_por AS alteradopor
             FROM lancamento_contabil WHERE empresa_id = @EmpresaId AND data_competencia BETWEEN @Ini AND @Fim ORDER BY numero DESC",
             new { EmpresaId = empresaId, Ini = ini.Date, Fim = fim.Date }).ConfigureAwait(false);
-        // Each entry carries its lines, read through BuscarPorId, so the selected entry shows them.
-        foreach (var l in lista) l.Partidas = (await BuscarPorId(l.Id).ConfigureAwait(false))!.Partidas;
+        // Each entry carries its lines, read in one query for the whole list, so the selected entry
+        // shows them.
+        var partidas = (await conn.QueryAsync<LancamentoPartida>(@"
+            SELECT id, lancamento_id AS lancamentoid, conta_id AS contaid,
+                   conta_codigo AS contacodigo, conta_descricao AS contadescricao,
+                   tipo, valor,
+                   historico_complementar AS historicocomplementar,
+                   centro_custo_id AS centrocustoid, ordem,
+                   created_at AS createdat
+            FROM lancamento_partida WHERE lancamento_id = ANY(@Ids) ORDER BY ordem",
+            new { Ids = lista.Select(l => l.Id).ToArray() }).ConfigureAwait(false)).ToLookup(p => p.LancamentoId);
+        foreach (var l in lista)
+            foreach (var p in partidas[l.Id]) l.Partidas.Add(p);
         return lista.AsList();
     }
 
