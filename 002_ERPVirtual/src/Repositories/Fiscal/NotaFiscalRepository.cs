@@ -611,13 +611,18 @@ public class NotaFiscalRepository : INotaFiscalRepository
                 TesId         = tes_id
             };
 
-            // CFOP, CST e alíquotas vêm do cadastro da TES do item; cada alíquota que muda faz o
-            // item refazer bases e valores a partir do total copiado do pedido, já líquido do desconto.
+            // CFOP, CST e alíquotas vêm do cadastro da TES do item
             var ct = cfopMap[tes_id!.Value];
+            // Taxes must be applied before the recalculation below, which reads the rates set
+            // here.
             AplicarTributacaoCfop(nfItem, ct, origem_mercadoria);
 
             // CEST vem do cadastro do produto (p.cest), via query
             nfItem.Cest = string.IsNullOrWhiteSpace(cest) ? null : cest;
+
+            // Runs after the TES is applied; the base is the item total copied from the order,
+            // already net of its discount.
+            RecalcularImpostosItem(nfItem);
 
             nf.Itens.Add(nfItem);
         }
@@ -673,6 +678,27 @@ public class NotaFiscalRepository : INotaFiscalRepository
         item.CstPis    = ct.CstPis;
         item.CstCofins = ct.CstCofins;
         item.Origem    = origemMercadoria;
+    }
+
+    /// <summary>
+    /// Computes bases and values from the item total. ICMS and IPI get zero base and value when
+    /// their rate is not positive; PIS and COFINS always take the full base.
+    /// </summary>
+    private static void RecalcularImpostosItem(NotaFiscalItem item)
+    {
+        var baseCalc = item.ValorTotal;
+        // Todos os impostos usam como base o valor total do item.
+        item.BaseIcms    = item.AliquotaIcms > 0 ? baseCalc : 0;
+        // Each value is rounded per item to two places, with the default decimal rounding of
+        // Math.Round (to even), so 0.125 becomes 0.12. E.g. total 1000 at 18% ICMS gives 180.00,
+        // PIS 1.65% gives 16.50, COFINS 7.60% gives 76.00.
+        item.ValorIcms   = item.AliquotaIcms > 0 ? Math.Round(baseCalc * item.AliquotaIcms / 100m, 2) : 0;
+        item.BaseIpi     = item.AliquotaIpi  > 0 ? baseCalc : 0;
+        item.ValorIpi    = item.AliquotaIpi  > 0 ? Math.Round(baseCalc * item.AliquotaIpi  / 100m, 2) : 0;
+        item.BasePis     = baseCalc;
+        item.ValorPis    = Math.Round(baseCalc * item.AliquotaPis    / 100m, 2);
+        item.BaseCofins  = baseCalc;
+        item.ValorCofins = Math.Round(baseCalc * item.AliquotaCofins / 100m, 2);
     }
 
     /// <summary>NCM só dígitos (sem ponto/barra/traço) e truncado a 8 dígitos.</summary>
