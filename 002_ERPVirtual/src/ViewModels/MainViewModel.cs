@@ -496,12 +496,15 @@ public class MainViewModel : BaseViewModel
         // Carrega menus dinâmicos (Mais Acessados / Últimos Acessados)
         _ = CarregarMenusDinamicosAsync();
 
-        // Dados da empresa e configuracoes gerais (menu fixo, pasta base, timeout...) são
-        // carregados a cada login, pela tela de login.
+        // Carrega dados da empresa em segundo plano
+        _ = CarregarDadosEmpresaAsync();
+
+        // Carrega configuracoes gerais em segundo plano (menu fixo, pasta base, timeout...)
+        _ = CarregarConfiguracoesAsync();
     }
 
     /// <summary>
-    /// The login screen awaits this at each login. App.ConfiguracaoSistema stays at its
+    /// This is started without await from the constructor. App.ConfiguracaoSistema stays at its
     /// previous value until the repository call returns, and any failure leaves it and the files
     /// root unchanged.
     /// </summary>
@@ -656,7 +659,8 @@ public class MainViewModel : BaseViewModel
     public async Task CarregarDadosEmpresaAsync()
     {
         // Any failure while loading the company, including a decode error on the logo, leaves the
-        // default branding in place.
+        // default branding in place. The method is started without await from the constructor, so
+        // an exception here would otherwise go unobserved.
         try
         {
             var empresaRepo = App.GetService<IEmpresaRepository>();
