@@ -504,7 +504,8 @@ public class MainViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// This is started without await from the constructor. App.ConfiguracaoSistema stays at its
+    /// This is started without await from the constructor, and awaited by the login screen at each
+    /// login. App.ConfiguracaoSistema stays at its
     /// previous value until the repository call returns, and any failure leaves it and the files
     /// root unchanged.
     /// </summary>
@@ -659,8 +660,8 @@ public class MainViewModel : BaseViewModel
     public async Task CarregarDadosEmpresaAsync()
     {
         // Any failure while loading the company, including a decode error on the logo, leaves the
-        // default branding in place. The method is started without await from the constructor, so
-        // an exception here would otherwise go unobserved.
+        // default branding in place. The method is started without await from the constructor (the
+        // login screen awaits it), so an exception here would otherwise go unobserved.
         try
         {
             var empresaRepo = App.GetService<IEmpresaRepository>();
