@@ -41,7 +41,8 @@ public class SpedTests(ErpFixture erp)
         Assert.EndsWith("|A|1|", linhas[0]);
         int Qtd(string reg) => linhas.Count(l => l.StartsWith($"|{reg}|"));
         Assert.Equal((4, 3, 3, 1), (Qtd("C100"), Qtd("C170"), Qtd("C190"), Qtd("0150")));
-        Assert.Contains(linhas, l => l.StartsWith($"|C100|1|0|C{cliente.Codigo}|55|02|1|{cancelada.Numero}|"));
+        // Cancelada: de REG a CHV_NFE, sem COD_PART, e os 20 campos seguintes vazios
+        Assert.Contains($"|C100|1|0||55|02|1|{cancelada.Numero}|3525031122233300018155001{cancelada.Numero:D9}100000001|{new string('|', 20)}", linhas);
         Assert.Contains($"|C100|1|0|C{cliente.Codigo}|55|00|1|", linhas.First(l => l.StartsWith("|C100|")));
         Assert.Contains("|E110|360,00|0,00|0,00|0,00|90,00|0,00|0,00|0,00|0,00|270,00|0,00|270,00|0,00|0,00|", linhas);
         // Cada bloco fecha com a própria contagem; o 9900 conta cada registro; o 9999, o arquivo.

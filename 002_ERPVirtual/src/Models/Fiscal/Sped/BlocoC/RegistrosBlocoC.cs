@@ -47,7 +47,14 @@ public class RegistroC100
     public decimal ValorPisSt { get; set; }
     public decimal ValorCofinsSt { get; set; }
 
-    public string ParaLinha() => SpedCampo.Linha("C100", IndOper, IndEmit, CodParticipante, CodModelo,
+    /// <summary>
+    /// Cancelado (02, 03) ou denegado (04): só REG a CHV_NFE, sem COD_PART; inutilizado (05) também sem a
+    /// chave. Os 20 campos seguintes vão vazios.
+    /// </summary>
+    public string ParaLinha() => CodSituacao is "02" or "03" or "04" or "05"
+        ? SpedCampo.Linha(["C100", IndOper, IndEmit, null, CodModelo, CodSituacao, Serie, NumeroDocumento,
+            CodSituacao == "05" ? null : ChaveNfe, .. new string?[20]])
+        : SpedCampo.Linha("C100", IndOper, IndEmit, CodParticipante, CodModelo,
         CodSituacao, Serie, NumeroDocumento, ChaveNfe,
         SpedCampo.Data(DataDocumento), SpedCampo.Data(DataEntradaSaida),
         SpedCampo.Valor(ValorDocumento), IndPagamento, SpedCampo.Valor(ValorDesconto),
