@@ -79,5 +79,8 @@ internal sealed class Oficina
     public async Task<decimal> SaldoPeca()
         => (await Erp.Obter<IEstoqueRepository>().ObterSaldo(Peca.Id, Armazem.Id))?.Quantidade ?? 0;
 
+    public async Task<decimal> CustoMedioPeca()
+        => (await Erp.Obter<IEstoqueRepository>().ObterSaldo(Peca.Id, Armazem.Id))?.CustoMedio ?? 0;
+
     public async Task<StatusOrdemServico> Status(Guid osId) => (await Ordens.BuscarPorId(osId))!.Status;
 }

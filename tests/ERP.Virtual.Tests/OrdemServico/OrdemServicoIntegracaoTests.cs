@@ -23,6 +23,7 @@ public class OrdemServicoIntegracaoTests(ErpFixture erp)
         var oficina = await Oficina.Criar(erp, saldoPeca: 10);
         var os = await oficina.NovaOs(pecas: 3);
         await oficina.Ordens.AlterarStatus(os.Id, StatusOrdemServico.EmExecucao);
+        var custoMedio = await oficina.CustoMedioPeca();
 
         Assert.Equal((true, null), await _integracao.ConcluirComBaixaEstoqueAsync(os.Id, null, "Técnico"));
 
@@ -37,6 +38,8 @@ public class OrdemServicoIntegracaoTests(ErpFixture erp)
 
         Assert.Equal(StatusOrdemServico.Cancelada, await oficina.Status(os.Id));
         Assert.Equal(10, await oficina.SaldoPeca());
+        // A baixa sai pelo custo médio (90), não pelo preço da peça (150): o estorno não o altera
+        Assert.Equal(custoMedio, await oficina.CustoMedioPeca());
         var cancelamento = (await oficina.Ordens.ListarHistorico(os.Id)).Last();
         Assert.Equal("Concluída → Cancelada", cancelamento.Descricao);
         Assert.StartsWith("Motivo: cliente desistiu. Estorno de estoque: estorno mov #", cancelamento.Observacao);

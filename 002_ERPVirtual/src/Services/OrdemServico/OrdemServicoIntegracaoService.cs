@@ -131,7 +131,7 @@ public class OrdemServicoIntegracaoService : IOrdemServicoIntegracaoService
                     ArmazemId       = armazem.Id,
                     Tipo            = "S",
                     Quantidade      = item.Quantidade,
-                    CustoUnitario   = item.ValorUnitario,
+                    CustoUnitario   = (await _estoqueRepo.ObterSaldo(item.ProdutoId, armazem.Id))?.CustoMedio ?? 0,
                     DocumentoTipo   = "OS",
                     DocumentoId     = os.Id,
                     DocumentoNumero = os.Numero.ToString(),
