@@ -58,6 +58,7 @@ public class OrdemServicoIntegracaoService : IOrdemServicoIntegracaoService
         // ── Pré-validação (sem transação) — evita abrir conexão/transação se vai falhar ─────────
         var itensParaBaixar = os.Itens.Where(i => i.BaixaEstoque && i.MovimentacaoEstoqueId is null).ToList();
         var armazemPorItem  = new Dictionary<Guid, Armazem>();
+        var custoPorItem    = new Dictionary<Guid, decimal>();
 
         if (itensParaBaixar.Count > 0)
         {
@@ -94,6 +95,8 @@ public class OrdemServicoIntegracaoService : IOrdemServicoIntegracaoService
                 armazemPorItem[item.Id] = armazem;
 
                 var saldo = await _estoqueRepo.ObterSaldo(item.ProdutoId, armazem.Id, null, null, null);
+                // A baixa sai pelo custo médio desse saldo.
+                custoPorItem[item.Id] = saldo?.CustoMedio ?? 0;
                 // A missing balance row counts as zero available, so the item is reported as short
                 // rather than skipped.
                 decimal disponivel = saldo?.Disponivel ?? 0;
@@ -131,7 +134,7 @@ public class OrdemServicoIntegracaoService : IOrdemServicoIntegracaoService
                     ArmazemId       = armazem.Id,
                     Tipo            = "S",
                     Quantidade      = item.Quantidade,
-                    CustoUnitario   = (await _estoqueRepo.ObterSaldo(item.ProdutoId, armazem.Id))?.CustoMedio ?? 0,
+                    CustoUnitario   = custoPorItem[item.Id],
                     DocumentoTipo   = "OS",
                     DocumentoId     = os.Id,
                     DocumentoNumero = os.Numero.ToString(),
