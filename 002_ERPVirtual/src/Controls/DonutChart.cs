@@ -110,6 +110,12 @@ public class DonutChart : Control
         Redesenhar();
     }
 
+    protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
+    {
+        base.OnRenderSizeChanged(sizeInfo);
+        Redesenhar();
+    }
+
     // ── Eventos de dependência ─────────────────────────────────────────────
 
     private static void OnSlicesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
