@@ -75,12 +75,19 @@ public class MaskBehavior : Behavior<TextBox>
         // Atualiza o texto do TextBox com a máscara aplicada
         if (AssociatedObject.Text != maskedText)
         {
-            // The caret keeps its old raw index. When separators are inserted before it, it can
-            // end up one place to the left of the last typed digit.
+            // The caret is placed after the same number of digits it had before the mask was applied.
             int position = AssociatedObject.SelectionStart;
+            int digitsBefore = RemoveMask(AssociatedObject.Text.Substring(0, position)).Length;
             // This assignment raises TextChanged again. The nested call sees matching text and
             // stops, so no guard flag is needed.
             AssociatedObject.Text = maskedText;
+            position = 0;
+            while (digitsBefore > 0 && position < maskedText.Length)
+            {
+                if (char.IsDigit(maskedText[position]))
+                    digitsBefore--;
+                position++;
+            }
             // Ajusta a posição do cursor para não sumir durante o processo
             if (position <= maskedText.Length)
                 AssociatedObject.SelectionStart = position;
