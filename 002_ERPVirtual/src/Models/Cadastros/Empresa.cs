@@ -424,7 +424,6 @@ public class Empresa : INotifyPropertyChanged, IDataErrorInfo
     }
 
     // Logomarca
-    [StringLength(500)]
     public byte[]? Logotipo
     {
         get => _logotipo;
