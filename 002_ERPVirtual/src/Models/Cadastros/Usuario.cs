@@ -252,10 +252,17 @@ namespace ERP.Virtual.Models.Cadastros
             set
             {
                 // A null assignment is stored as "ativo", so Status is never null after going
-                // through this setter. Changing Status does not update IsAtivo or StatusTexto, so
-                // the two can disagree, for example Status "bloqueado" with IsAtivo still true.
+                // through this setter. Changing Status also updates IsAtivo and StatusTexto, so
+                // grids reflect the new status.
                 if (SetProperty(ref _status, value ?? "ativo"))
                 {
+                    var ativo = _status.ToLower() == "ativo";
+                    if (_isAtivo != ativo)
+                    {
+                        _isAtivo = ativo;
+                        OnPropertyChanged(nameof(IsAtivo));
+                    }
+                    OnPropertyChanged(nameof(StatusTexto));
                     OnPropertyChanged(nameof(StatusDescricao));
                     OnPropertyChanged(nameof(StatusCor));
                     OnPropertyChanged(nameof(StatusBackground));
