@@ -213,7 +213,14 @@ namespace ERP.Virtual.Models.Comercial
         public string Status
         {
             get => _status;
-            set => SetProperty(ref _status, value);
+            set
+            {
+                if (SetProperty(ref _status, value))
+                {
+                    OnPropertyChanged(nameof(IsVigente));
+                    OnPropertyChanged(nameof(StatusTexto));
+                }
+            }
         }
         
         private string _motivoEncerramento;
