@@ -68,6 +68,11 @@ namespace ERP.Virtual.Models.Comercial
 
         #endregion
 
+        public Orcamento()
+        {
+            _itens.CollectionChanged += Itens_CollectionChanged;
+        }
+
         #region Propriedades
 
         public Guid Id { get; set; }
@@ -259,7 +264,11 @@ namespace ERP.Virtual.Models.Comercial
         public decimal ValorIcmsSt
         {
             get => _valorIcmsSt;
-            set => SetProperty(ref _valorIcmsSt, value);
+            set
+            {
+                if (SetProperty(ref _valorIcmsSt, value))
+                    RecalcularTotais();
+            }
         }
 
         public decimal ValorTotal
@@ -369,6 +378,8 @@ namespace ERP.Virtual.Models.Comercial
             get => _itens;
             set
             {
+                if (ReferenceEquals(_itens, value))
+                    return;
                 // Handlers on the previous collection and its items are removed first, so edits to
                 // a discarded list no longer alter this quotation's totals.
                 if (_itens != null)
