@@ -261,12 +261,12 @@ public class OrcamentoItem : INotifyPropertyChanged
             ValorTotal = Math.Round(bruto - desconto, 2);
 
             // Recalcular IPI sobre o valor total do item
-            if (AliquotaIpi > 0)
-                ValorIpi = Math.Round(ValorTotal * AliquotaIpi / 100, 2);
+            ValorIpi = AliquotaIpi > 0
+                ? Math.Round(ValorTotal * AliquotaIpi / 100, 2) : 0;
 
             // Recalcular ICMS sobre o valor total do item
-            if (AliquotaIcms > 0)
-                ValorIcms = Math.Round(ValorTotal * AliquotaIcms / 100, 2);
+            ValorIcms = AliquotaIcms > 0
+                ? Math.Round(ValorTotal * AliquotaIcms / 100, 2) : 0;
 
             // The formatted properties have no setters, so the UI refreshes them only through
             // these explicit notifications.
