@@ -248,6 +248,7 @@ public class PedidoVenda : INotifyPropertyChanged, IDataErrorInfo
     public string AlteradoPor { get; set; }
 
     private ObservableCollection<PedidoVendaItem> _itens = new();
+    public PedidoVenda() => _itens.CollectionChanged += Itens_CollectionChanged;
     public ObservableCollection<PedidoVendaItem> Itens
     {
         get => _itens;
@@ -255,6 +256,7 @@ public class PedidoVenda : INotifyPropertyChanged, IDataErrorInfo
         {
             // Handlers are removed from the old collection before assignment, while _itens still
             // refers to it. Otherwise it would keep raising recalculations on this order.
+            if (ReferenceEquals(_itens, value)) return;
             if (_itens != null)
             {
                 _itens.CollectionChanged -= Itens_CollectionChanged;
