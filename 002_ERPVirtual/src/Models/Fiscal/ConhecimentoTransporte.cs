@@ -52,8 +52,8 @@ namespace ERP.Virtual.Models.Fiscal
         public string Retira { get; set; } = "0";
 
         // --- Participantes ---
-        public ParticipanteCte Expedidor { get; set; } = null!;
-        public ParticipanteCte Recebedor { get; set; } = null!;
+        public ParticipanteCte Expedidor { get; set; } = new();
+        public ParticipanteCte Recebedor { get; set; } = new();
         public ParticipanteCte Remetente { get; set; } = new();
         public ParticipanteCte Destinatario { get; set; } = new();
         /// <summary>
