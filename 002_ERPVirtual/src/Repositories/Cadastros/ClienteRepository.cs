@@ -233,6 +233,20 @@ public class ClienteRepository : IClienteRepository
     {
         using var connection = new NpgsqlConnection(_connectionString);
         await connection.OpenAsync();
+        using var transaction = await connection.BeginTransactionAsync();
+
+        // Concurrent inserts wait on this lock, so a codigo already taken is replaced by the next free one.
+        using (var lockCommand = new NpgsqlCommand("LOCK TABLE clientes IN SHARE ROW EXCLUSIVE MODE", connection, transaction))
+        {
+            await lockCommand.ExecuteNonQueryAsync();
+        }
+        using (var codigoCommand = new NpgsqlCommand(
+            "SELECT CASE WHEN EXISTS (SELECT 1 FROM clientes WHERE codigo = @codigo) THEN COALESCE(MAX(codigo), 0) + 1 ELSE @codigo END FROM clientes",
+            connection, transaction))
+        {
+            codigoCommand.Parameters.AddWithValue("@codigo", cliente.Codigo);
+            cliente.Codigo = Convert.ToInt32(await codigoCommand.ExecuteScalarAsync());
+        }
 
         // Every @name here must match a parameter added in AdicionarParametros, and every column
         // must also appear in ObterQuerySelect so that a saved value can be read back.
@@ -270,10 +284,11 @@ public class ClienteRepository : IClienteRepository
                 @ehCondominio
             )";
 
-        using var command = new NpgsqlCommand(sql, connection);
+        using var command = new NpgsqlCommand(sql, connection, transaction);
         AdicionarParametros(command, cliente);
 
         var rows = await command.ExecuteNonQueryAsync();
+        await transaction.CommitAsync();
         return rows > 0;
     }
 
