@@ -352,8 +352,8 @@ namespace ERP.Virtual.Repositories.Cadastros
             };
 
             // One open connection is reused for every probe, and the first table with a matching
-            // row returns true at once. A table whose query throws is skipped and counts as having
-            // no link, so false means "no row found in the tables that could be queried".
+            // row returns true at once. A table that does not exist is skipped and counts as having
+            // no link; any other failure propagates, so false means "no row found in the existing tables".
             foreach (var (tabela, coluna) in tabelas)
             {
                 try
@@ -366,7 +366,7 @@ namespace ERP.Virtual.Repositories.Cadastros
                     var result = await cmd.ExecuteScalarAsync();
                     if (result != null) return true;
                 }
-                catch { /* Tabela pode não existir em alguns ambientes */ }
+                catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UndefinedTable) { /* Tabela pode não existir em alguns ambientes */ }
             }
 
             return false;
