@@ -224,7 +224,7 @@ namespace ERP.Virtual.Repositories.Cadastros
         /// <summary>
         /// Returns true as soon as any of the listed tables has a row pointing at this carrier, so
         /// later tables are not queried once a match is found. Returns false only when every query
-        /// found nothing or failed.
+        /// found nothing or its table does not exist.
         /// </summary>
         public async Task<bool> PossuiVinculos(Guid id)
         {
@@ -235,9 +235,8 @@ namespace ERP.Virtual.Repositories.Cadastros
                                    ("pedidos_compra", "transportadora_id") };
             foreach (var (tabela, coluna) in tabelas)
             {
-                // Any exception from one table's query is swallowed and the loop moves on to the
-                // next table, so a failing lookup counts as "no reference" rather than stopping
-                // the check.
+                // Only a missing table is skipped and the loop moves on to the next table; any
+                // other failure propagates and stops the check.
                 try
                 {
                     // Table and column names are interpolated into the SQL, but they come only
@@ -246,7 +245,7 @@ namespace ERP.Virtual.Repositories.Cadastros
                     cmd.Parameters.AddWithValue("@id", id);
                     if (await cmd.ExecuteScalarAsync() != null) return true;
                 }
-                catch { /* tabela pode não existir */ }
+                catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UndefinedTable) { /* tabela pode não existir */ }
             }
             return false;
         }
