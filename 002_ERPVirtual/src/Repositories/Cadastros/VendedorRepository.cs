@@ -235,7 +235,7 @@ public class VendedorRepository : IVendedorRepository
                 // means the salesperson is still referenced.
                 if (result != null) return true;
             }
-            catch
+            catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UndefinedTable || ex.SqlState == PostgresErrorCodes.UndefinedColumn)
             {
                 // Tabela pode não existir ainda — ignorar
             }
@@ -245,8 +245,8 @@ public class VendedorRepository : IVendedorRepository
     }
 
     /// <summary>
-    /// Hard delete; callers are expected to check PossuiVinculos first, since tables that failed
-    /// the check were skipped rather than counted as references.
+    /// Hard delete; callers are expected to check PossuiVinculos first, since tables or columns that do not
+    /// exist were skipped rather than counted as references.
     /// </summary>
     public async Task<bool> ExcluirFisico(Guid id)
     {
