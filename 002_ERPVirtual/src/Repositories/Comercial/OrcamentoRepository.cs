@@ -563,14 +563,23 @@ namespace ERP.Virtual.Repositories.Comercial
         }
 
         /// <summary>
-        /// Runs the same insert that InserirItem uses, inside its own transaction.
+        /// Deletes the stored row with this id and runs the same insert that InserirItem uses,
+        /// both inside its own transaction.
         /// </summary>
         public async Task<bool> AtualizarItem(OrcamentoItem item)
         {
             using var conn = new NpgsqlConnection(_connectionString);
             await conn.OpenAsync();
             using var t = await conn.BeginTransactionAsync();
-            try { await InserirItemInterno(conn, t, item); await t.CommitAsync(); return true; }
+            try
+            {
+                await using (var cmdDel = new NpgsqlCommand(@"DELETE FROM orcamentos_itens WHERE id = @id", conn, t))
+                {
+                    cmdDel.Parameters.AddWithValue("@id", item.Id);
+                    await cmdDel.ExecuteNonQueryAsync();
+                }
+                await InserirItemInterno(conn, t, item); await t.CommitAsync(); return true;
+            }
             catch { await t.RollbackAsync(); throw; }
         }
 
