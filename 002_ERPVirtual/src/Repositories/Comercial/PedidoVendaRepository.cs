@@ -405,8 +405,8 @@ namespace ERP.Virtual.Repositories.Comercial
         {
             using var conn = new NpgsqlConnection(_connectionString);
             await conn.OpenAsync();
-            // Any failure of this update, not just a missing column, is swallowed and reported as
-            // success. Callers cannot tell from the result whether the flag was stored.
+            // Only a missing column is swallowed and reported as success. Any other failure of
+            // this update reaches the caller.
             try
             {
                 using var cmd = new NpgsqlCommand(
@@ -416,7 +416,7 @@ namespace ERP.Virtual.Repositories.Comercial
                 cmd.Parameters.AddWithValue("@usuario", (object?)usuario ?? DBNull.Value);
                 return await cmd.ExecuteNonQueryAsync() > 0;
             }
-            catch
+            catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UndefinedColumn)
             {
                 // Coluna pode não existir ainda (v2.2.0 sem migração de apêndice).
                 return true;
