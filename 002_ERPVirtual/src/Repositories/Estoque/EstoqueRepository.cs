@@ -281,7 +281,7 @@ public class EstoqueRepository : IEstoqueRepository
                       WHERE id = @ProdutoId",
                 new { ProdutoId = produtoId, EmpresaId = empresaId }, tx);
         }
-        catch { }
+        catch { throw; }
     }
 
     /// <summary>Atualiza produto_custos.custo_medio com o custo total / quantidade (AVCO)</summary>
@@ -301,7 +301,7 @@ public class EstoqueRepository : IEstoqueRepository
                           atualizado_em = NOW()",
                 new { ProdutoId = produtoId, EmpresaId = empresaId }, tx);
         }
-        catch { }
+        catch { throw; }
     }
 
     // ===== RESUMOS =====
