@@ -246,7 +246,7 @@ public class CteRepository : ICteRepository
     public async Task AlterarStatus(Guid id, string status, string protocolo, string? chave, string? motivo, string usuario)
     {
         var sql = "UPDATE cte SET status = @s, atualizado_em = NOW(), alterado_por = @u";
-        if (!string.IsNullOrEmpty(protocolo)) sql += ", protocolo = @p";
+        if (!string.IsNullOrEmpty(protocolo) && status != "cancelada") sql += ", protocolo = @p";
         if (!string.IsNullOrEmpty(chave)) sql += ", chave_acesso = @c";
         if (!string.IsNullOrEmpty(motivo)) sql += status == "cancelada" ? ", motivo_cancelamento = @m" : ", motivo_rejeicao = @m";
         // Only the exact strings "autorizada" and "cancelada" stamp the authorization or
