@@ -275,7 +275,7 @@ public class NotaFiscalRepository : INotaFiscalRepository
     {
         // Parameters are always added, but only those referenced by the appended clauses are used.
         var sql = "UPDATE notas_fiscais SET status=@s, alterado_por=@u, updated_at=NOW()";
-        if (!string.IsNullOrEmpty(protocolo)) sql += ", protocolo=@p";
+        if (!string.IsNullOrEmpty(protocolo) && status != "cancelada") sql += ", protocolo=@p";
         if (!string.IsNullOrEmpty(chave)) sql += ", chave_acesso=@c";
         if (status == "autorizada") sql += ", data_autorizacao=NOW()";
         // For cancellation the same protocol parameter fills the cancellation protocol, so an
