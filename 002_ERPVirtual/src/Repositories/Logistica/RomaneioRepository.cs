@@ -35,7 +35,7 @@ public class RomaneioRepository : IRomaneioRepository
         if (dataInicio.HasValue)
             sql += " AND data_expedicao >= @dataInicio";
         if (dataFim.HasValue)
-            sql += " AND data_expedicao <= @dataFim";
+            sql += " AND data_expedicao < @dataFim";
         // The three alternatives are grouped in parentheses so the OR cannot escape the empresa_id
         // and other AND filters.
         if (!string.IsNullOrWhiteSpace(filtro))
@@ -52,10 +52,10 @@ public class RomaneioRepository : IRomaneioRepository
         // statement gets exactly one parameter.
         if (!string.IsNullOrEmpty(status) && status != "todos") cmd.Parameters.AddWithValue("@status", status);
         if (dataInicio.HasValue) cmd.Parameters.AddWithValue("@dataInicio", dataInicio.Value);
-        // The end date is moved forward one day and compared with <=, so the range includes the
-        // whole end day and also rows stamped exactly at midnight of the following day. For
+        // The end date is truncated to its day, moved forward one day and compared with <, so the
+        // range includes the whole end day and nothing from the following day. For
         // example, an end date of day D at 00:00 becomes D+1 at 00:00.
-        if (dataFim.HasValue) cmd.Parameters.AddWithValue("@dataFim", dataFim.Value.AddDays(1));
+        if (dataFim.HasValue) cmd.Parameters.AddWithValue("@dataFim", dataFim.Value.Date.AddDays(1));
         // The text is wrapped in % so it matches anywhere in the field. The manifest number is
         // cast to text and matched with LIKE. The driver and carrier names use ILIKE, which
         // ignores case.
