@@ -105,8 +105,8 @@ namespace ERP.Virtual.Services
                     Porte = (r.Porte ?? "").Trim(),
                     SituacaoCadastral = r.DescricaoSituacaoCadastral ?? "",
                     DataAbertura = r.DataInicioAtividade ?? "",
-                    OptanteSimples = r.OpcaoPeloSimples,
-                    OptanteMei = r.OpcaoPeloMei,
+                    OptanteSimples = r.OpcaoPeloSimples == true,
+                    OptanteMei = r.OpcaoPeloMei == true,
                     CapitalSocial = r.CapitalSocial
                 };
             }
@@ -277,12 +277,12 @@ namespace ERP.Virtual.Services
             [JsonPropertyName("descricao_situacao_cadastral")] public string? DescricaoSituacaoCadastral { get; set; }
             [JsonPropertyName("data_inicio_atividade")] public string? DataInicioAtividade { get; set; }
             /// <summary>
-            /// These non-nullable fields default to false or 0 when the field is absent. A JSON
-            /// null in one of them would make deserialization throw, and the catch would turn that
-            /// into a failure result.
+            /// The option fields are nullable and are read as false when null or absent.
+            /// CapitalSocial defaults to 0 when absent. A JSON null in it would make deserialization
+            /// throw, and the catch would turn that into a failure result.
             /// </summary>
-            [JsonPropertyName("opcao_pelo_simples")] public bool OpcaoPeloSimples { get; set; }
-            [JsonPropertyName("opcao_pelo_mei")] public bool OpcaoPeloMei { get; set; }
+            [JsonPropertyName("opcao_pelo_simples")] public bool? OpcaoPeloSimples { get; set; }
+            [JsonPropertyName("opcao_pelo_mei")] public bool? OpcaoPeloMei { get; set; }
             [JsonPropertyName("capital_social")] public decimal CapitalSocial { get; set; }
         }
 
