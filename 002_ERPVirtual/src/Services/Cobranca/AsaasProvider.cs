@@ -58,11 +58,12 @@ public class AsaasProvider : ICobrancaProvider
         string? email, string? telefone, string? clienteIdInterno)
     {
         using var http = CriarCliente(cfg);
-        // With no digits the search still runs with an empty cpfCnpj filter and may return some
+        // With no digits the search is skipped, since an empty cpfCnpj filter may return some
         // unrelated customer as the first match.
         var cpfDigitos = ApenasDigitos(cpfCnpj);
 
         // Busca por CPF/CNPJ primeiro
+        if (cpfDigitos.Length > 0)
         try
         {
             // Searches first so repeated charges for the same document reuse one gateway customer;
