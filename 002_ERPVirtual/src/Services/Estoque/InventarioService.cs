@@ -223,7 +223,7 @@ namespace ERP.Virtual.Services.Estoque
                     }
                     primeiraLinha = false;
 
-                    var partes = linha!.Split(';');
+                    var partes = DividirCsv(linha!);
                     // Exactly the seven exported columns are expected; extra columns are tolerated
                     // and ignored.
                     if (partes.Length < 7)
@@ -406,6 +406,31 @@ namespace ERP.Virtual.Services.Estoque
             if (s.Contains(';') || s.Contains('"') || s.Contains('\n'))
                 return "\"" + s.Replace("\"", "\"\"") + "\"";
             return s;
+        }
+
+        private static string[] DividirCsv(string linha)
+        {
+            var campos = new List<string>();
+            var atual = new StringBuilder();
+            bool entreAspas = false;
+            for (int i = 0; i < linha.Length; i++)
+            {
+                var c = linha[i];
+                if (entreAspas)
+                {
+                    if (c == '"')
+                    {
+                        if (i + 1 < linha.Length && linha[i + 1] == '"') { atual.Append('"'); i++; }
+                        else entreAspas = false;
+                    }
+                    else atual.Append(c);
+                }
+                else if (c == '"') entreAspas = true;
+                else if (c == ';') { campos.Add(atual.ToString()); atual.Clear(); }
+                else atual.Append(c);
+            }
+            campos.Add(atual.ToString());
+            return campos.ToArray();
         }
     }
 }
