@@ -211,10 +211,10 @@ namespace ERP.Virtual.Services.Financeiro
             "PAYMENT"  => "D",
             "ATM"      => "D",
             "POS"      => "D",
-            "XFER"     => "D",
+            "XFER"     => "C",
             "FEE"      => "D",
             "DIRECTDEP"=> "C",
-            _          => "D"
+            _          => "C"
         };
 
         private static string MapearNomeBanco(string? id) => id switch
