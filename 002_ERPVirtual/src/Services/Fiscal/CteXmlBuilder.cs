@@ -118,7 +118,7 @@ public static class CteXmlBuilder
         // would push the key past 43 digits.
         var serie  = cte.Serie.PadLeft(3, '0');
         var nCT    = cte.Numero.ToString().PadLeft(9, '0');
-        var tpEmis = "1";
+        var tpEmis = cte.TipoEmissao;
         // The upper bound is exclusive, so cCT is always 8 digits between 10000000 and 99999998.
         var cCT    = System.Security.Cryptography.RandomNumberGenerator.GetInt32(10_000_000, 99_999_999).ToString();
 
@@ -160,10 +160,6 @@ public static class CteXmlBuilder
         WriteExped(xml, cte.Expedidor);
         WriteReceb(xml, cte.Recebedor);
         WriteDest(xml, cte.Destinatario);
-
-        // Tomador tipo 4 (outros) — tomador diferente do destinatário/remetente
-        if (cte.Tomador == 4)
-            WriteToma4(xml, cte);
 
         WriteVPrest(xml, cte);
         WriteImp(xml, cte, empresa);
@@ -208,6 +204,9 @@ public static class CteXmlBuilder
         W(xml, "xMunFim",    cte.MunicipioFimNome.Length > 0   ? cte.MunicipioFimNome   : (cte.Destinatario.Cidade ?? "SAO PAULO"));
         W(xml, "UFFim",      cte.UfFim.Length > 0              ? cte.UfFim              : (cte.Destinatario.Uf ?? "SP"));
         W(xml, "retira",     cte.Retira);     // 0=retira, 1=não retira
+        // Tomador tipo 4 (outros) — tomador diferente do destinatário/remetente
+        if (cte.Tomador == 4)
+            WriteToma4(xml, cte);
         xml.WriteEndElement();
     }
 
@@ -264,6 +263,7 @@ public static class CteXmlBuilder
         else if (Digits(p.CpfCnpj ?? "").Length == 14) W(xml, "CNPJ", Digits(p.CpfCnpj ?? ""));
         if (!string.IsNullOrWhiteSpace(p.Ie)) W(xml, "IE", p.Ie);
         W(xml, "xNome", p.Nome);
+        if (!string.IsNullOrWhiteSpace(p.Telefone)) W(xml, "fone", Digits(p.Telefone));
         xml.WriteStartElement(enderTag, NS_CTE);
         W(xml, "xLgr",    p.Endereco ?? "");
         W(xml, "nro",     p.Numero ?? "S/N");
@@ -275,7 +275,6 @@ public static class CteXmlBuilder
         W(xml, "UF",      p.Uf ?? "");
         W(xml, "cPais",   "1058");
         W(xml, "xPais",   "BRASIL");
-        if (!string.IsNullOrWhiteSpace(p.Telefone)) W(xml, "fone", Digits(p.Telefone));
         xml.WriteEndElement(); // ender*
         xml.WriteEndElement(); // tag
     }
