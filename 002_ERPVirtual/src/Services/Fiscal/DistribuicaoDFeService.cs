@@ -238,20 +238,27 @@ public class DistribuicaoDFeService : IDistribuicaoDFeService
     private static string MapSituacaoNfe(string cSit) => cSit switch
     {
         "1" => "autorizada",
-        "2" => "cancelada",
+        "2" => "denegada",
         "3" => "cancelada",
         "4" => "denegada",
         "100" => "autorizada",
         "101" => "cancelada",
+        "151" => "cancelada",
+        "155" => "cancelada",
+        "110" => "denegada",
+        "301" => "denegada",
+        "302" => "denegada",
+        "303" => "denegada",
         _ => "autorizada"
     };
 
     private static string MapSituacaoManifesto(string cSitConf) => cSitConf switch
     {
         "0" => "nenhuma",
-        "2" => "confirmada",
-        "3" => "desconhecida",
-        "4" => "nao_realizada",
+        "1" => "confirmada",
+        "2" => "desconhecida",
+        "3" => "nao_realizada",
+        "4" => "ciencia",
         "7" => "ciencia",
         _ => "nenhuma"
     };
