@@ -99,9 +99,9 @@ public class ImportacaoXmlNFeService : IImportacaoXmlNFeService
     private static DateTime? ParseData(string? s)
     {
         if (string.IsNullOrEmpty(s)) return null;
-        // AdjustToUniversal turns an offset timestamp into its UTC date, which can differ from the
-        // local issue date for late-evening emissions.
-        return DateTime.TryParse(s, CultureInfo.InvariantCulture,
-            DateTimeStyles.AdjustToUniversal, out var d) ? d.Date : null;
+        // The date is taken as written in the timestamp's own offset, so late-evening emissions
+        // keep their local issue date.
+        return DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture,
+            DateTimeStyles.None, out var d) ? d.Date : null;
     }
 }
