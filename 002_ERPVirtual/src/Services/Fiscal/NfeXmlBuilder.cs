@@ -354,6 +354,8 @@ namespace ERP.Virtual.Services.Fiscal
             W(xml, "uTrib", item.Unidade);
             W(xml, "qTrib", item.Quantidade.ToString("F4", CultureInfo.InvariantCulture));
             W(xml, "vUnTrib", item.ValorUnitario.ToString("F10", CultureInfo.InvariantCulture));
+            if (item.ValorDesconto > 0)
+                W(xml, "vDesc", item.ValorDesconto.ToString("F2", CultureInfo.InvariantCulture));
             W(xml, "indTot", "1");
             xml.WriteEndElement();
 
@@ -362,12 +364,10 @@ namespace ERP.Virtual.Services.Fiscal
             WriteIpi(xml, item, empresa);
             WritePis(xml, item);
             WriteCofins(xml, item);
-            xml.WriteEndElement();
-
-            // The interstate sharing group is written after imposto closes, as a sibling inside
-            // det.
+            // The interstate sharing group is written inside imposto, after COFINS.
             if (item.TemDifal)
                 WriteICMSUFDest(xml, item);
+            xml.WriteEndElement();
 
             xml.WriteEndElement();
         }
@@ -378,8 +378,8 @@ namespace ERP.Virtual.Services.Fiscal
 
             var regime = empresa.RegimeTributario ?? "3";
             // CRT=1: Simples Nacional | CRT=2: Simples Nacional – excesso de sublimite de receita bruta
-            // Ambos usam CSOSN. Somente CRT=3 usa CST.
-            bool usaCsosn = regime != "3";
+            // Regimes 1 e 2 (Simples, como nas telas) usam CSOSN; 3 e 4 (Regime Normal) usam CST.
+            bool usaCsosn = regime == "1" || regime == "2";
 
             if (usaCsosn)
             {
@@ -407,11 +407,6 @@ namespace ERP.Virtual.Services.Fiscal
                 xml.WriteStartElement(tag, NS);
                 W(xml, "orig", OrigemValida(item.Origem));
                 W(xml, "CSOSN", csosn);
-                if (CsosnComCredito.Contains(csosn))
-                {
-                    W(xml, "pCredSN", item.AliquotaIcms.ToString("F2", CultureInfo.InvariantCulture));
-                    W(xml, "vCredICMSSN", item.ValorIcms.ToString("F2", CultureInfo.InvariantCulture));
-                }
                 // A null ST base modality defaults to "4". The same default applies in every CST
                 // branch that writes modBCST.
                 W(xml, "modBCST", item.ModalidadeBcSt ?? "4");
@@ -428,6 +423,11 @@ namespace ERP.Virtual.Services.Fiscal
                     W(xml, "vBCFCPST", item.BaseIcmsSt.ToString("F2", CultureInfo.InvariantCulture));
                     W(xml, "pFCPST", item.AliquotaFcpSt.ToString("F2", CultureInfo.InvariantCulture));
                     W(xml, "vFCPST", item.ValorFcpSt.ToString("F2", CultureInfo.InvariantCulture));
+                }
+                if (CsosnComCredito.Contains(csosn))
+                {
+                    W(xml, "pCredSN", item.AliquotaIcms.ToString("F2", CultureInfo.InvariantCulture));
+                    W(xml, "vCredICMSSN", item.ValorIcms.ToString("F2", CultureInfo.InvariantCulture));
                 }
                 xml.WriteEndElement();
             }
@@ -464,9 +464,10 @@ namespace ERP.Virtual.Services.Fiscal
                 // exists, the credit repeats the ICMS rate and value.
                 if (item.AliquotaIcms > 0)
                 {
+                    W(xml, "modBC", "3");
+                    W(xml, "vBC", item.BaseIcms.ToString("F2", CultureInfo.InvariantCulture));
                     if (item.ReducaoBaseIcms > 0)
                         W(xml, "pRedBC", item.ReducaoBaseIcms.ToString("F2", CultureInfo.InvariantCulture));
-                    W(xml, "vBC", item.BaseIcms.ToString("F2", CultureInfo.InvariantCulture));
                     W(xml, "pICMS", item.AliquotaIcms.ToString("F2", CultureInfo.InvariantCulture));
                     W(xml, "vICMS", item.ValorIcms.ToString("F2", CultureInfo.InvariantCulture));
                     W(xml, "pCredSN", item.AliquotaIcms.ToString("F2", CultureInfo.InvariantCulture));
@@ -569,10 +570,11 @@ namespace ERP.Virtual.Services.Fiscal
                     W(xml, "vBC", item.BaseIcms.ToString("F2", CultureInfo.InvariantCulture));
                     W(xml, "pICMS", item.AliquotaIcms.ToString("F2", CultureInfo.InvariantCulture));
                     // For CST 51 the item's ICMS value is written as the operation value. The
-                    // deferral is fixed at 100% with both deferred and payable ICMS at 0.00.
+                    // deferral is fixed at 100%, so the deferred ICMS equals the operation value and
+                    // the payable ICMS is 0.00.
                     W(xml, "vICMSOp", item.ValorIcms.ToString("F2", CultureInfo.InvariantCulture));
                     W(xml, "pDif", "100.00");
-                    W(xml, "vICMSDif", "0.00");
+                    W(xml, "vICMSDif", item.ValorIcms.ToString("F2", CultureInfo.InvariantCulture));
                     W(xml, "vICMS", "0.00");
                     xml.WriteEndElement();
                     break;
@@ -620,9 +622,9 @@ namespace ERP.Virtual.Services.Fiscal
                     W(xml, "orig", OrigemValida(item.Origem));
                     W(xml, "CST", cst);
                     W(xml, "modBC", "3");
+                    W(xml, "vBC", item.BaseIcms.ToString("F2", CultureInfo.InvariantCulture));
                     if (item.ReducaoBaseIcms > 0)
                         W(xml, "pRedBC", item.ReducaoBaseIcms.ToString("F2", CultureInfo.InvariantCulture));
-                    W(xml, "vBC", item.BaseIcms.ToString("F2", CultureInfo.InvariantCulture));
                     W(xml, "pICMS", item.AliquotaIcms.ToString("F2", CultureInfo.InvariantCulture));
                     W(xml, "vICMS", item.ValorIcms.ToString("F2", CultureInfo.InvariantCulture));
                     xml.WriteEndElement();
