@@ -123,9 +123,11 @@ public class MenuAcessoService : IMenuAcessoService
             if (!tableExists)
                 return new List<MenuAcesso>();
             
-            // DISTINCT ON needs modulo_nome first in ORDER BY, so rows come out alphabetical, not
-            // newest first, and LIMIT keeps the first names alphabetically.
+            // DISTINCT ON needs modulo_nome first in ORDER BY, so the middle query re-sorts the
+            // rows newest first before LIMIT is applied, and the outer one lists them by name.
             var sql = @"
+                    SELECT * FROM (
+                    SELECT * FROM (
                     SELECT DISTINCT ON (modulo_nome)
                         modulo_nome AS ModuloNome,
                         modulo_icone AS ModuloIcone,
@@ -134,7 +136,11 @@ public class MenuAcessoService : IMenuAcessoService
                     FROM menu_acessos
                     WHERE usuario_id = @UsuarioId
                     ORDER BY modulo_nome, acessado_em DESC
-                    LIMIT @Limite";
+                    ) ultimos
+                    ORDER BY AcessadoEm DESC
+                    LIMIT @Limite
+                    ) recentes
+                    ORDER BY ModuloNome";
             
             return await conn.QueryAsync<MenuAcesso>(sql, new { UsuarioId = usuarioId, Limite = limite });
         }
