@@ -361,6 +361,10 @@ public class OrdemServicoIntegracaoService : IOrdemServicoIntegracaoService
 
         var nfse = await _nfseRepo.ObterPorId(nfseId);
         if (nfse is null) return (false, "Rascunho de NFS-e não encontrado.", null);
+        if (nfse.OrdemServicoId != os.Id || nfse.EmpresaId != empresa.Id || nfse.EmpresaId != os.EmpresaId)
+            return (false, "Rascunho de NFS-e não pertence a esta Ordem de Serviço.", null);
+        if (nfse.Status == "autorizada")
+            return (false, "Esta NFS-e já foi autorizada; atualize o status da OS manualmente.", null);
 
         var resultado = await _nfseNacionalService.EmitirAsync(nfse, empresa);
 
