@@ -372,11 +372,11 @@ public static class DanfePdfService
                        .Text("CALCULO DO IMPOSTO").Bold().FontSize(6.5f);
                     imp.Item().Row(row =>
                     {
-                        // The ICMS base is derived here as products minus discount, not read from
-                        // the invoice. For example, 1000.00 − 50.00 prints as 950.00. N2 uses the
+                        // The ICMS base is the sum of the items' ICMS bases. For example, a base
+                        // of 950.00 prints as 950.00. N2 uses the
                         // current culture, so under pt-BR this prints "950,00", and a value of
                         // 1234.5 prints "1.234,50".
-                        CmpImp(row, "BASE DE CALCULO DO ICMS",           $" {nf.ValorProdutos - nf.ValorDesconto:N2}");
+                        CmpImp(row, "BASE DE CALCULO DO ICMS",           $" {nf.Itens.Sum(i => i.BaseIcms):N2}");
                         Sep(row);
                         CmpImp(row, "VALOR DO ICMS",                     $" {nf.ValorIcms:N2}");
                         Sep(row);
