@@ -111,7 +111,7 @@ namespace ERP.Virtual.Services.Reports
                             .FontSize(6f).FontColor(CorTextoSecundario);
                     });
 
-                    row.RelativeItem(4).AlignRight().Column(numCol =>
+                    row.AutoItem().AlignRight().Column(numCol =>
                     {
                         numCol.Item().AlignRight().PaddingBottom(3)
                             .Background(CorPrimaria)
