@@ -230,9 +230,11 @@ public class GrupoProdutoViewModel : BaseViewModel
     {
         if (grupo == null) return;
         ModoAtual = ModoVisualizacao.Subgrupos;
-        // This filter is a substring match, so a code like "01" also matches subgroups whose own
-        // or parent code merely contains it.
+        // The search box shows the group's code, but the list is restricted by parent Id, since
+        // subgroup codes restart in every group.
         SearchText = grupo.Codigo;
+        SubgruposFiltrados = new ObservableCollection<SubgrupoProduto>(Subgrupos.Where(sg => sg.GrupoId == grupo.Id));
+        OnPropertyChanged(nameof(TotalRegistros));
     }
 
     #endregion
