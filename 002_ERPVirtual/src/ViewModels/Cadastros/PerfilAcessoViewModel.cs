@@ -168,7 +168,7 @@ namespace ERP.Virtual.ViewModels.Cadastros
 
         /// <summary>
         /// Runs as async void from the command, so the dialog opens only after permissions arrive;
-        /// exceptions here do not pass through ExecuteAsync.
+        /// exceptions here do not pass through ExecuteAsync and are caught and shown locally.
         /// </summary>
         private async void AbrirAlterar()
         {
@@ -177,7 +177,16 @@ namespace ERP.Virtual.ViewModels.Cadastros
             IsIncluindo = false;
             IsVisualizando = false;
             PerfilAtual = ClonarPerfil(PerfilSelecionado);
-            await CarregarPermissoesAsync(PerfilAtual);
+            try
+            {
+                await CarregarPermissoesAsync(PerfilAtual);
+            }
+            catch (Exception ex)
+            {
+                PerfilAtual = null;
+                MessageService.ShowWarning($"Não foi possível carregar as permissões do perfil.\n{ex.Message}", "Aviso");
+                return;
+            }
             // Raised again because Permissoes was replaced on the same PerfilAtual instance, which
             // SetProperty would not report.
             OnPropertyChanged(nameof(PerfilAtual));
