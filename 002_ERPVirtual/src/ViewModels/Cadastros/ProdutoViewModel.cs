@@ -615,16 +615,16 @@ namespace ERP.Virtual.ViewModels.Cadastros
             var item = new ProdutoCodigoBarras
             {
                 Id        = Guid.NewGuid(),
-                ProdutoId = ProdutoAtual.Id,
+                ProdutoId = IsIncluindo ? Guid.Empty : ProdutoAtual.Id,
                 EmpresaId = empresaId,
                 Codigo    = NovoCodigoBarras.ToUpperInvariant(),
                 Tipo      = NovoCodigoBarrasTipo,
                 Principal = !CodigosBarras.Any()
             };
 
-            // Codes are saved at once only when the product has an id; ExecutarSalvarAsync inserts
+            // Codes are saved at once only when the product is already stored; ExecutarSalvarAsync inserts
             // later the ones whose ProdutoId is still empty.
-            if (ProdutoAtual.Id != Guid.Empty)
+            if (!IsIncluindo && ProdutoAtual.Id != Guid.Empty)
                 await _produtoRepo.InserirCodigoBarras(item);
 
             CodigosBarras.Add(item);
@@ -648,9 +648,9 @@ namespace ERP.Virtual.ViewModels.Cadastros
         // ── Fornecedores do Produto ───────────────────────────────────────────
         private async Task AdicionarFornecedorProdutoAsync()
         {
-            // Supplier links are written to the repository at once, so they need a product id
-            // first.
-            if (ProdutoAtual == null || ProdutoAtual.Id == Guid.Empty)
+            // Supplier links are written to the repository at once, so the product must be
+            // stored first.
+            if (ProdutoAtual == null || IsIncluindo || ProdutoAtual.Id == Guid.Empty)
             { MessageService.ShowWarning("Salve o produto antes de vincular fornecedores."); return; }
 
             try
