@@ -40,7 +40,7 @@ namespace ERP.Virtual.ViewModels.Cobranca
         private Guid _empresaId;
         /// <summary>
         /// True when no configuration row exists yet, so SalvarAsync inserts instead of updating;
-        /// cleared after the first insert so later saves update.
+        /// cleared after the first successful insert so later saves update.
         /// </summary>
         private bool _ehNovo;
         private bool _ambienteProducao;
@@ -288,7 +288,7 @@ namespace ERP.Virtual.ViewModels.Cobranca
                 {
                     var id = await _repo.Inserir(cfg);
                     ok = id != Guid.Empty;
-                    _ehNovo = false;
+                    _ehNovo = !ok;
                 }
                 else
                 {
