@@ -608,6 +608,18 @@ namespace ERP.Virtual.ViewModels.Comercial
                 return;
             }
 
+            // With the form open for editing, its data are validated and stored before activation.
+            var salvarAntes = ReferenceEquals(contrato, ContratoAtual) && !IsVisualizando;
+            if (salvarAntes)
+            {
+                var (valido, erro) = contrato.Validar();
+                if (!valido)
+                {
+                    MessageService.ShowWarning(erro, "Aviso");
+                    return;
+                }
+            }
+
             // A start date in the future only asks for confirmation and does not block the change;
             // a start date in the past, or today, activates without asking.
             if (contrato.DataInicio > DateTime.Today)
@@ -620,9 +632,30 @@ namespace ERP.Virtual.ViewModels.Comercial
 
             await ExecuteAsync(async () =>
             {
+                if (salvarAntes)
+                {
+                    bool salvo;
+                    if (IsEdicao)
+                    {
+                        contrato.UpdatedAt = DateTime.Now;
+                        contrato.AlteradoPor = App.UsuarioLogado?.Nome ?? "Sistema";
+                        salvo = await _contratoRepo.Atualizar(contrato);
+                    }
+                    else
+                    {
+                        contrato.CriadoPor = App.UsuarioLogado?.Nome ?? "Sistema";
+                        contrato.CreatedAt = DateTime.Now;
+                        salvo = await _contratoRepo.Inserir(contrato);
+                    }
+                    if (!salvo)
+                    {
+                        MessageService.ShowError("Erro ao salvar o contrato.", "Erro");
+                        return;
+                    }
+                }
+
                 // The status change is persisted before the summary is built, so the summary reads
-                // the contract as it was loaded, and a new contract that was never saved gets
-                // activated by Id without its form data being stored first.
+                // the contract as it was loaded or saved above.
                 await _contratoRepo.AlterarStatus(contrato.Id, "vigente", null, App.UsuarioLogado?.Nome);
 
                 // Resumo das condições do contrato (para o usuário aplicar manualmente, se necessário)
