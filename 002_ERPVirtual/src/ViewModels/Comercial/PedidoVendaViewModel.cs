@@ -1780,12 +1780,19 @@ namespace ERP.Virtual.ViewModels.Comercial
         private async Task ExecutarBloquear()
         {
             if (PedidoSelecionado == null) { MessageService.ShowWarning("Selecione um pedido.", "Aviso"); return; }
+            if (PedidoSelecionado.Status != "aberto")
+            {
+                MessageService.ShowWarning(
+                    "Somente pedidos com status 'Aberto' podem ser bloqueados.\n" +
+                    $"Status atual: {PedidoSelecionado.StatusTexto}", "Aviso");
+                return;
+            }
             if (!MessageService.ShowQuestion($"Bloquear Pedido #{PedidoSelecionado.NumeroFormatado}?", "Confirmar")) return;
 
             await ExecuteAsync(async () =>
             {
                 var usuario = App.UsuarioLogado?.Nome ?? "Sistema";
-                // Blocking does not check the current status.
+                // Only "aberto" orders reach this point, so unblocking back to "aberto" is safe.
                 if (await _pedidoRepo.AlterarStatus(PedidoSelecionado.Id, "bloqueado", "Bloqueado manualmente", usuario))
                 {
                     MessageService.ShowSuccess("Pedido bloqueado.", "Sucesso");
