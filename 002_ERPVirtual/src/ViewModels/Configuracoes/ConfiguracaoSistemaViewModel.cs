@@ -294,7 +294,7 @@ public class ConfiguracaoSistemaViewModel : BaseViewModel
             {
                 using var msg = new System.Net.Mail.MailMessage
                 {
-                    From       = new System.Net.Mail.MailAddress(SmtpRemetente ?? SmtpUsuario, SmtpNomeRemetente ?? "ERP.Virtual"),
+                    From       = new System.Net.Mail.MailAddress(string.IsNullOrWhiteSpace(SmtpRemetente) ? SmtpUsuario : SmtpRemetente, SmtpNomeRemetente ?? "ERP.Virtual"),
                     Subject    = "Teste de SMTP — ERP.Virtual",
                     Body       = "<p>Configuração SMTP validada com sucesso! ✅</p>",
                     IsBodyHtml = true
