@@ -140,7 +140,7 @@ namespace ERP.Virtual.ViewModels.Contabil
                 // Only analytic accounts are summed, so a synthetic parent is not added on top of
                 // its children.
                 var saldos = (await _contabilService.CalcularSaldosAsync(empresaId, DataInicio, DataFim)
-                        .ConfigureAwait(false))
+                        .ConfigureAwait(true))
                     .Where(s => s.Analitica)
                     .ToList();
                 Receitas = saldos.Where(s => s.Tipo == "RECEITA").Sum(s => s.SaldoFinal);
