@@ -216,7 +216,7 @@ public class LancamentosContabeisViewModel : BaseViewModel
         {
             // Accounts and cost centres are loaded before the form is cleared and opened, so the
             // pickers are filled when the panel appears.
-            await CarregarContasAnaliticasAsync().ConfigureAwait(false);
+            await CarregarContasAnaliticasAsync();
             LimparFormulario();
             PainelNovoAberto = true;
         });
