@@ -21,6 +21,7 @@ namespace ERP.Virtual.ViewModels.Contabil
         private ObservableCollection<RegraContabilizacao> _regras = new ObservableCollection<RegraContabilizacao>();
         private ObservableCollection<PlanoConta> _contasAnaliticas = new ObservableCollection<PlanoConta>();
         private RegraContabilizacao _regraSelecionada;
+        private RegraContabilizacao _regraEmEdicao;
 
         public ObservableCollection<string> EventosDisponiveis { get; } =
             new ObservableCollection<string> { "BAIXA_RECEBER", "BAIXA_PAGAR", "FATURAMENTO_VENDA", "COMPRA" };
@@ -136,6 +137,7 @@ namespace ERP.Virtual.ViewModels.Contabil
         {
             // Clearing the selection also disables EditarRegraCommand through TemSelecao.
             RegraSelecionada = null;
+            _regraEmEdicao = null;
             FormEvento = "BAIXA_RECEBER";
             FormDescricao = string.Empty;
             FormContaDebito = null;
@@ -157,6 +159,7 @@ namespace ERP.Virtual.ViewModels.Contabil
             FormContaDebito = System.Linq.Enumerable.FirstOrDefault(ContasAnaliticas, c => c.Id == r.ContaDebitoId);
             FormContaCredito = System.Linq.Enumerable.FirstOrDefault(ContasAnaliticas, c => c.Id == r.ContaCreditoId);
             FormHistoricoPadrao = r.HistoricoPadrao;
+            _regraEmEdicao = r;
             ModoEdicao = true;
         }
 
@@ -184,11 +187,11 @@ namespace ERP.Virtual.ViewModels.Contabil
             {
                 // In edit mode the Evento field is never copied back, so a rule keeps its original
                 // event.
-                if (ModoEdicao && RegraSelecionada != null)
+                if (ModoEdicao && _regraEmEdicao != null)
                 {
                     // Mutates the listed instance in place, so the grid shows the new values even
                     // if Atualizar fails.
-                    var regra = RegraSelecionada;
+                    var regra = _regraEmEdicao;
                     regra.Descricao = FormDescricao;
                     regra.ContaDebitoId = FormContaDebito.Id;
                     regra.ContaCreditoId = FormContaCredito.Id;
