@@ -32,6 +32,7 @@ public class ContadorEnvioViewModel : BaseViewModel
     private string? _resultadoUltimoEnvioTexto;
     private bool _ultimoEnvioComFalha;
     private ObservableCollection<EmailEnvioLog> _historico = [];
+    private int _versaoContexto;
 
     public ObservableCollection<Empresa> Empresas
     {
@@ -229,10 +230,14 @@ public class ContadorEnvioViewModel : BaseViewModel
         // The company is captured up front so both service calls use the same one, even if the
         // selection changes while they are awaited.
         var empresa = EmpresaSelecionada;
+        var ano = AnoSelecionado;
+        var mes = MesSelecionado;
+        var versao = Interlocked.Increment(ref _versaoContexto);
         if (empresa == null)
         {
             RunOnUI(() =>
             {
+                if (versao != Volatile.Read(ref _versaoContexto)) return;
                 Historico = [];
                 AvisoJaEnviado = null;
             });
@@ -243,10 +248,11 @@ public class ContadorEnvioViewModel : BaseViewModel
         {
             // Only the latest 50 log entries are loaded.
             var historico = await _contadorEnvioService.ObterHistoricoAsync(empresa.Id, 50).ConfigureAwait(false);
-            var ultimoSucesso = await _contadorEnvioService.ObterUltimoEnvioComSucessoAsync(empresa.Id, AnoSelecionado, MesSelecionado).ConfigureAwait(false);
+            var ultimoSucesso = await _contadorEnvioService.ObterUltimoEnvioComSucessoAsync(empresa.Id, ano, mes).ConfigureAwait(false);
 
             RunOnUI(() =>
             {
+                if (versao != Volatile.Read(ref _versaoContexto)) return;
                 Historico = new ObservableCollection<EmailEnvioLog>(historico);
                 // Non-null only when this company has a successful send for the selected month and
                 // year. EnviarAsync uses this text both as its resend test and as the confirmation
@@ -292,15 +298,22 @@ public class ContadorEnvioViewModel : BaseViewModel
         var tipos = TiposSelecionados();
         if (tipos.Count == 0) { MessageService.ShowWarning("Selecione ao menos um tipo de documento.", "Aviso"); return; }
 
+        var ano = AnoSelecionado;
+        var mes = MesSelecionado;
         var resultado = await ExecuteAsync(
-            () => _contadorEnvioService.PreVisualizarAsync(empresa.Id, AnoSelecionado, MesSelecionado, tipos),
+            () => _contadorEnvioService.PreVisualizarAsync(empresa.Id, ano, mes, tipos),
             "Compilando XMLs e montando o relatório de vendas...");
 
         // A null result means ExecuteAsync did not produce a preview, so the previous state is
         // left as it is.
         if (resultado != null)
         {
-            RunOnUI(() => Preview = resultado);
+            RunOnUI(() =>
+            {
+                if (EmpresaSelecionada == empresa && AnoSelecionado == ano && MesSelecionado == mes
+                    && TiposSelecionados().SequenceEqual(tipos))
+                    Preview = resultado;
+            });
         }
     }
 
