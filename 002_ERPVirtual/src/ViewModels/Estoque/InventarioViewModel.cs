@@ -290,7 +290,10 @@ public class InventarioViewModel : BaseViewModel
             LoadingMessage = "Abrindo inventário...";
             // The list rows are loaded without lines; the detail is fetched separately with
             // incluirItens so the filters and the adjustment count see every line.
-            InventarioAtual = await _invRepo.ObterPorId(InventarioSelecionado.Id, incluirItens: true);
+            var selecionado = InventarioSelecionado;
+            var detalhe = await _invRepo.ObterPorId(selecionado.Id, incluirItens: true);
+            if (!ReferenceEquals(selecionado, InventarioSelecionado)) return;
+            InventarioAtual = detalhe;
         }
         catch (Exception ex)
         {
