@@ -175,7 +175,14 @@ namespace ERP.Virtual.ViewModels.Financeiro
 
             SalvarCommand = new AsyncRelayCommand(async _ => await ExecutarSalvar());
 
-            CancelarCommand = new RelayCommand(_ => IsDialogOpen = false);
+            CancelarCommand = new RelayCommand(_ =>
+            {
+                IsDialogOpen = false;
+                // Alterar edits the listed instance, so the stored rows are reloaded to drop
+                // unsaved changes.
+                if (!IsIncluindo && !IsVisualizando)
+                    _ = CarregarDados();
+            });
 
             // Fills NomeBanco from the known-bank table when the typed code matches an entry. An
             // unknown code leaves the name unchanged.
