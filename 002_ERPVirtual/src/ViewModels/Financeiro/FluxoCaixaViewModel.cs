@@ -189,10 +189,10 @@ namespace ERP.Virtual.ViewModels.Financeiro
                     break;
 
                 default: // Semanal
-                    // The key is the ISO week number plus the two-digit calendar year, for example
-                    // "S05/25".
+                    // The key is the ISO week number plus the two-digit ISO week-based year, for
+                    // example "S05/25".
                     var semanal = _rawFluxo.GroupBy(i =>
-                        $"S{ISOWeek.GetWeekOfYear(i.DataPrevista):D2}/{i.DataPrevista:yy}");
+                        $"S{ISOWeek.GetWeekOfYear(i.DataPrevista):D2}/{ISOWeek.GetYear(i.DataPrevista) % 100:D2}");
                     barras = semanal.Select(g =>
                     {
                         var receber = g.Where(x => x.Tipo == "CR").Sum(x => x.ValorPrevisto);
