@@ -195,28 +195,35 @@ namespace ERP.Virtual.ViewModels.Fiscal
         private async Task ExecutarIncluirAsync()
         {
             var empresaId = App.UsuarioLogado?.EmpresaId ?? Guid.Empty;
-            // The next code is reserved only by formatting it into Atual. Nothing is written until
-            // Salvar, so two inclusions opened at the same time can get the same code.
-            var proxCodigo = await _repo.ObterProximoCodigo(empresaId);
-
-            Atual = new CfopTributo
+            try
             {
-                Id = Guid.Empty,
-                EmpresaId = empresaId,
-                Codigo = proxCodigo.ToString("D3"),
-                TipoOperacao = "S",
-                BaseIcms = 100m,
-                BasePis = 100m,
-                BaseCofins = 100m,
-                IsAtivo = true,
-                GeraFinanceiro = true,
-                Finalidade = "normal"
-            };
+                // The next code is reserved only by formatting it into Atual. Nothing is written until
+                // Salvar, so two inclusions opened at the same time can get the same code.
+                var proxCodigo = await _repo.ObterProximoCodigo(empresaId);
 
-            DialogTitle = "Incluir TES / Tipo de Operação Fiscal";
-            IsIncluindo = true;
-            IsVisualizando = false;
-            IsDialogOpen = true;
+                Atual = new CfopTributo
+                {
+                    Id = Guid.Empty,
+                    EmpresaId = empresaId,
+                    Codigo = proxCodigo.ToString("D3"),
+                    TipoOperacao = "S",
+                    BaseIcms = 100m,
+                    BasePis = 100m,
+                    BaseCofins = 100m,
+                    IsAtivo = true,
+                    GeraFinanceiro = true,
+                    Finalidade = "normal"
+                };
+
+                DialogTitle = "Incluir TES / Tipo de Operação Fiscal";
+                IsIncluindo = true;
+                IsVisualizando = false;
+                IsDialogOpen = true;
+            }
+            catch (Exception ex)
+            {
+                MessageService.ShowError($"Erro ao incluir: {ex.Message}", "Erro");
+            }
         }
 
         private void ExecutarAlterar()
@@ -342,12 +349,25 @@ namespace ERP.Virtual.ViewModels.Fiscal
         {
             if (item == null) return;
             // Toggles the row object in place, without a clone, so the star changes before the
-            // repository call returns. If Atualizar throws, the exception is not caught here, and
-            // the row keeps the flipped value until the next reload.
+            // repository call returns. If Atualizar throws, the row gets its previous values back
+            // and the error is shown.
+            var alteradoPorAnterior = item.AlteradoPor;
+            var updatedAtAnterior = item.UpdatedAt;
             item.Padrao = !item.Padrao;
             item.AlteradoPor = App.UsuarioLogado?.Nome ?? "Sistema";
             item.UpdatedAt = DateTime.Now;
-            await _repo.Atualizar(item);
+            try
+            {
+                await _repo.Atualizar(item);
+            }
+            catch (Exception ex)
+            {
+                item.Padrao = !item.Padrao;
+                item.AlteradoPor = alteradoPorAnterior;
+                item.UpdatedAt = updatedAtAnterior;
+                MessageService.ShowError($"Erro ao salvar: {ex.Message}", "Erro");
+                return;
+            }
             // Reload after the update so the grid shows what was persisted, including any change
             // the repository makes to other rows' Padrao.
             await CarregarAsync();
