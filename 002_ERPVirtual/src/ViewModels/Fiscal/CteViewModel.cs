@@ -18,6 +18,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
         private readonly IClienteRepository _clienteRepo;
         private readonly IFornecedorRepository _fornecedorRepo;
         private readonly ICteService        _cteService;
+        private Task _carregamentoFilhos = Task.CompletedTask;
 
         // ---- Coleções ----
         private System.Collections.ObjectModel.ObservableCollection<ConhecimentoTransporte> _ctes = new();
@@ -233,12 +234,12 @@ namespace ERP.Virtual.ViewModels.Fiscal
 
         /// <summary>
         /// Runs in the background and is not awaited, so the form opens before the lists arrive.
-        /// Errors are swallowed and leave the previous or empty collections. Results are marshalled
+        /// Errors are reported and close the form. Results are marshalled
         /// to the UI thread because ObservableCollection bindings must be replaced there.
         /// </summary>
         private void CarregarComponentesDocumentos(Guid id)
         {
-            Task.Run(async () =>
+            _carregamentoFilhos = Task.Run(async () =>
             {
                 try
                 {
@@ -246,11 +247,20 @@ namespace ERP.Virtual.ViewModels.Fiscal
                     var docs  = await _cteRepo.ListarDocumentos(id);
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
+                        if (CteAtual?.Id != id) return;
                         Componentes = new(comps);
                         Documentos  = new(docs);
                     });
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        if (CteAtual?.Id != id) return;
+                        MessageService.ShowError("Erro ao carregar componentes e documentos: " + ex.Message, "Erro");
+                        VoltarLista();
+                    });
+                }
             });
         }
 
@@ -265,6 +275,8 @@ namespace ERP.Virtual.ViewModels.Fiscal
             try
             {
                 IsBusy = true;
+                await _carregamentoFilhos;
+                if (CteAtual == null) return;
                 CteAtual.AlteradoPor = App.UsuarioLogado?.Login;
                 // Numero 0 marks a CT-e that has never been numbered; the next number is taken per
                 // company and series only then, so a save after an edit keeps its number.
@@ -325,6 +337,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
             if (empresa == null) { MessageService.ShowWarning("Empresa não encontrada.", "Aviso"); return; }
             if (!empresa.CertificadoCarregado) { MessageService.ShowWarning("Configure o certificado digital na empresa antes de transmitir.", "Aviso"); return; }
             if (!MessageService.Confirm("Transmitir CT-e " + CteSelecionado.NumeroFormatado + " para o SEFAZ?", "Confirmar")) return;
+            Guid? idTransmitindo = null;
             try
             {
                 IsBusy = true;
@@ -335,11 +348,12 @@ namespace ERP.Virtual.ViewModels.Fiscal
                 var docs  = await _cteRepo.ListarDocumentos(CteSelecionado.Id);
                 CteSelecionado.Componentes = new(comps);
                 CteSelecionado.Documentos  = new(docs);
-                // The status becomes "transmitida" before the service call, so if AutorizarAsync
-                // throws, the record stays "transmitida": it is neither "digitacao" (Transmitir
-                // enabled) nor "autorizada" (Cancelar enabled).
+                // The status becomes "transmitida" before the service call; if AutorizarAsync
+                // throws, the record is set back to "digitacao" so it can be transmitted again.
                 await _cteRepo.AlterarStatus(CteSelecionado.Id, "transmitida", null, null, null, App.UsuarioLogado?.Login);
+                idTransmitindo = CteSelecionado.Id;
                 var resultado = await _cteService.AutorizarAsync(CteSelecionado, empresa);
+                idTransmitindo = null;
                 if (resultado.Sucesso)
                 {
                     await _cteRepo.AlterarStatus(CteSelecionado.Id, "autorizada", resultado.Protocolo, resultado.ChaveAcesso, null, App.UsuarioLogado?.Login);
@@ -356,7 +370,15 @@ namespace ERP.Virtual.ViewModels.Fiscal
                 }
                 await CarregarAsync();
             }
-            catch (Exception ex) { MessageService.ShowError("Erro ao transmitir CT-e: " + ex.Message, "Erro"); }
+            catch (Exception ex)
+            {
+                MessageService.ShowError("Erro ao transmitir CT-e: " + ex.Message, "Erro");
+                if (idTransmitindo is Guid idPendente)
+                {
+                    try { await _cteRepo.AlterarStatus(idPendente, "digitacao", null, null, null, App.UsuarioLogado?.Login); await CarregarAsync(); }
+                    catch (Exception exStatus) { MessageService.ShowError("Erro ao restaurar status do CT-e: " + exStatus.Message, "Erro"); }
+                }
+            }
             finally { IsBusy = false; }
         }
 
