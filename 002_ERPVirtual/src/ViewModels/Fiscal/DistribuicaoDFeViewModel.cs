@@ -138,7 +138,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
             try
             {
                 // ConfigureAwait(false) can resume this method off the UI thread. The warnings
-                // further down in this method are called directly, not through RunOnUI.
+                // further down in this method are shown through RunOnUI.
                 empresa = await _empresaRepo.BuscarPorId(empresaId).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -149,13 +149,13 @@ namespace ERP.Virtual.ViewModels.Fiscal
 
             if (empresa == null)
             {
-                MessageService.ShowWarning("Empresa não encontrada.", "Aviso");
+                RunOnUI(() => MessageService.ShowWarning("Empresa não encontrada.", "Aviso"));
                 return;
             }
 
             if (!CertificadoService.TemCertificadoConfigurado(empresa))
             {
-                MessageService.ShowWarning("Nenhum certificado digital configurado para esta empresa.\nConfigure o certificado em Cadastros → Empresas.", "Aviso");
+                RunOnUI(() => MessageService.ShowWarning("Nenhum certificado digital configurado para esta empresa.\nConfigure o certificado em Cadastros → Empresas.", "Aviso"));
                 return;
             }
 
