@@ -211,7 +211,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
             try
             {
                 var periodos = await _periodoRepo.ListarPorEmpresa(empresa.Id).ConfigureAwait(false);
-                RunOnUI(() => Periodos = new ObservableCollection<SpedPeriodoApuracao>(periodos));
+                RunOnUI(() => { if (ReferenceEquals(EmpresaSelecionada, empresa)) Periodos = new ObservableCollection<SpedPeriodoApuracao>(periodos); });
             }
             catch (Exception ex)
             {
