@@ -444,7 +444,12 @@ namespace ERP.Virtual.ViewModels.Logistica
                 ClienteNome = EntregaSelecionada.ClienteNome,
                 ClienteId = EntregaSelecionada.ClienteId,
                 Cidade = EntregaSelecionada.Cidade,
-                Endereco = EntregaSelecionada.Endereco
+                Uf = EntregaSelecionada.Uf,
+                Endereco = EntregaSelecionada.Endereco,
+                Bairro = EntregaSelecionada.Bairro,
+                Cep = EntregaSelecionada.Cep,
+                Telefone = EntregaSelecionada.TelefoneContato,
+                PesoKg = EntregaSelecionada.PesoKg
             });
 
             // The selected entry is removed by reference, so the EntregaSelecionada binding must
@@ -625,6 +630,7 @@ namespace ERP.Virtual.ViewModels.Logistica
             RotaAtual = null;
             EntregasRota.Clear();
             StatusOtimizacao = "";
+            _isPedidosCarregados = false;
         }
     }
 }
