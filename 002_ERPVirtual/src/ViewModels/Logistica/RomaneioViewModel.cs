@@ -341,6 +341,11 @@ public class RomaneioViewModel : BaseViewModel
     private async Task AlterarStatus(string novoStatus)
     {
         if (RomaneioSelecionado == null) return;
+        if (RomaneioSelecionado.Status == "expedido" || RomaneioSelecionado.Status == "cancelado")
+        {
+            MessageService.ShowWarning("Romaneios expedidos ou cancelados não podem ter o status alterado.", "Aviso");
+            return;
+        }
         // Falls back to the raw status code when StatusOptions has no display label for it.
         var label = Romaneio.StatusOptions.GetValueOrDefault(novoStatus, novoStatus);
 
