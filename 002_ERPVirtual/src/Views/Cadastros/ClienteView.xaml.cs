@@ -108,11 +108,12 @@ namespace ERP.Virtual.Views.Cadastros
         {
             if (_isBuscandoCnpj) return;
             _isBuscandoCnpj = true;
+            ClienteViewModel vm = null;
 
             try
             {
                 var vmObj = this.DataContext;
-                var vm = vmObj as ClienteViewModel;
+                vm = vmObj as ClienteViewModel;
                 // With no ClienteViewModel or no current customer, nothing is queried and no
                 // status is shown.
                 if (vm != null && vm.ClienteAtual != null)
@@ -168,6 +169,7 @@ namespace ERP.Virtual.Views.Cadastros
             }
             catch (Exception ex)
             {
+                if (vm != null) vm.IsLoading = false;
                 MostrarMensagemCnpjStatus($"✗ Erro: {ex.Message}", isError: true);
             }
             finally
