@@ -481,13 +481,15 @@ public partial class FornecedorView : UserControl
                     MostrarMensagemCnpjStatus("Erro - Verifique o CNPJ", true);
                 }
                 
-                // This line is skipped when the lookup throws, so IsLoading can stay true after an
-                // exception.
+                // This line is skipped when the lookup throws, so the catch block also resets
+                // IsLoading.
                 vm.IsLoading = false;
             }
         }
         catch (Exception ex)
         {
+            if (DataContext is FornecedorViewModel vmErro)
+                vmErro.IsLoading = false;
             MostrarMensagemCnpjStatus("Erro - Verifique o CNPJ " + ex.Message, true);
         }
         finally
