@@ -276,6 +276,7 @@ namespace ERP.Virtual.Views.Comercial
 
                 case Key.Delete:
                     // Não intercepta Delete dentro do campo de texto em edição
+                    if (e.OriginalSource is TextBox) return;
                     if (grid.GetType().GetProperty("IsEditing",
                             System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                         ?.GetValue(grid) as bool? == true) return;
