@@ -334,6 +334,10 @@ public partial class PedidoVendaView : System.Windows.Controls.UserControl
         // Columns other than 4 to 7 end their edit without moving the cursor.
         if (next.Item1 < 0) return;
 
+        // A commit made by a mouse click keeps the cell the user clicked; only keyboard commits
+        // move the edit.
+        if (Mouse.LeftButton == MouseButtonState.Pressed) return;
+
         // Marca flag ANTES do Dispatcher para impedir recursao em qualquer condicao de saida
         _navegandoCelula = true;
 
