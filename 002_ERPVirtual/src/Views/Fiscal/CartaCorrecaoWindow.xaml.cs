@@ -28,7 +28,19 @@ namespace ERP.Virtual.Views.Fiscal
 
             // Loading waits for the window to be shown so the async history query does not block
             // the constructor.
-            Loaded += async (_, _) => await InicializarAsync();
+            Loaded += async (_, _) =>
+            {
+                try
+                {
+                    await InicializarAsync();
+                }
+                catch (Exception ex)
+                {
+                    TxtStatus.Text        = $"❌ Erro ao carregar histórico: {ex.Message}";
+                    TxtCorrecao.IsEnabled = false;
+                    BtnEnviar.IsEnabled   = false;
+                }
+            };
         }
 
         // ══════════════════════════════════════════════════════════════════
