@@ -1,3 +1,5 @@
+using System.Data.Common;
+using System.Text;
 using System.Windows;
 using System.Windows.Media;
 using ERP.Virtual.Helpers;
@@ -27,15 +29,21 @@ namespace ERP.Virtual.Views.Setup
         }
 
         /// <summary>
-        /// The values are concatenated raw. A value containing a semicolon would change the meaning
-        /// of the connection string.
+        /// Each value is quoted as needed, so semicolons or quotes in a value stay part of that value.
         /// </summary>
         private string MontarConnString() =>
-            $"Host={TxtHost.Text.Trim()};" +
-            $"Port={TxtPorta.Text.Trim()};" +
-            $"Database={TxtBanco.Text.Trim()};" +
-            $"Username={TxtUsuario.Text.Trim()};" +
-            $"Password={TxtSenha.Password}";
+            Par("Host", TxtHost.Text.Trim()) + ";" +
+            Par("Port", TxtPorta.Text.Trim()) + ";" +
+            Par("Database", TxtBanco.Text.Trim()) + ";" +
+            Par("Username", TxtUsuario.Text.Trim()) + ";" +
+            Par("Password", TxtSenha.Password);
+
+        private static string Par(string chave, string valor)
+        {
+            var sb = new StringBuilder();
+            DbConnectionStringBuilder.AppendKeyValuePair(sb, chave, valor);
+            return sb.ToString();
+        }
 
         /// <summary>
         /// The password is not checked, so an empty password is allowed.
