@@ -305,10 +305,10 @@ public class OrcamentoItem : INotifyPropertyChanged
             SetProperty(ref _percentualDesconto, perc, nameof(PercentualDesconto));
             ValorTotal = Math.Round(bruto - _valorDesconto, 2);
 
-            if (AliquotaIpi > 0)
-                ValorIpi = Math.Round(ValorTotal * AliquotaIpi / 100, 2);
-            if (AliquotaIcms > 0)
-                ValorIcms = Math.Round(ValorTotal * AliquotaIcms / 100, 2);
+            ValorIpi = AliquotaIpi > 0
+                ? Math.Round(ValorTotal * AliquotaIpi / 100, 2) : 0;
+            ValorIcms = AliquotaIcms > 0
+                ? Math.Round(ValorTotal * AliquotaIcms / 100, 2) : 0;
 
             OnPropertyChanged(nameof(ValorTotalFormatado));
             OnPropertyChanged(nameof(PrecoUnitarioFormatado));

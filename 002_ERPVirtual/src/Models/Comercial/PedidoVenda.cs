@@ -152,7 +152,7 @@ public class PedidoVenda : INotifyPropertyChanged, IDataErrorInfo
     public decimal ValorIcmsSt
     {
         get => _valorIcmsSt;
-        set => SetProperty(ref _valorIcmsSt, value);
+        set { if (SetProperty(ref _valorIcmsSt, value)) RecalcularTotais(); }
     }
 
     public decimal ValorTotal

@@ -344,12 +344,11 @@ public class PedidoVendaItem : INotifyPropertyChanged
             SetProperty(ref _valorDesconto, valorDesc, nameof(ValorDesconto));
             ValorTotal = Math.Round(subtotal - valorDesc, 2);
 
-            // Taxes are recomputed only when a rate is set; with a zero rate the previous
-            // ValorIpi/ValorIcms is left as it was, not cleared.
-            if (AliquotaIpi > 0)
-                ValorIpi = Math.Round(ValorTotal * AliquotaIpi / 100m, 2);
-            if (AliquotaIcms > 0)
-                ValorIcms = Math.Round(ValorTotal * AliquotaIcms / 100m, 2);
+            // Taxes are recomputed from the rate; a zero rate clears ValorIpi/ValorIcms.
+            ValorIpi = AliquotaIpi > 0
+                ? Math.Round(ValorTotal * AliquotaIpi / 100m, 2) : 0;
+            ValorIcms = AliquotaIcms > 0
+                ? Math.Round(ValorTotal * AliquotaIcms / 100m, 2) : 0;
 
             // Computed and formatted properties have no setters, so bindings must be told
             // explicitly that they may have changed.
@@ -394,10 +393,10 @@ public class PedidoVendaItem : INotifyPropertyChanged
 
             ValorTotal = Math.Round(subtotal - _valorDesconto, 2);
 
-            if (AliquotaIpi > 0)
-                ValorIpi = Math.Round(ValorTotal * AliquotaIpi / 100m, 2);
-            if (AliquotaIcms > 0)
-                ValorIcms = Math.Round(ValorTotal * AliquotaIcms / 100m, 2);
+            ValorIpi = AliquotaIpi > 0
+                ? Math.Round(ValorTotal * AliquotaIpi / 100m, 2) : 0;
+            ValorIcms = AliquotaIcms > 0
+                ? Math.Round(ValorTotal * AliquotaIcms / 100m, 2) : 0;
 
             OnPropertyChanged(nameof(ValorTotalFormatado));
             OnPropertyChanged(nameof(PrecoUnitarioFormatado));
