@@ -395,8 +395,8 @@ public class ClienteRepository : IClienteRepository
 
         foreach (var (tabela, coluna) in tabelasVinculadas)
         {
-            // Any failure on one table, for example a table that does not exist, is swallowed and
-            // the loop moves to the next one.
+            // A table or column that does not exist is skipped and the loop moves to the next one;
+            // any other failure reaches the caller.
             try
             {
                 // All checks share one open connection, one command at a time.
@@ -407,14 +407,13 @@ public class ClienteRepository : IClienteRepository
                 // means a link exists.
                 if (result != null) return true;
             }
-            catch
+            catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UndefinedTable || ex.SqlState == PostgresErrorCodes.UndefinedColumn)
             {
                 // Tabela pode nao existir, continua para a proxima
             }
         }
 
-        // Also reached when every query failed, so false means no link was found, not that every
-        // table was checked.
+        // False means no link was found in the tables and columns that exist.
         return false;
     }
 

@@ -335,8 +335,8 @@ public class FornecedorRepository : IFornecedorRepository
         // they come from the fixed array above; they cannot be sent as parameters.
         foreach (var (t, c) in tabelas)
         {
-            // If the query for one table throws, the error is swallowed and the loop moves on to
-            // the next table. That table then counts as having no links.
+            // A table that does not exist is skipped and counts as having no links; any other
+            // failure reaches the caller.
             try
             {
                 await using var cmd = new NpgsqlCommand($"SELECT 1 FROM {t} WHERE {c} = @id LIMIT 1", connection);
@@ -347,7 +347,7 @@ public class FornecedorRepository : IFornecedorRepository
                 if (result != null)
                     return true;
             }
-            catch
+            catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UndefinedTable)
             {
                 // Tabela pode nao existir ainda
             }

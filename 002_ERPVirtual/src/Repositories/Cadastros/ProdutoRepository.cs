@@ -141,9 +141,9 @@ namespace ERP.Virtual.Repositories.Cadastros
             };
 
             // All the checks share one connection and stop at the first table that has a row for
-            // the product. A failing query, such as one on a table that does not exist, counts as
-            // "no link" for that table, and the loop goes on. Outside a transaction, PostgreSQL
-            // lets the same connection keep running later statements after one fails.
+            // the product. A query on a table that does not exist counts as "no link" for that
+            // table, and the loop goes on; any other failure reaches the caller. Outside a
+            // transaction, PostgreSQL lets the same connection keep running later statements.
             foreach (var (tabela, coluna) in tabelasParaVerificar)
             {
                 try
@@ -155,7 +155,7 @@ namespace ERP.Virtual.Repositories.Cadastros
                     var result = await cmd.ExecuteScalarAsync();
                     if (result != null) return true;
                 }
-                catch { /* Ignora erros de tabela inexistente */ }
+                catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UndefinedTable) { /* Ignora erros de tabela inexistente */ }
             }
 
             return false;

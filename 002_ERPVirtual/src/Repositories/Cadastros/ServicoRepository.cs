@@ -142,8 +142,7 @@ public class ServicoRepository : IServicoRepository
         await using var conn = new NpgsqlConnection(_connectionString);
         await conn.OpenAsync();
 
-        // Any failure while querying, not only a missing table, is reported as "no links", so
-        // callers that delete when this returns false will go on to delete in that case too.
+        // Only a missing table is reported as "no links"; any other failure reaches the caller.
         try
         {
             var sql = "SELECT 1 FROM itens_servico_os WHERE servico_id = @id LIMIT 1";
@@ -156,7 +155,7 @@ public class ServicoRepository : IServicoRepository
             // null, so null means the service is used by no work-order item.
             return temVinculo != null;
         }
-        catch
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UndefinedTable)
         {
             return false;
         }

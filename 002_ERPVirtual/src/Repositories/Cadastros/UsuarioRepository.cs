@@ -481,7 +481,7 @@ namespace ERP.Virtual.Repositories.Cadastros
                     if (resultado != null)
                         return true;
                 }
-                catch
+                catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UndefinedTable)
                 {
                     // Tabela pode não existir, continua verificando outras
                 }

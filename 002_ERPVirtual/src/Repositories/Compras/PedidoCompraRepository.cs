@@ -382,7 +382,7 @@ namespace ERP.Virtual.Repositories.Compras
                 cmd.Parameters.AddWithValue("@usuario", (object?)usuario ?? DBNull.Value);
                 return await cmd.ExecuteNonQueryAsync() > 0;
             }
-            catch { return false; }
+            catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UndefinedColumn) { return false; }
         }
 
         public async Task<bool> Excluir(Guid id)
