@@ -206,13 +206,27 @@ public class FornecedorRepository : IFornecedorRepository
     }
 
     /// <summary>
-    /// Writes every column, including the id and code, exactly as they are on the object. Returns
-    /// true when the row is inserted.
+    /// Writes every column, including the id and code, as they are on the object; a code already
+    /// taken is replaced by the next free one. Returns true when the row is inserted.
     /// </summary>
     public async Task<bool> Inserir(Fornecedor fornecedor)
     {
         await using var connection = new NpgsqlConnection(_connectionString);
         await connection.OpenAsync();
+        await using var transaction = await connection.BeginTransactionAsync();
+
+        // Concurrent inserts wait on this lock, so a codigo already taken is replaced by the next free one.
+        await using (var lockCommand = new NpgsqlCommand("LOCK TABLE fornecedores IN SHARE ROW EXCLUSIVE MODE", connection, transaction))
+        {
+            await lockCommand.ExecuteNonQueryAsync();
+        }
+        await using (var codigoCommand = new NpgsqlCommand(
+            "SELECT CASE WHEN EXISTS (SELECT 1 FROM fornecedores WHERE codigo = @codigo) THEN COALESCE(MAX(codigo), 0) + 1 ELSE @codigo END FROM fornecedores",
+            connection, transaction))
+        {
+            codigoCommand.Parameters.AddWithValue("@codigo", fornecedor.Codigo);
+            fornecedor.Codigo = Convert.ToInt32(await codigoCommand.ExecuteScalarAsync());
+        }
 
         var sql = @"INSERT INTO fornecedores (
                 id, codigo, loja, empresa_id, tipo_pessoa, razao_social, nome_fantasia, cpf_cnpj,
@@ -238,12 +252,14 @@ public class FornecedorRepository : IFornecedorRepository
                 @createdAt, @updatedAt, @criadoPor, @alteradoPor
             )";
 
-        await using var command = new NpgsqlCommand(sql, connection);
+        await using var command = new NpgsqlCommand(sql, connection, transaction);
         // The parameter names filled here must match the placeholders in the INSERT and UPDATE
         // text. A placeholder without a parameter fails at execution.
         AdicionarParametros(command, fornecedor);
 
-        return await command.ExecuteNonQueryAsync() > 0;
+        var rows = await command.ExecuteNonQueryAsync();
+        await transaction.CommitAsync();
+        return rows > 0;
     }
 
     /// <summary>
