@@ -51,7 +51,7 @@ public class CteRepository : ICteRepository
         var sql = SelectCte + " WHERE empresa_id = @e AND ativo = TRUE";
         if (!string.IsNullOrEmpty(status) && status != "todos") sql += " AND status = @status";
         if (dataInicio.HasValue) sql += " AND data_emissao >= @di";
-        if (dataFim.HasValue) sql += " AND data_emissao <= @df";
+        if (dataFim.HasValue) sql += " AND data_emissao < @df";
         if (!string.IsNullOrWhiteSpace(filtro))
             sql += " AND (remetente_nome ILIKE @f OR destinatario_nome ILIKE @f OR chave_acesso ILIKE @f OR CAST(numero AS TEXT) LIKE @f)";
         sql += " ORDER BY data_emissao DESC, numero DESC";
@@ -62,10 +62,10 @@ public class CteRepository : ICteRepository
         cmd.Parameters.AddWithValue("@e", empresaId);
         if (!string.IsNullOrEmpty(status) && status != "todos") cmd.Parameters.AddWithValue("@status", status);
         if (dataInicio.HasValue) cmd.Parameters.AddWithValue("@di", dataInicio.Value);
-        // The end date is advanced one day because data_emissao carries a time: with dataFim =
-        // 2024-03-10 midnight, a document issued 2024-03-10 15:00 still passes, but one at
-        // 2024-03-11 00:00 also passes since the comparison is <= rather than <.
-        if (dataFim.HasValue) cmd.Parameters.AddWithValue("@df", dataFim.Value.AddDays(1));
+        // The end date is truncated to its day and advanced one day because data_emissao carries a
+        // time: with dataFim = 2024-03-10, a document issued 2024-03-10 15:00 passes and one at
+        // 2024-03-11 00:00 does not, since the comparison is <.
+        if (dataFim.HasValue) cmd.Parameters.AddWithValue("@df", dataFim.Value.Date.AddDays(1));
         // The wildcards are added here, so any % or _ typed by the user also acts as a wildcard.
         if (!string.IsNullOrWhiteSpace(filtro)) cmd.Parameters.AddWithValue("@f", $"%{filtro}%");
 

@@ -57,7 +57,7 @@ public class NotaFiscalRepository : INotaFiscalRepository
 
         if (!string.IsNullOrEmpty(status) && status != "todos") sql += " AND status = @status";
         if (dataInicio.HasValue) sql += " AND data_emissao >= @dataInicio";
-        if (dataFim.HasValue) sql += " AND data_emissao <= @dataFim";
+        if (dataFim.HasValue) sql += " AND data_emissao < @dataFim";
         // The text filter matches name and access key case-insensitively, and the number as text,
         // e.g. "12" finds 12, 120 and 512.
         if (!string.IsNullOrWhiteSpace(filtro))
@@ -71,8 +71,8 @@ public class NotaFiscalRepository : INotaFiscalRepository
         if (!string.IsNullOrEmpty(status) && status != "todos") cmd.Parameters.AddWithValue("@status", status);
         if (dataInicio.HasValue) cmd.Parameters.AddWithValue("@dataInicio", dataInicio.Value);
         // One day is added so a date-only end bound includes the whole end day, e.g. end 10/03
-        // becomes data_emissao <= 11/03 00:00.
-        if (dataFim.HasValue) cmd.Parameters.AddWithValue("@dataFim", dataFim.Value.AddDays(1));
+        // becomes data_emissao < 11/03 00:00.
+        if (dataFim.HasValue) cmd.Parameters.AddWithValue("@dataFim", dataFim.Value.Date.AddDays(1));
         // Wrapping in % turns the search into a contains match.
         if (!string.IsNullOrWhiteSpace(filtro)) cmd.Parameters.AddWithValue("@filtro", "%" + filtro + "%");
 
