@@ -107,7 +107,7 @@ namespace ERP.Virtual.Services
                     DataAbertura = r.DataInicioAtividade ?? "",
                     OptanteSimples = r.OpcaoPeloSimples == true,
                     OptanteMei = r.OpcaoPeloMei == true,
-                    CapitalSocial = r.CapitalSocial
+                    CapitalSocial = r.CapitalSocial ?? 0
                 };
             }
             catch (TaskCanceledException)
@@ -278,12 +278,11 @@ namespace ERP.Virtual.Services
             [JsonPropertyName("data_inicio_atividade")] public string? DataInicioAtividade { get; set; }
             /// <summary>
             /// The option fields are nullable and are read as false when null or absent.
-            /// CapitalSocial defaults to 0 when absent. A JSON null in it would make deserialization
-            /// throw, and the catch would turn that into a failure result.
+            /// CapitalSocial is read as 0 when null or absent.
             /// </summary>
             [JsonPropertyName("opcao_pelo_simples")] public bool? OpcaoPeloSimples { get; set; }
             [JsonPropertyName("opcao_pelo_mei")] public bool? OpcaoPeloMei { get; set; }
-            [JsonPropertyName("capital_social")] public decimal CapitalSocial { get; set; }
+            [JsonPropertyName("capital_social")] public decimal? CapitalSocial { get; set; }
         }
 
         private class CnpjWsResponse

@@ -288,14 +288,14 @@ public class DistribuicaoDFeService : IDistribuicaoDFeService
             CultureInfo.InvariantCulture, out var d) ? d : null;
 
     /// <summary>
-    /// The time and offset are dropped and only the calendar date is kept; DateTimeStyles.None
-    /// converts an offset value to local time first.
+    /// The time and offset are dropped and only the calendar date is kept, as written in the
+    /// timestamp's own offset.
     /// </summary>
     private static DateTime? ParseData(string? s)
     {
         if (string.IsNullOrEmpty(s)) return null;
         // SEFAZ retorna: "2025-09-23T08:53:58-03:00"
-        if (DateTime.TryParse(s, CultureInfo.InvariantCulture,
+        if (DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture,
             DateTimeStyles.None, out var d))
             return d.Date;
         return null;
