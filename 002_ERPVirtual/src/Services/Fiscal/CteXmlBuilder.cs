@@ -247,8 +247,8 @@ public static class CteXmlBuilder
         if (!string.IsNullOrWhiteSpace(empresa.Telefone))
             W(xml, "fone", Digits(empresa.Telefone));
         xml.WriteEndElement(); // enderEmit
-        // Regime defaults to "3" when not set.
-        W(xml, "CRT", empresa.RegimeTributario ?? "3");
+        // Regime defaults to "3" when not set; regime 4 (Lucro Real) is the layout's CRT 3.
+        W(xml, "CRT", empresa.RegimeTributario == "4" ? "3" : empresa.RegimeTributario ?? "3");
         xml.WriteEndElement();
     }
 

@@ -268,9 +268,9 @@ namespace ERP.Virtual.Services.Fiscal
                     "Empresa sem Inscrição Estadual cadastrada. Cadastre a IE em Empresas/Filiais antes de emitir NF-e.");
             W(xml, "IE", ie);
 
-            // A null regime defaults to "3". WriteIcms uses the same default, so the CRT written
-            // here and the ICMS variant chosen always agree.
-            W(xml, "CRT", empresa.RegimeTributario ?? "3");
+            // A null regime defaults to "3", and regime 4 (Lucro Real) is the layout's CRT 3.
+            // WriteIcms uses CST for both, so the CRT written here and the ICMS variant agree.
+            W(xml, "CRT", empresa.RegimeTributario == "4" ? "3" : empresa.RegimeTributario ?? "3");
             xml.WriteEndElement();
         }
 

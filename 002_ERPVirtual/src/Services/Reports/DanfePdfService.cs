@@ -380,9 +380,8 @@ public static class DanfePdfService
                         Sep(row);
                         CmpImp(row, "VALOR DO ICMS",                     $" {nf.ValorIcms:N2}");
                         Sep(row);
-                        // The ST base is always printed as zero, while the ST value next to it
-                        // comes from the invoice.
-                        CmpImp(row, "BASE DE CALCULO DO ICMS SUBSTITUIÇÃO",$" {0:N2}");
+                        // The ST base is the sum of the items' ST bases, as in the XML.
+                        CmpImp(row, "BASE DE CALCULO DO ICMS SUBSTITUIÇÃO",$" {nf.Itens.Sum(i => i.BaseIcmsSt):N2}");
                         Sep(row);
                         CmpImp(row, "VALOR DO ICMS SUBSTITUIÇÃO",        $" {nf.ValorIcmsSt:N2}");
                         Sep(row);
