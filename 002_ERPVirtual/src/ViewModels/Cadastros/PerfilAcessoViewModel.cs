@@ -200,7 +200,16 @@ namespace ERP.Virtual.ViewModels.Cadastros
             IsIncluindo = false;
             IsVisualizando = true;
             PerfilAtual = ClonarPerfil(PerfilSelecionado);
-            await CarregarPermissoesAsync(PerfilAtual);
+            try
+            {
+                await CarregarPermissoesAsync(PerfilAtual);
+            }
+            catch (Exception ex)
+            {
+                PerfilAtual = null;
+                MessageService.ShowWarning($"Não foi possível carregar as permissões do perfil.\n{ex.Message}", "Aviso");
+                return;
+            }
             OnPropertyChanged(nameof(PerfilAtual));
             IsDialogOpen = true;
         }
