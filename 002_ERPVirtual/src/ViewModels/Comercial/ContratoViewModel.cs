@@ -728,7 +728,11 @@ namespace ERP.Virtual.ViewModels.Comercial
 
             await ExecuteAsync(async () =>
             {
-                await _contratoRepo.AlterarStatus(contrato.Id, "encerrado", motivo, App.UsuarioLogado?.Nome);
+                if (!await _contratoRepo.AlterarStatus(contrato.Id, "encerrado", motivo, App.UsuarioLogado?.Nome))
+                {
+                    MessageService.ShowWarning("Contrato não encontrado. Salve o contrato antes de encerrá-lo.", "Aviso");
+                    return;
+                }
                 MessageService.ShowSuccess("Contrato encerrado.", "Sucesso");
                 IsFormularioVisivel = false;
                 ContratoAtual = null;

@@ -880,6 +880,11 @@ public class OrcamentoViewModel : BaseViewModel
         // The open form takes precedence over the grid selection. Because of the guard above, orc
         // is non-null.
         var orc = OrcamentoAtual ?? OrcamentoSelecionado;
+        if (OrcamentoAtual != null && !IsEdicao)
+        {
+            MessageService.ShowWarning("Salve o orçamento antes de registrar a perda.", "Aviso");
+            return;
+        }
         // A quote that is "convertido" is not rejected here. Converted quotes are handled by the
         // linked-order rule below.
         if (orc.Status == "perdido" || orc.Status == "expirado")
