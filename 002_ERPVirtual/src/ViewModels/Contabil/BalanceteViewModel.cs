@@ -134,7 +134,7 @@ public class BalanceteViewModel : BaseViewModel
             }
 
             var todosSaldos = await _contabilService.CalcularSaldosAsync(empresaId, DataInicio, DataFim)
-                                                    .ConfigureAwait(false);
+                                                    .ConfigureAwait(true);
 
             // Total geral calculado apenas sobre contas analíticas
             var analíticas = todosSaldos.Where(s => s.Analitica).ToList();

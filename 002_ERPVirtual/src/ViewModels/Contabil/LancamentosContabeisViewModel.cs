@@ -414,8 +414,7 @@ public class LancamentosContabeisViewModel : BaseViewModel
             MessageService.ShowSuccess($"Lançamento nº {numero} salvo com sucesso.", "Sucesso");
             // The form is cleared and closed only after Inserir succeeds. On failure the typed
             // lines stay available for another attempt.
-            LimparFormulario();
-            PainelNovoAberto = false;
+            await RunOnUIAsync(() => { LimparFormulario(); PainelNovoAberto = false; });
             // The reload brings the newly saved entry into the current date range view.
             await CarregarAsync().ConfigureAwait(false);
         }

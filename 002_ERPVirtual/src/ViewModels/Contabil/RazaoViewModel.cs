@@ -169,7 +169,7 @@ public class RazaoViewModel : BaseViewModel
             // shown.
             if (empresaId == Guid.Empty) return;
 
-            var lista = await _planoContaRepo.ListarAnaliticas(empresaId).ConfigureAwait(false);
+            var lista = await _planoContaRepo.ListarAnaliticas(empresaId).ConfigureAwait(true);
 
             // Only analytic accounts are offered, since movements post to them.
             ContasAnaliticas = new ObservableCollection<PlanoConta>(lista);
@@ -203,7 +203,7 @@ public class RazaoViewModel : BaseViewModel
             }
 
             var lista = await _contabilService.ListarMovimentosContaAsync(
-                empresaId, ContaSelecionada.Id, DataInicio, DataFim).ConfigureAwait(false);
+                empresaId, ContaSelecionada.Id, DataInicio, DataFim).ConfigureAwait(true);
 
             decimal totalD = 0m, totalC = 0m;
             // Totals are summed here; the balance is not, it comes from the last row's running
