@@ -18,6 +18,7 @@ namespace ERP.Virtual.ViewModels.Contabil
         private readonly ICentroCustoRepository _repo;
         private ObservableCollection<CentroCusto> _centros = new();
         private CentroCusto? _selecionado;
+        private CentroCusto? _emEdicao;
         private string _formCodigo = string.Empty;
         private string _formDescricao = string.Empty;
         private bool _formAtivo = true;
@@ -121,6 +122,7 @@ namespace ERP.Virtual.ViewModels.Contabil
         private void LimparFormulario()
         {
             Selecionado = null;
+            _emEdicao = null;
             FormCodigo = string.Empty;
             FormDescricao = string.Empty;
             FormAtivo = true;
@@ -133,6 +135,7 @@ namespace ERP.Virtual.ViewModels.Contabil
             FormCodigo = Selecionado.Codigo;
             FormDescricao = Selecionado.Descricao;
             FormAtivo = Selecionado.Ativo;
+            _emEdicao = Selecionado;
             ModoEdicao = true;
         }
 
@@ -161,16 +164,15 @@ namespace ERP.Virtual.ViewModels.Contabil
 
             await ExecuteAsync(async () =>
             {
-                // Editing needs both the edit flag and a selection; if the selection was cleared,
-                // the form is saved as a new record instead.
-                if (ModoEdicao && Selecionado != null)
+                // Editing saves the record loaded into the form, not the row selected now.
+                if (ModoEdicao && _emEdicao != null)
                 {
                     // Codes are stored trimmed and upper-cased, so " cc01 " and "CC01" end up as
                     // the same code.
-                    Selecionado.Codigo = FormCodigo.Trim().ToUpperInvariant();
-                    Selecionado.Descricao = FormDescricao.Trim();
-                    Selecionado.Ativo = FormAtivo;
-                    await _repo.Atualizar(Selecionado).ConfigureAwait(false);
+                    _emEdicao.Codigo = FormCodigo.Trim().ToUpperInvariant();
+                    _emEdicao.Descricao = FormDescricao.Trim();
+                    _emEdicao.Ativo = FormAtivo;
+                    await _repo.Atualizar(_emEdicao).ConfigureAwait(false);
                 }
                 else
                 {
