@@ -492,7 +492,9 @@ public class InventarioViewModel : BaseViewModel
                 MessageService.ShowSuccess(msg, "Sucesso");
 
             // Recarrega detalhes
-            InventarioAtual = await _invRepo.ObterPorId(InventarioAtual.Id, incluirItens: true);
+            var id = InventarioAtual.Id;
+            var detalhe = await _invRepo.ObterPorId(id, incluirItens: true);
+            if (InventarioSelecionado?.Id == id) InventarioAtual = detalhe;
             await CarregarListaAsync();
         }
         catch (Exception ex)
@@ -525,7 +527,9 @@ public class InventarioViewModel : BaseViewModel
                 App.UsuarioLogado?.Nome ?? "sistema", item.Observacoes);
 
             // Atualiza detalhes
-            InventarioAtual = await _invRepo.ObterPorId(InventarioAtual.Id, incluirItens: true);
+            var id = InventarioAtual.Id;
+            var detalhe = await _invRepo.ObterPorId(id, incluirItens: true);
+            if (InventarioSelecionado?.Id == id) InventarioAtual = detalhe;
             await CarregarListaAsync();
         }
         catch (Exception ex)
@@ -558,7 +562,9 @@ public class InventarioViewModel : BaseViewModel
             // The list is reloaded before the detail so the status column shows 'ajustado' at the
             // same moment the detail turns read-only.
             await CarregarListaAsync();
-            InventarioAtual = await _invRepo.ObterPorId(InventarioAtual.Id, incluirItens: true);
+            var id = InventarioAtual.Id;
+            var detalhe = await _invRepo.ObterPorId(id, incluirItens: true);
+            if (InventarioSelecionado?.Id == id) InventarioAtual = detalhe;
         }
         catch (Exception ex)
         {
