@@ -114,7 +114,7 @@ public class ContasReceberViewModel : BaseViewModel
         VisualizarCommand = new RelayCommand(_ => ExecutarVisualizar(), _ => TemSelecao);
         ExcluirCommand = new AsyncRelayCommand(async _ => await ExecutarExcluir(), _ => TemSelecao && TituloSelecionado?.Status == "aberto" && string.IsNullOrEmpty(TituloSelecionado?.DocumentoTipo));
         SalvarCommand = new AsyncRelayCommand(async _ => await ExecutarSalvar());
-        CancelarDialogCommand = new RelayCommand(_ => { IsDialogOpen = false; Anexos.Clear(); MostrarAnexos = false; });
+        CancelarDialogCommand = new RelayCommand(_ => { IsDialogOpen = false; Anexos.Clear(); MostrarAnexos = false; _ = CarregarDados(); });
         // Payment is allowed on open and partially paid bills, so several partial payments can
         // follow one another.
         BaixarCommand = new RelayCommand(_ => ExecutarBaixar(), _ => TemSelecao && (TituloSelecionado?.Status == "aberto" || TituloSelecionado?.Status == "baixado_parcial"));
@@ -216,8 +216,8 @@ public class ContasReceberViewModel : BaseViewModel
                 "Cancele/estorne pelo processo de origem para corrigir este título.", "Aviso");
             return;
         }
-        // The selected instance itself is edited, so changes appear in the list before saving and
-        // stay there if the dialog is cancelled.
+        // The selected instance itself is edited, so changes appear in the list before saving;
+        // cancelling the dialog reloads the list so unsaved changes are discarded.
         TituloAtual = TituloSelecionado; TituloAtual.AlteradoPor = App.UsuarioLogado?.Nome ?? "Sistema";
         IsIncluindo = false; IsVisualizando = false; MostrarAnexos = true;
         _ = CarregarAnexosAsync(TituloSelecionado.Id);
@@ -322,6 +322,7 @@ public class ContasReceberViewModel : BaseViewModel
         // - rebate - total paid. For example, 1000 + 20 + 10 + 0 - 0 - 0 - (300 + 730) gives 0, so
         // the bill is settled; with only 300 paid it leaves 730.
         decimal novoSaldo = TituloSelecionado.ValorOriginal + TituloSelecionado.ValorJuros + TituloSelecionado.ValorMulta + TituloSelecionado.ValorAcrescimo - TituloSelecionado.ValorDesconto - TituloSelecionado.ValorAbatimento - novoValorPago;
+        if (novoSaldo < 0) { MessageService.ShowWarning("Valor da baixa maior que o saldo do título.", "Aviso"); return; }
         // Any leftover of a cent or less counts as fully paid, so rounding residue does not keep a
         // bill partially open.
         string novoStatus = novoSaldo <= 0.01m ? "baixado" : "baixado_parcial";

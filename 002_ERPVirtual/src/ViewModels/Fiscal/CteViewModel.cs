@@ -133,7 +133,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
             VisualizarCommand      = new RelayCommand(_ => IniciarVisualizacao(), _ => CteSelecionado != null);
             ExcluirCommand         = new RelayCommand(async _ => await ExcluirAsync(), _ => CteSelecionado != null);
             SalvarCommand          = new RelayCommand(async _ => await SalvarAsync(), _ => CteAtual != null);
-            VoltarListaCommand     = new RelayCommand(_ => VoltarLista());
+            VoltarListaCommand     = new RelayCommand(_ => { VoltarLista(); _ = CarregarAsync(); });
             VoltarMenuCommand      = new RelayCommand(_ => VoltarMenu());
             TransmitirCommand      = new RelayCommand(async _ => await TransmitirAsync(),      _ => CteSelecionado?.Status == "digitacao");
             CancelarCteCommand     = new RelayCommand(async _ => await CancelarCteAsync(),     _ => CteSelecionado?.Status == "autorizada");
@@ -216,7 +216,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
             if (CteSelecionado == null) return;
             if (CteSelecionado.Status != "digitacao") { MessageService.ShowWarning("Somente CT-es em digitação podem ser alterados.", "Aviso"); return; }
             // CteAtual is the same instance as the list item, so edits show in the list at once
-            // even before saving, and they stay in memory after Voltar without a save.
+            // even before saving; Voltar reloads the list so unsaved edits are discarded.
             CteAtual = CteSelecionado;
             CarregarComponentesDocumentos(CteSelecionado.Id);
             IsFormularioVisivel = true;

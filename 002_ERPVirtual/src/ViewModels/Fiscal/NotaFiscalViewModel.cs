@@ -195,7 +195,7 @@ public class NotaFiscalViewModel : BaseViewModel
         VisualizarCommand = new AsyncRelayCommand(async _ => await ExecutarVisualizar(), _ => TemSelecao);
         ExcluirCommand = new AsyncRelayCommand(async _ => await ExecutarExcluir(), _ => TemSelecao);
         SalvarCommand = new AsyncRelayCommand(async _ => await ExecutarSalvar());
-        VoltarListaCommand = new RelayCommand(_ => Voltar());
+        VoltarListaCommand = new RelayCommand(_ => { Voltar(); _ = CarregarDados(); });
         VoltarMenuCommand = new RelayCommand(_ =>
         {
             if (NavigationService.CanGoBack)
