@@ -628,11 +628,12 @@ public class GrupoProdutoViewModel : BaseViewModel
                 if (!MessageService.Confirm($"Deseja {acao} o grupo '{g.Descricao}'?", "Confirmação")) return;
 
                 LoadingMessage = (g.IsAtivo ? "Inativando" : "Ativando") + " grupo...";
-                // The flag flips before the repository call; if that call fails, the row keeps the
-                // flipped value until the next reload.
+                // The flag flips only after the repository call succeeds, so a failure leaves the
+                // row unchanged.
+                var novoStatus = g.IsAtivo ? "inativo" : "ativo";
+                await _repo.AlterarStatusGrupo(g.Id, novoStatus);
                 g.IsAtivo = !g.IsAtivo;
-                g.Status  = g.IsAtivo ? "ativo" : "inativo";
-                await _repo.AlterarStatusGrupo(g.Id, g.Status);
+                g.Status  = novoStatus;
                 // Raising the change for the same collection instance doesn't rebuild it; the row
                 // refreshes only through the item's own notifications.
                 OnPropertyChanged(nameof(GruposFiltrados));
@@ -644,9 +645,10 @@ public class GrupoProdutoViewModel : BaseViewModel
                 if (!MessageService.Confirm($"Deseja {acao} o subgrupo '{s.Descricao}'?", "Confirmação")) return;
 
                 LoadingMessage = (s.IsAtivo ? "Inativando" : "Ativando") + " subgrupo...";
+                var novoStatus = s.IsAtivo ? "inativo" : "ativo";
+                await _repo.AlterarStatusSubgrupo(s.Id, novoStatus);
                 s.IsAtivo = !s.IsAtivo;
-                s.Status  = s.IsAtivo ? "ativo" : "inativo";
-                await _repo.AlterarStatusSubgrupo(s.Id, s.Status);
+                s.Status  = novoStatus;
                 OnPropertyChanged(nameof(SubgruposFiltrados));
                 MessageService.ShowSuccess("Subgrupo " + (s.IsAtivo ? "ativado" : "inativado") + " com sucesso!", "Sucesso");
             }

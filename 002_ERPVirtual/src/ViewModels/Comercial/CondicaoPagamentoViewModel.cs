@@ -108,7 +108,7 @@ namespace ERP.Virtual.ViewModels.Comercial
             _condPagRepo = condPagRepo;
 
             CarregarCommand = new AsyncRelayCommand(async _ => await CarregarDados());
-            IncluirCommand = new AsyncRelayCommand(async _ => await ExecutarIncluir());
+            IncluirCommand = new AsyncRelayCommand(async _ => await ExecuteAsync(ExecutarIncluir));
             AlterarCommand = new AsyncRelayCommand(async _ => await ExecutarAlterar());
             VisualizarCommand = new AsyncRelayCommand(async _ => await ExecutarVisualizar());
             ExcluirCommand = new AsyncRelayCommand(async _ => await ExecutarExcluir());

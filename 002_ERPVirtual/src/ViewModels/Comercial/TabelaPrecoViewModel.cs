@@ -123,7 +123,7 @@ public class TabelaPrecoViewModel : BaseViewModel
         _produtoRepo = produtoRepo;
 
         CarregarCommand = new AsyncRelayCommand(async _ => await CarregarDados());
-        IncluirCommand = new AsyncRelayCommand(async _ => await ExecutarIncluir());
+        IncluirCommand = new AsyncRelayCommand(async _ => await ExecuteAsync(ExecutarIncluir));
         AlterarCommand = new AsyncRelayCommand(async _ => await ExecutarAlterar());
         VisualizarCommand = new AsyncRelayCommand(async _ => await ExecutarVisualizar());
         ExcluirCommand = new AsyncRelayCommand(async _ => await ExecutarExcluir());

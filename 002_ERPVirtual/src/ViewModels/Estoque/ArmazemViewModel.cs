@@ -118,7 +118,7 @@ public class ArmazemViewModel : BaseViewModel
     {
         _armazemRepo = armazemRepo;
 
-        IncluirCommand = new AsyncRelayCommand(async _ => await ExecutarIncluir());
+        IncluirCommand = new AsyncRelayCommand(async _ => await ExecuteAsync(ExecutarIncluir));
         AlterarCommand = new AsyncRelayCommand(async _ => await ExecutarAlterar(), _ => ArmazemSelecionado != null);
         VisualizarCommand = new AsyncRelayCommand(async _ => await ExecutarVisualizar(), _ => ArmazemSelecionado != null);
         ExcluirCommand = new AsyncRelayCommand(async _ => await ExecutarExcluir(), _ => ArmazemSelecionado != null);

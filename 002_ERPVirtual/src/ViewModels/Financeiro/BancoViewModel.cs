@@ -140,7 +140,7 @@ namespace ERP.Virtual.ViewModels.Financeiro
             // INICIALIZAÇÃO DOS COMANDOS
             // ───────────────────────────────────────────────────────────────
 
-            IncluirCommand = new AsyncRelayCommand(async _ => await ExecutarIncluir());
+            IncluirCommand = new AsyncRelayCommand(async _ => await ExecuteAsync(ExecutarIncluir));
 
             // The dialog edits the selected instance itself, not a copy, so field changes show in
             // the grid while editing.
