@@ -188,12 +188,12 @@ namespace ERP.Virtual.ViewModels.Logistica
             _otimizacao = otimizacao;
 
             PesquisarCommand = new AsyncRelayCommand(async _ => await CarregarRotas());
-            NovaRotaCommand = new AsyncRelayCommand(async _ => await ExecutarNovaRota());
+            NovaRotaCommand = new AsyncRelayCommand(async _ => await ExecuteAsync(ExecutarNovaRota));
             EditarRotaCommand = new AsyncRelayCommand(async _ => await ExecutarEditarRota(), _ => TemRotaSelecionada);
             ExcluirRotaCommand = new AsyncRelayCommand(async _ => await ExecutarExcluirRota(), _ => TemRotaSelecionada);
             VisualizarRotaCommand = new AsyncRelayCommand(async _ => await ExecutarVisualizarRota(), _ => TemRotaSelecionada);
-            VoltarCommand = new RelayCommand(_ => Voltar());
-            VoltarListaCommand = new RelayCommand(_ => Voltar());
+            VoltarCommand = new RelayCommand(_ => { Voltar(); _ = CarregarRotas(); });
+            VoltarListaCommand = new RelayCommand(_ => { Voltar(); _ = CarregarRotas(); });
             
             VoltarMenuCommand = new RelayCommand(_ =>
             {
@@ -319,8 +319,8 @@ namespace ERP.Virtual.ViewModels.Logistica
         private async Task ExecutarEditarRota()
         {
             if (RotaSelecionada == null) return;
-            // The edit works directly on the list instance, so unsaved changes still show in the
-            // list after going back. CarregarRotas only refreshes after a save or a status change.
+            // The edit works directly on the list instance, so going back reloads the list with
+            // CarregarRotas to discard unsaved changes.
             RotaAtual = RotaSelecionada;
             RotaAtual.AlteradoPor = App.UsuarioLogado?.Nome;
 
@@ -592,6 +592,11 @@ namespace ERP.Virtual.ViewModels.Logistica
         private async Task AlterarStatusRota(string novoStatus)
         {
             if (RotaSelecionada == null) return;
+            if (RotaSelecionada.Status == "concluida" || RotaSelecionada.Status == "cancelada")
+            {
+                MessageService?.ShowWarning("Rotas concluídas ou canceladas não podem ter o status alterado.", "Aviso");
+                return;
+            }
             // The computed title is not used further in this method.
             string titulo = RotaEntrega.StatusOptions.GetValueOrDefault(novoStatus, novoStatus);
             
@@ -602,8 +607,8 @@ namespace ERP.Virtual.ViewModels.Logistica
                 motivo = "Cancelamento solicitado pelo usuário";
             }
 
-            // No status-transition check is done here. Any selected route can be sent to any of
-            // the three statuses, and the list is reloaded afterwards to show the result.
+            // Any route not yet concluded or cancelled can be sent to any of the three statuses,
+            // and the list is reloaded afterwards to show the result.
             await _rotaRepo.AlterarStatus(RotaSelecionada.Id, novoStatus, motivo, App.UsuarioLogado?.Nome);
             await CarregarRotas();
         }

@@ -144,13 +144,13 @@ public class RomaneioViewModel : BaseViewModel
         _clienteRepo = clienteRepo;
 
         CarregarCommand   = new AsyncRelayCommand(async _ => await CarregarDados());
-        IncluirCommand    = new AsyncRelayCommand(async _ => await ExecutarIncluir());
+        IncluirCommand    = new AsyncRelayCommand(async _ => await ExecuteAsync(ExecutarIncluir));
         AlterarCommand    = new AsyncRelayCommand(async _ => await ExecutarAlterar(),   _ => TemSelecao);
         VisualizarCommand = new AsyncRelayCommand(async _ => await ExecutarVisualizar(), _ => TemSelecao);
         ExcluirCommand    = new AsyncRelayCommand(async _ => await ExecutarExcluir(),    _ => TemSelecao);
         SalvarCommand     = new AsyncRelayCommand(async _ => await ExecutarSalvar());
 
-        VoltarListaCommand  = new RelayCommand(_ => Voltar());
+        VoltarListaCommand  = new RelayCommand(_ => { Voltar(); _ = CarregarDados(); });
         VoltarMenuCommand   = new RelayCommand(_ => { if (NavigationService.CanGoBack) NavigationService.GoBack(); else NavigationService.NavigateTo<DashboardViewModel>(); });
         AdicionarItemCommand = new RelayCommand(_ => AdicionarItem());
         RemoverItemCommand   = new RelayCommand(_ => RemoverItem(), _ => ItemSelecionado != null);
