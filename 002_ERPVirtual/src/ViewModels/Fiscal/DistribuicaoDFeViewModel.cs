@@ -221,9 +221,9 @@ namespace ERP.Virtual.ViewModels.Fiscal
                 });
 
                 if (totalNovos > 0)
-                    MessageService.ShowSuccess($"{totalNovos} documento(s) recebido(s) da SEFAZ.", "Sucesso");
+                    RunOnUI(() => MessageService.ShowSuccess($"{totalNovos} documento(s) recebido(s) da SEFAZ.", "Sucesso"));
                 else
-                    MessageService.ShowInfo("Nenhuma nota nova encontrada.", "Informação");
+                    RunOnUI(() => MessageService.ShowInfo("Nenhuma nota nova encontrada.", "Informação"));
             }, "Consultando SEFAZ...");
         }
 

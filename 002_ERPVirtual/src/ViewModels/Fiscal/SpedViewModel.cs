@@ -242,6 +242,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
                     var lista = await _periodoRepo.ListarPorEmpresa(empresa.Id).ConfigureAwait(false);
                     RunOnUI(() =>
                     {
+                        if (!ReferenceEquals(EmpresaSelecionada, empresa)) return;
                         Periodos = new ObservableCollection<SpedPeriodoApuracao>(lista);
                         // Reloads the whole list after opening so the new period appears in the
                         // repository's order, then reselects it by Id since the instances in the
@@ -273,7 +274,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
                     var lista = await _periodoRepo.ListarPorEmpresa(empresa.Id).ConfigureAwait(false);
                     // The list is replaced without restoring PeriodoSelecionado, so after closing
                     // the user must select the period again to enable generation.
-                    RunOnUI(() => Periodos = new ObservableCollection<SpedPeriodoApuracao>(lista));
+                    RunOnUI(() => { if (ReferenceEquals(EmpresaSelecionada, empresa)) Periodos = new ObservableCollection<SpedPeriodoApuracao>(lista); });
                 },
                 "Fechando período...");
         }
