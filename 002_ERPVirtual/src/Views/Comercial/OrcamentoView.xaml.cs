@@ -204,6 +204,10 @@ namespace ERP.Virtual.Views.Comercial
                     return;
             }
 
+            // A commit made by a mouse click keeps the cell the user clicked; only keyboard commits
+            // move the edit.
+            if (Mouse.LeftButton == MouseButtonState.Pressed) return;
+
             // The flag stays set until the scheduled move runs, so any CellEditEnding raised by
             // the selection change or BeginEdit below returns early instead of queuing a second
             // move; finally clears it even if the move throws.

@@ -472,7 +472,7 @@ public partial class PedidoVendaView : System.Windows.Controls.UserControl
                 var isEdit = (bool?)grid.GetType().GetProperty("IsEditing", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(grid) ?? false;
                 // During cell editing Delete is left to the TextBox, so it erases characters
                 // instead of the row.
-                if (isEdit) break;
+                if (isEdit || e.OriginalSource is TextBox) break;
                 // Remove o item selecionado
                 if (_vm.ItemSelecionado is not null && _vm.RemoverItemCommand.CanExecute(null))
                 {
