@@ -32,6 +32,12 @@ public class ClienteTests(ErpFixture erp)
         Assert.Equal((cliente.Codigo, cliente.RazaoSocial, "Fernandópolis", 1500.50m, "ativo"),
             (lido.Codigo, lido.RazaoSocial, lido.Cidade, lido.LimiteCredito, lido.Status));
         Assert.True(await _clientes.ObterProximoCodigo() > cliente.Codigo);
+
+        // Outro cadastro aberto antes desta gravação, com o mesmo código, grava com o seguinte livre.
+        var outro = Cliente(erp);
+        outro.Codigo = cliente.Codigo;
+        Assert.True(await _clientes.Inserir(outro));
+        Assert.NotEqual(cliente.Codigo, (await _clientes.BuscarPorId(outro.Id))!.Codigo);
     }
 
     [Fact]

@@ -102,7 +102,7 @@ public class UsuarioPerfilTests(ErpFixture erp)
 
         livre.Status = "inativo";
         await _usuarios.Atualizar(livre);
-        Assert.Equal("inativo", (await _usuarios.BuscarPorId(livre.Id))!.Status);
+        Assert.Equal(("inativo", false, "Inativo"), (await _usuarios.BuscarPorId(livre.Id)) is { } lido ? (lido.Status, lido.IsAtivo, lido.StatusTexto) : default);
         Assert.True(await _usuarios.ExcluirFisico(livre.Id));
         Assert.Null(await _usuarios.BuscarPorId(livre.Id));
     }

@@ -149,6 +149,16 @@ public class CobrancaTests(ErpFixture erp)
     }
 
     [Fact]
+    public async Task GerarCobranca_ClienteSemDocumento_RecusadaSemUsarOutroClienteDoAsaas()
+    {
+        await CobrancaDados.Configurar(erp, _empresa);
+        Assert.True((await CobrancaDados.GerarParaContaReceber(erp, _empresa, 10m)).Sucesso);
+        var semDocumento = await CobrancaDados.GerarParaContaReceber(erp, _empresa, 10m, cpfCnpj: "");
+        Assert.False(semDocumento.Sucesso);
+        Assert.Contains("invalid_customer.cpfCnpj", semDocumento.Mensagem);
+    }
+
+    [Fact]
     public async Task EnviarEmail_CobrancaChegaAoSinkComLinks_SemEmailOuSmtpForaDoArFalha()
     {
         var cfg = await CobrancaDados.Configurar(erp, _empresa);

@@ -85,6 +85,29 @@ public class OrcamentoContratoTests(ErpFixture erp)
     }
 
     [Fact]
+    public async Task Orcamento_ItensEditadosNaTelaENoBanco_TotaisEImpostosAcompanham()
+    {
+        // Itens postos na lista que o orçamento novo já traz, a mesma lista reatribuída, ICMS-ST e alíquota zerada.
+        var p = await Cenario.Produto(erp);
+        var orc = new Orcamento();
+        orc.Itens.Add(Item(p, "01", 2, 100m, ipi: 10m));
+        orc.Itens = orc.Itens;
+        orc.Itens[0].Quantidade = 3;
+        orc.ValorIcmsSt = 5m;
+        Assert.Equal((300m, 30m, 335m), (orc.ValorProdutos, orc.ValorIpi, orc.ValorTotal));
+        orc.Itens[0].AliquotaIpi = 0m;
+        orc.Itens[0].Quantidade = 1;
+        Assert.Equal((0m, 105m), (orc.Itens[0].ValorIpi, orc.ValorTotal));
+
+        // Um item gravado é alterado no lugar.
+        var salvo = await Novo();
+        var item = (await Orcamentos.ListarItensPorOrcamento(salvo.Id)).First(i => i.Item == "02");
+        item.Quantidade = 5;
+        Assert.True(await Orcamentos.AtualizarItem(item));
+        Assert.Equal(new[] { 2m, 5m }, (await Orcamentos.ListarItensPorOrcamento(salvo.Id)).OrderBy(i => i.Item).Select(i => i.Quantidade));
+    }
+
+    [Fact]
     public async Task Orcamento_ConverterEmPedidoERegistrarPerda_PedidoVinculadoEMotivo()
     {
         var orc = await Novo();
@@ -97,6 +120,9 @@ public class OrcamentoContratoTests(ErpFixture erp)
         var pedidoLido = (await erp.Obter<IPedidoVendaRepository>().BuscarPorId(pedido.Id))!;
         Assert.Equal(("aberto", "Cliente Beta", 210m, 1), (pedidoLido.Status, pedidoLido.ClienteNome, pedidoLido.ValorTotal, pedidoLido.Itens.Count));
         Assert.Equal(new[] { 200m }, pedidoLido.Itens.Select(i => i.ValorTotal));
+        // Os totais gravados vêm dos itens adicionados ao pedido.
+        Assert.Equal((200m, 20m), (await Apoio.Valor<decimal>(erp, "SELECT valor_produtos FROM pedidos_venda WHERE id = @Id", new { pedido.Id }),
+            await Apoio.Valor<decimal>(erp, "SELECT valor_desconto FROM pedidos_venda WHERE id = @Id", new { pedido.Id })));
         var convertido = (await Orcamentos.BuscarPorId(orc.Id))!;
         Assert.Equal(("convertido", pedido.Id, pedido.Numero), (convertido.Status, convertido.PedidoGeradoId, convertido.PedidoGeradoNumero));
         Assert.Equal(orc.Id, (await Orcamentos.BuscarPorPedidoGeradoId(pedido.Id))?.Id);

@@ -16,6 +16,23 @@ public class ConciliacaoTests(ErpFixture erp)
     private static string Data(int dias) => DateTime.Today.AddDays(dias).ToString("yyyyMMdd");
 
     [Fact]
+    public void ExtratoOfx_TransferenciaPeloSinal_RecebidaCreditoEnviadaDebito()
+    {
+        var arquivo = Path.Combine(Path.GetTempPath(), $"extrato-{Guid.NewGuid():N}.ofx");
+        File.WriteAllText(arquivo, $"""
+            OFXHEADER:100
+            <OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>BRL
+            <BANKACCTFROM><BANKID>341<BRANCHID>1234<ACCTID>56789</BANKACCTFROM>
+            <BANKTRANLIST><DTSTART>{Data(-5)}<DTEND>{Data(0)}
+            <STMTTRN><TRNTYPE>XFER<DTPOSTED>{Data(-2)}<TRNAMT>300.00<FITID>X1<MEMO>PIX RECEBIDO</STMTTRN>
+            <STMTTRN><TRNTYPE>XFER<DTPOSTED>{Data(-1)}<TRNAMT>-50.00<FITID>X2<MEMO>PIX ENVIADO</STMTTRN>
+            </BANKTRANLIST></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>
+            """);
+        var resultado = new OFXParserService().Parse(arquivo, _empresa, Guid.NewGuid());
+        Assert.Equal(new[] { ("X1", "C", 300m), ("X2", "D", 50m) }, resultado.Movimentos.Select(m => (m.Documento!, m.Tipo, m.Valor)));
+    }
+
+    [Fact]
     public async Task ExtratoOfx_ImportadoDuasVezes_UmaSoCopia_ConciliaUmTodosEDesfaz()
     {
         var repo = erp.Obter<IMovimentacaoBancariaRepository>();

@@ -61,8 +61,8 @@ public class CteTests(ErpFixture erp)
         await Repo.AlterarStatus(cte.Id, "cancelada", c.Protocolo, null, "Carga não foi embarcada", "teste");
 
         var cancelado = (await Repo.ObterPorId(cte.Id))!;
-        Assert.Equal(("cancelada", c.Protocolo, "Carga não foi embarcada", (string?)null),
-            (cancelado.Status, cancelado.ProtocoloCancelamento, cancelado.MotivoCancelamento, cancelado.MotivoRejeicao));
+        Assert.Equal(("cancelada", autorizado.Protocolo, c.Protocolo, "Carga não foi embarcada", (string?)null),
+            (cancelado.Status, cancelado.Protocolo, cancelado.ProtocoloCancelamento, cancelado.MotivoCancelamento, cancelado.MotivoRejeicao));
         var consulta = await Servico.ConsultarAsync(autorizado.ChaveAcesso, empresa);
         Assert.Equal((false, "101"), (consulta.Sucesso, consulta.CodigoStatus));
     }

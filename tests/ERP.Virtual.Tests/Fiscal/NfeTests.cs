@@ -128,6 +128,17 @@ public class NfeTests(ErpFixture erp)
     }
 
     [Fact]
+    public async Task BuildXml_EmpresaDoLucroReal_IcmsPeloCstECrtDoRegimeNormal()
+    {
+        var empresa = await NovaFilialAsync(erp);
+        empresa.RegimeTributario = "4";
+        var xml = NfeXmlBuilder.BuildXml(await NovaNotaAsync(erp, empresa), empresa);
+        Assert.Contains("<CRT>3</CRT>", xml);
+        Assert.Contains("<CST>00</CST>", xml);
+        Assert.DoesNotContain("CSOSN", xml);
+    }
+
+    [Fact]
     public async Task Cancelar_NotaAutorizada_SefazRegistraEventoEConsultaDevolveCancelada()
     {
         var empresa = await NovaFilialAsync(erp);
@@ -141,7 +152,8 @@ public class NfeTests(ErpFixture erp)
         await Notas.AlterarStatus(nf.Id, "cancelada", r.Protocolo, null, "Cliente desistiu da compra", "teste");
         Assert.Equal(r.Protocolo, await Apoio.Valor<string>(erp, "SELECT protocolo_cancelamento FROM notas_fiscais WHERE id = @Id", new { nf.Id }));
 
-        Assert.Equal("cancelada", (await Notas.ObterPorId(nf.Id))!.Status);
+        // O protocolo de autorização fica; o do cancelamento vai à sua própria coluna.
+        Assert.Equal(("cancelada", nf.Protocolo), (await Notas.ObterPorId(nf.Id)) is { } lida ? (lida.Status, lida.Protocolo) : default);
         Assert.Equal("101", (await sefaz.ConsultarAsync(nf.ChaveAcesso!, empresa)).CodigoStatus);
         // Segundo pedido: a SEFAZ recusa (já cancelada).
         Assert.Equal("218", (await sefaz.CancelarAsync(nf.ChaveAcesso!, nf.Protocolo!, "Cliente desistiu da compra", empresa)).CodigoStatus);

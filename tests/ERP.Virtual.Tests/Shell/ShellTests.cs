@@ -29,6 +29,11 @@ public class ShellTests(ErpFixture erp)
         Assert.Equal(new[] { 3, 2 }, mais.Select(m => m.TotalAcessos));
         Assert.Equal(new[] { "Clientes", "Fiscal", "Produtos" }, ultimos.Select(m => m.ModuloNome));
         Assert.Equal("AbrirProdutosCommand", ultimos[2].ModuloComando);
+
+        // Com mais de cinco módulos ficam os cinco acessados por último, ainda por nome.
+        foreach (var modulo in new[] { "Vendas", "Usuarios", "Estoque" })
+            await menu.RegistrarAcessoAsync(usuario, modulo, "Icone", $"Abrir{modulo}Command");
+        Assert.Equal(new[] { "Estoque", "Fiscal", "Produtos", "Usuarios", "Vendas" }, (await menu.ObterUltimosAcessadosAsync(usuario)).Select(m => m.ModuloNome));
     }
 
     [Fact]
