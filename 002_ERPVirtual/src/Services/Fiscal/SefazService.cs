@@ -76,7 +76,7 @@ public class SefazService : ISefazService
 
             var result = ParseRespostaAutorizacao(soapResp, xmlAssinado);
 
-            // Bug #118: persiste o XML autorizado (protNFe) na pasta nfe\ para a busca por XML resolver
+            // Persiste o XML autorizado (protNFe) na pasta nfe\ para a busca por XML resolver
             // com folga. Não altera a decisão de autorização nem o resultado caso a escrita falhe.
             if (result.Sucesso && !string.IsNullOrWhiteSpace(result.XmlAutorizado))
             {
