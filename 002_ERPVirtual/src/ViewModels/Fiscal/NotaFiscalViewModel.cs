@@ -964,8 +964,8 @@ public class NotaFiscalViewModel : BaseViewModel
 
                 if (resultado.Sucesso)
                 {
-                    // On success the cancellation protocol replaces the authorization protocol,
-                    // and the justification is stored as the reason; on failure the status is left
+                    // On success the cancellation protocol is stored beside the authorization
+                    // protocol, and the justification as the reason; on failure the status is left
                     // unchanged.
                     await _nfRepo.AlterarStatus(NotaSelecionada.Id, "cancelada",
                         resultado.Protocolo, null, motivo, App.UsuarioLogado?.Nome);
