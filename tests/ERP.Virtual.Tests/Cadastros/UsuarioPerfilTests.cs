@@ -54,7 +54,7 @@ public class UsuarioPerfilTests(ErpFixture erp)
         var usuario = Usuario(erp, perfil.Id);
         await _usuarios.Inserir(usuario);
         Assert.True(await _perfis.PossuiUsuariosVinculados(perfil.Id));
-        Assert.Contains(await _perfis.ListarTodos(), p => p.Id == perfil.Id);
+        Assert.Equal(1, Assert.Single(await _perfis.ListarTodos(), p => p.Id == perfil.Id).TotalUsuarios);
 
         usuario.Status = "inativo";
         await _usuarios.Atualizar(usuario);

@@ -54,6 +54,7 @@ public class PerfilAcesso : INotifyPropertyChanged, IDataErrorInfo
     public string? AlteradoPor { get; set; }
 
     public int TotalPermissoes => Permissoes?.Count ?? 0;
+    public int TotalUsuarios { get; set; }
     /// <summary>
     /// Nome is already upper case, so its first character needs no conversion.
     /// </summary>

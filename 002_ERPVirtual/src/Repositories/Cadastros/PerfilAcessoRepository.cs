@@ -311,6 +311,7 @@ namespace ERP.Virtual.Repositories.Cadastros
             UpdatedAt = r.IsDBNull(r.GetOrdinal("updated_at")) ? null : r.GetDateTime(r.GetOrdinal("updated_at")),
             CriadoPor = r.IsDBNull(r.GetOrdinal("criado_por")) ? null : r.GetString(r.GetOrdinal("criado_por")),
             AlteradoPor = r.IsDBNull(r.GetOrdinal("alterado_por")) ? null : r.GetString(r.GetOrdinal("alterado_por")),
+            TotalUsuarios = Convert.ToInt32(r.GetValue(r.GetOrdinal("total_usuarios"))),
         };
 
         private static PerfilPermissao MapearPermissao(NpgsqlDataReader r) => new()
