@@ -30,6 +30,11 @@ public class CteTests(ErpFixture erp)
         Assert.Equal(new[] { ("FRETE PESO", 300m), ("PEDAGIO", 50m) }, (await Repo.ListarComponentes(cte.Id)).Select(c => (c.Nome, c.Valor)).OrderBy(c => c.Nome));
         Assert.Equal("NFe", Assert.Single(await Repo.ListarDocumentos(cte.Id)).TipoDocumento);
         Assert.Equal(2, await Repo.ObterProximoNumero(empresa.Id, "1"));
+
+        // Outra tela que leu o número antes deste salvar recebe o seguinte.
+        var outro = new ConhecimentoTransporte { EmpresaId = empresa.Id, Numero = lido.Numero, CriadoPor = "teste" };
+        await Repo.Inserir(outro);
+        Assert.Equal(2, (await Repo.ObterPorId(outro.Id))!.Numero);
     }
 
     [Fact]

@@ -27,6 +27,12 @@ public class NfseTests(ErpFixture erp)
         Assert.Equal(("digitacao", 1, 1L, 1500m, 75m), (lida.Status, lida.Numero, lida.NumeroDps, lida.ValorServico, lida.ValorIss));
         Assert.Equal(new[] { "Instalação", "Manutenção" }, (await Repo.ListarItensPorNfse(nfse.Id)).Select(i => i.Descricao));
         Assert.Equal((2, 2L), (await Repo.ObterProximoNumero(empresa.Id, "1"), await Repo.ObterProximoNumeroDps(empresa.Id)));
+
+        // Outra tela, aberta antes deste salvar, leu o mesmo número e DPS: recebe os seguintes.
+        var outra = new NotaFiscalServico { EmpresaId = empresa.Id, Numero = nfse.Numero, NumeroDps = nfse.NumeroDps, Ambiente = empresa.AmbienteNfe, TomadorNome = "Outro", CriadoPor = "teste" };
+        await Repo.Inserir(outra);
+        var outraLida = (await Repo.ObterPorId(outra.Id))!;
+        Assert.Equal((2, 2L), (outraLida.Numero, outraLida.NumeroDps));
     }
 
     [Fact]

@@ -151,10 +151,27 @@ public class CteRepository : ICteRepository
         return Convert.ToInt32(result);
     }
 
+    /// <summary>
+    /// A number already stored by another CT-e of the company and series is replaced by the next
+    /// free one, so CT-es saved at the same time do not share a number.
+    /// </summary>
     public async Task Inserir(ConhecimentoTransporte c)
     {
         await using var conn = new Npgsql.NpgsqlConnection(_connectionString);
         await conn.OpenAsync();
+        await using var tx = await conn.BeginTransactionAsync();
+        // Concurrent inserts wait on this lock, so each one sees the numbers stored before it.
+        await using (var lockCmd = new Npgsql.NpgsqlCommand("LOCK TABLE cte IN SHARE ROW EXCLUSIVE MODE", conn, tx))
+            await lockCmd.ExecuteNonQueryAsync();
+        await using (var numCmd = new Npgsql.NpgsqlCommand(@"
+                SELECT CASE WHEN EXISTS (SELECT 1 FROM cte WHERE empresa_id = @e AND serie = @s AND numero = @n)
+                            THEN (SELECT COALESCE(MAX(numero), 0) + 1 FROM cte WHERE empresa_id = @e AND serie = @s) ELSE @n END", conn, tx))
+        {
+            numCmd.Parameters.AddWithValue("@e", c.EmpresaId);
+            numCmd.Parameters.AddWithValue("@s", c.Serie);
+            numCmd.Parameters.AddWithValue("@n", c.Numero);
+            c.Numero = Convert.ToInt32(await numCmd.ExecuteScalarAsync());
+        }
         await using var cmd = new Npgsql.NpgsqlCommand(@"
                 INSERT INTO cte (id, empresa_id, numero, serie, tipo_cte, cfop, natureza_operacao,
                     data_emissao, tipo_emissao, modal, tipo_servico,
@@ -187,10 +204,11 @@ public class CteRepository : ICteRepository
                     @rn, @pv, @uv, @ren, @tcar, @trod,
                     @mn, @mc,
                     @cha, @sta, @obs, @inf,
-                    @cr, @up, @crp, @alp)", conn);
+                    @cr, @up, @crp, @alp)", conn, tx);
 
         BindParams(cmd, c);
         await cmd.ExecuteNonQueryAsync();
+        await tx.CommitAsync();
     }
 
     public async Task Atualizar(ConhecimentoTransporte c)

@@ -128,8 +128,8 @@ public class NfseRepository : INfseRepository
         await using var conn = new NpgsqlConnection(_cs);
         await conn.OpenAsync();
         // The next number is MAX+1 within the company and series, and it starts at 1 when none
-        // exist. Nothing reserves it, so two callers reading before either inserts get the same
-        // number. Cancelled rows still count toward MAX, so their numbers are never reused.
+        // exist. Nothing reserves it here; Inserir replaces it when another invoice took it first.
+        // Cancelled rows still count toward MAX, so their numbers are never reused.
         await using var cmd = new NpgsqlCommand(
             "SELECT COALESCE(MAX(numero),0)+1 FROM nfse WHERE empresa_id=@eid AND serie=@serie", conn);
         cmd.Parameters.AddWithValue("@eid", empresaId);
@@ -152,13 +152,37 @@ public class NfseRepository : INfseRepository
 
     // ── Escrita ───────────────────────────────────────────────────────────────
 
+    /// <summary>
+    /// A number or DPS number already stored by another invoice of the company is replaced by the
+    /// next free one, so invoices opened at the same time do not share a number.
+    /// </summary>
     public async Task Inserir(NotaFiscalServico n)
     {
         await using var conn = new NpgsqlConnection(_cs);
         await conn.OpenAsync();
-        await using var cmd = new NpgsqlCommand(SqlInsert(), conn);
+        await using var tx = await conn.BeginTransactionAsync();
+        // Concurrent inserts wait on this lock, so each one sees the numbers stored before it.
+        await using (var lockCmd = new NpgsqlCommand("LOCK TABLE nfse IN SHARE ROW EXCLUSIVE MODE", conn, tx))
+            await lockCmd.ExecuteNonQueryAsync();
+        await using (var numCmd = new NpgsqlCommand(@"
+                SELECT CASE WHEN EXISTS (SELECT 1 FROM nfse WHERE empresa_id=@eid AND serie=@serie AND numero=@numero)
+                            THEN (SELECT COALESCE(MAX(numero),0)+1 FROM nfse WHERE empresa_id=@eid AND serie=@serie) ELSE @numero END,
+                       CASE WHEN EXISTS (SELECT 1 FROM nfse WHERE empresa_id=@eid AND numero_dps=@numeroDps)
+                            THEN (SELECT COALESCE(MAX(numero_dps),0)+1 FROM nfse WHERE empresa_id=@eid) ELSE @numeroDps END", conn, tx))
+        {
+            numCmd.Parameters.AddWithValue("@eid", n.EmpresaId);
+            numCmd.Parameters.AddWithValue("@serie", n.Serie);
+            numCmd.Parameters.AddWithValue("@numero", n.Numero);
+            numCmd.Parameters.AddWithValue("@numeroDps", n.NumeroDps);
+            await using var r = await numCmd.ExecuteReaderAsync();
+            await r.ReadAsync();
+            n.Numero = r.GetInt32(0);
+            n.NumeroDps = r.GetInt64(1);
+        }
+        await using var cmd = new NpgsqlCommand(SqlInsert(), conn, tx);
         AddParams(cmd, n);
         await cmd.ExecuteNonQueryAsync();
+        await tx.CommitAsync();
     }
 
     /// <summary>
