@@ -58,6 +58,9 @@ public class CteTests(ErpFixture erp)
         // O XML autorizado é o cteProc: o CT-e assinado e o protCTe.
         var proc = XElement.Parse(autorizado.XmlAutorizado);
         Assert.Equal(new[] { "cteProc", "CTe", "protCTe" }, new[] { proc }.Concat(proc.Elements()).Select(e => e.Name.LocalName));
+        var carga = proc.Descendants().Single(e => e.Name.LocalName == "infCarga");
+        Assert.Equal(new[] { "vCarga", "proPred", "infQ" }, carga.Elements().Select(e => e.Name.LocalName));
+        Assert.Equal("SOJA EM GRAOS", carga.Elements().Single(e => e.Name.LocalName == "proPred").Value);
         Assert.Equal("100", (await Servico.ConsultarAsync(autorizado.ChaveAcesso, empresa)).CodigoStatus);
 
         var c = await Servico.CancelarAsync(autorizado.ChaveAcesso, autorizado.Protocolo, "Carga não foi embarcada", empresa);
@@ -109,7 +112,7 @@ public class CteTests(ErpFixture erp)
         var clientes = (await erp.Obter<IClienteRepository>().ListarPorEmpresa(empresa.Id)).ToList();
         var cte = new ConhecimentoTransporte
         {
-            EmpresaId = empresa.Id, CriadoPor = "teste", ValorPrestacao = 350m, ValorReceber = 350m, ValorCarga = 1000m,
+            EmpresaId = empresa.Id, CriadoPor = "teste", ValorPrestacao = 350m, ValorReceber = 350m, ValorCarga = 1000m, TipoCarga = "SOJA EM GRAOS",
             MunicipioIniCodigo = "3557105", MunicipioIniNome = "Votuporanga", UfIni = "SP",
             MunicipioFimCodigo = "3550308", MunicipioFimNome = "São Paulo", UfFim = "SP", Cfop = "5351",
         };

@@ -407,16 +407,14 @@ public static class CteXmlBuilder
         xml.WriteStartElement("infCarga", NS_CTE);
         // The cargo value falls back to the service value when it is zero.
         W(xml, "vCarga",  Fmt(cte.ValorCarga > 0 ? cte.ValorCarga : cte.ValorPrestacao));
-        W(xml, "proPeso", Fmt3(cte.PesoBruto));
-        W(xml, "cUnid",   cte.UnidadeMedida);
+        // The cargo type typed on the form is the predominant product.
+        W(xml, "proPred", cte.TipoCarga);
         xml.WriteStartElement("infQ", NS_CTE);
         W(xml, "cUnid",   cte.UnidadeMedida);
         // Unit "01" maps to "PESO BRUTO", "02" to "TON", and any other code to "M3".
         W(xml, "tpMed",   cte.UnidadeMedida == "01" ? "PESO BRUTO" : cte.UnidadeMedida == "02" ? "TON" : "M3");
         W(xml, "qCarga",  Fmt3(cte.PesoBruto));
         xml.WriteEndElement();
-        if (!string.IsNullOrWhiteSpace(cte.TipoCarga))
-            W(xml, "tpCarga", cte.TipoCarga);
         xml.WriteEndElement(); // infCarga
 
         // infDoc
