@@ -59,6 +59,12 @@ public class CteService : ICteService
                   "https://cte-homologacao.svrs.rs.gov.br/ws/CTeRecepcaoEvento/CTeRecepcaoEvento4.asmx"),
         ["MG"] = ("https://cte.fazenda.mg.gov.br/cte/services/CTeRecepcaoEvento4",
                   "https://hnfe.fazenda.mg.gov.br/cte/services/CTeRecepcaoEvento4"),
+        ["MT"] = ("https://cte.sefaz.mt.gov.br/ctews2/services/CTeRecepcaoEvento4",
+                  "https://homologacao.sefaz.mt.gov.br/ctews2/services/CTeRecepcaoEvento4"),
+        ["MS"] = ("https://cte.fazenda.ms.gov.br/ws/CTeRecepcaoEvento4",
+                  "https://homologacao.cte.fazenda.ms.gov.br/ws/CTeRecepcaoEvento4"),
+        ["PR"] = ("https://cte.fazenda.pr.gov.br/cte/CTeRecepcaoEvento4",
+                  "https://homologacao.cte.fazenda.pr.gov.br/cte/CTeRecepcaoEvento4"),
     };
 
     private static readonly Dictionary<string, (string Prod, string Hom)> _consulta = new()
@@ -69,6 +75,12 @@ public class CteService : ICteService
                   "https://cte-homologacao.svrs.rs.gov.br/ws/CTeConsulta/CteConsulta4.asmx"),
         ["MG"] = ("https://cte.fazenda.mg.gov.br/cte/services/CteConsulta4",
                   "https://hnfe.fazenda.mg.gov.br/cte/services/CteConsulta4"),
+        ["MT"] = ("https://cte.sefaz.mt.gov.br/ctews2/services/CteConsulta4",
+                  "https://homologacao.sefaz.mt.gov.br/ctews2/services/CteConsulta4"),
+        ["MS"] = ("https://cte.fazenda.ms.gov.br/ws/CteConsulta4",
+                  "https://homologacao.cte.fazenda.ms.gov.br/ws/CteConsulta4"),
+        ["PR"] = ("https://cte.fazenda.pr.gov.br/cte/CteConsulta4",
+                  "https://homologacao.cte.fazenda.pr.gov.br/cte/CteConsulta4"),
     };
 
     private static string GetUrl(Dictionary<string, (string Prod, string Hom)> dic,
