@@ -348,12 +348,11 @@ namespace ERP.Virtual.Services.Estoque
                         UsuarioNome = usuario,
                     };
 
-                    // O repo de estoque não recebe a transação da UoW: o movimento é gravado fora dela,
-                    // e uma falha posterior é registrada no log como falha parcial.
-                    await _estoqueRepo.ProcessarMovimento(mov);
+                    // O movimento é gravado na transação da UoW: uma falha posterior desfaz também
+                    // os movimentos, e o ajuste pode ser repetido.
+                    await _estoqueRepo.ProcessarMovimento(mov, uow.Connection, uow.Transaction);
                     // Counted before linking so that, if anything after this point throws, the
-                    // error log reports how many stock movements were already written outside the
-                    // unit of work.
+                    // error log reports how many stock movements were rolled back.
                     movsGerados++;
 
                     // Liga o movimento ao item do inventário (preserva rastreabilidade)
@@ -370,10 +369,9 @@ namespace ERP.Virtual.Services.Estoque
             catch (Exception ex)
             {
                 await uow.RollbackAsync();
-                // Rolling back here undoes only the links, status and totals; movements written by
-                // ProcessarMovimento stay, so the log gives the document type and id needed to
-                // find them.
-                _logger.LogError(ex, "FALHA ao ajustar inventário {Id} após gerar {N} movimentos. Os movimentos JÁ COMMITADOS no estoque podem precisar de estorno manual. Verifique estoque_movimentos com documento_tipo='IN' e documento_id='{Id}'.", inventarioId, movsGerados, inventarioId);
+                // Rolling back here undoes the movements together with the links, status and
+                // totals.
+                _logger.LogError(ex, "FALHA ao ajustar inventário {Id}; os {N} movimentos gerados foram desfeitos.", inventarioId, movsGerados);
                 throw;
             }
         }
