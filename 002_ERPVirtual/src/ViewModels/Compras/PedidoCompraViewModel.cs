@@ -743,8 +743,8 @@ public class PedidoCompraViewModel : BaseViewModel
             // recorded.
             if (!armazens.Any()) return;
 
-            // ToDictionary throws if two active warehouses share a Codigo. The catch below turns
-            // that into an error message, and no movement is posted.
+            // ToDictionary throws if two active warehouses share a Codigo. The catch below passes
+            // that on as an error, no movement is posted and the order is not received.
             var armazemPorCodigo = armazens.ToDictionary(a => a.Codigo, a => a);
 
             // Armazém padrão (o primeiro ativo)
@@ -791,7 +791,7 @@ public class PedidoCompraViewModel : BaseViewModel
         }
         catch (Exception ex)
         {
-            MessageService.ShowError($"Erro na entrada de estoque: {ex.Message}");
+            throw new InvalidOperationException($"Erro na entrada de estoque: {ex.Message}", ex);
         }
     }
 
@@ -893,7 +893,10 @@ public class PedidoCompraViewModel : BaseViewModel
         }
         catch (Exception ex)
         {
-            MessageService.ShowError($"Erro ao gerar conta a pagar: {ex.Message}");
+            // The stock entered for this receipt is reversed, so the order stays approved and
+            // can be received again.
+            await ReverterEntradaEstoque(pedido, usuario);
+            throw new InvalidOperationException($"Erro ao gerar conta a pagar: {ex.Message}", ex);
         }
     }
 
