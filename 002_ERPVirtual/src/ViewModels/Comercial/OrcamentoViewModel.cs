@@ -950,10 +950,17 @@ public class OrcamentoViewModel : BaseViewModel
             orc.Status = "perdido";
             // In edit mode the whole form object is saved, so field changes not yet saved go to
             // the database along with the loss. Otherwise only the status and reason are written.
+            bool sucesso;
             if (IsEdicao && OrcamentoAtual != null)
-                await _orcamentoRepo.Atualizar(OrcamentoAtual);
+                sucesso = await _orcamentoRepo.Atualizar(OrcamentoAtual);
             else
-                await _orcamentoRepo.AlterarStatus(orc.Id, "perdido", motivo, App.UsuarioLogado?.Nome);
+                sucesso = await _orcamentoRepo.AlterarStatus(orc.Id, "perdido", motivo, App.UsuarioLogado?.Nome);
+            // A loss that was not stored leaves the linked order as it is.
+            if (!sucesso)
+            {
+                MessageService.ShowError("Erro ao registrar a perda do orçamento.", "Erro");
+                return;
+            }
 
             // Cancela o pedido vinculado em aberto (se houver)
             if (pedidoVinculado != null && pedidoVinculado.Status == "aberto" && pedidoVendaRepo != null)
@@ -1069,9 +1076,11 @@ public class OrcamentoViewModel : BaseViewModel
             }
             novoOrc.RecalcularTotais();
 
-            // The insert result is not checked. The success message shows even if the repository
-            // returns false.
-            await _orcamentoRepo.Inserir(novoOrc);
+            if (!await _orcamentoRepo.Inserir(novoOrc))
+            {
+                MessageService.ShowError("Erro ao criar a nova revisão do orçamento.", "Erro");
+                return;
+            }
 
             MessageService.ShowSuccess(
                 $"Revisão {novoOrc.Revisao:D2} criada como Orçamento {novoOrc.NumeroFormatado}.",
