@@ -250,17 +250,17 @@ public class PlanoContasViewModel : BaseViewModel
             return;
         }
 
-        // Verifica duplicidade de código
-        if (await _planoContaRepo.CodigoExiste(EmpresaAtualId, FormCodigo.Trim(), _idEmEdicao).ConfigureAwait(false))
-        {
-            // The code is compared trimmed; the message shows it as typed.
-            MessageService.ShowWarning(
-                $"Já existe uma conta com o código '{FormCodigo}' nesta empresa.", "Aviso");
-            return;
-        }
-
         try
         {
+            // Verifica duplicidade de código
+            if (await _planoContaRepo.CodigoExiste(EmpresaAtualId, FormCodigo.Trim(), _idEmEdicao).ConfigureAwait(false))
+            {
+                // The code is compared trimmed; the message shows it as typed.
+                MessageService.ShowWarning(
+                    $"Já existe uma conta com o código '{FormCodigo}' nesta empresa.", "Aviso");
+                return;
+            }
+
             IsLoading = true;
 
             // Calcula nível pelo código
