@@ -591,11 +591,9 @@ namespace ERP.Virtual.ViewModels.Cadastros
                     UsuarioAtual.IsOwner = usuarioOriginal.IsOwner;
                     UsuarioAtual.PerfilId = usuarioOriginal.PerfilId;
                     UsuarioAtual.Status = usuarioOriginal.Status;
-                    // This assignment goes through the PerfilSelecionado setter, which writes
-                    // PerfilId back onto UsuarioAtual. Later in the save, PerfilId is taken from
-                    // PerfilSelecionado again, so an inactive profile missing from
-                    // PerfisDisponiveis ends up as null.
-                    PerfilSelecionado = PerfisDisponiveis.FirstOrDefault(p => p.Id == usuarioOriginal.PerfilId);
+                    // Bypasses the PerfilSelecionado setter, so an inactive profile missing from
+                    // PerfisDisponiveis keeps the reloaded PerfilId.
+                    SincronizarPerfilSelecionado();
                 }
             }
 
@@ -626,8 +624,9 @@ namespace ERP.Virtual.ViewModels.Cadastros
                 // Atualiza o status baseado no IsAtivo
                 UsuarioAtual!.Status = UsuarioAtual.IsAtivo ? "ativo" : "inativo";
 
-                // Sincroniza o PerfilId com o perfil selecionado no combobox
-                UsuarioAtual.PerfilId = PerfilSelecionado?.Id;
+                // Sincroniza o PerfilId com o perfil selecionado no combobox; sem seleção, o
+                // PerfilId fica como está (o setter já o limpa quando o usuário esvazia o combo).
+                if (PerfilSelecionado != null) UsuarioAtual.PerfilId = PerfilSelecionado.Id;
 
                 if (IsIncluindo)
                 {
