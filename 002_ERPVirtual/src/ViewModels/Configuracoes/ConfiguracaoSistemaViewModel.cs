@@ -581,10 +581,13 @@ public class ConfiguracaoSistemaViewModel : BaseViewModel
 
         try
         {
-            // Aplica a pasta informada no campo para testar o acesso
+            // Aplica a pasta informada no campo só durante o teste; a raiz em uso volta em seguida
+            // e muda apenas ao salvar.
+            var raizEmUso = ERP.Virtual.Helpers.AppFolders.Raiz;
             ERP.Virtual.Helpers.AppFolders.DefinirRaiz(PastaArquivosBase);
             // A null result means the root was reached. Any text is the reason it was not.
             var erro = ERP.Virtual.Helpers.AppFolders.TestarAcessoRaiz();
+            ERP.Virtual.Helpers.AppFolders.DefinirRaiz(raizEmUso);
 
             if (erro == null)
             {
