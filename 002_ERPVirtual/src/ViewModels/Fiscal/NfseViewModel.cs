@@ -85,8 +85,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
         public DateTime DataFim { get => _dataFim; set { if (SetProperty(ref _dataFim, value)) _ = CarregarAsync(); } }
 
         /// <summary>
-        /// The null key means "no status filter" and lines up with the null checks in the filter
-        /// and in the reload.
+        /// The null key means "no status filter" and lines up with the null check in the filter.
         /// </summary>
         public static List<KeyValuePair<string?, string>> StatusFiltro => new()
         {
@@ -253,7 +252,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
                 var empresaId = App.UsuarioLogado?.EmpresaId ?? Guid.Empty;
                 var lista = await _nfseRepo.ListarPorEmpresa(
                     empresaId,
-                    status: _filtroStatus,
+                    status: null,
                     dataInicio: _dataInicio,
                     dataFim: _dataFim
                 );
@@ -310,8 +309,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
                     (n.NumeroFormatado.Contains(search)));
             }
 
-            // The repository query already received _filtroStatus, so this pass only matters when
-            // the status changes between reloads.
+            // Every status of the period is loaded, so changing the status only filters here.
             if (!string.IsNullOrWhiteSpace(FiltroStatus))
                 filtrado = filtrado.Where(n => n.Status == FiltroStatus);
 
