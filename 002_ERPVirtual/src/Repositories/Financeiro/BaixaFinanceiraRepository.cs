@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Threading.Tasks;
 using Dapper;
 using ERP.Virtual.Data;
@@ -32,9 +33,10 @@ namespace ERP.Virtual.Repositories.Financeiro
                 new { TituloId = tituloId });
         }
 
-        public async Task Inserir(BaixaFinanceira b)
+        public async Task Inserir(BaixaFinanceira b, IDbConnection? conn = null, IDbTransaction? tx = null)
         {
-            using var conn = _dbFactory.CreateConnection();
+            using var conexaoPropria = conn == null ? _dbFactory.CreateConnection() : null;
+            conn ??= conexaoPropria!;
             // The total is recalculated from the entry's parts before insert, so any ValorTotal
             // set by the caller is overwritten.
             b.CalcularTotal();
@@ -51,11 +53,11 @@ namespace ERP.Virtual.Repositories.Financeiro
                     b.Id, b.EmpresaId, b.TipoTitulo, b.TituloId, b.BancoId,
                     b.DataBaixa, b.ValorBaixa, b.ValorJuros, b.ValorMulta, b.ValorDesconto, b.ValorAcrescimo, b.ValorTotal,
                     b.TipoBaixa, b.FormaPagamento, b.Documento, b.Historico, b.UsuarioNome
-                });
+                }, tx);
             // Numero is not sent in the insert; it is read back afterwards so the object carries
             // the number the database assigned.
             b.Numero = await conn.ExecuteScalarAsync<int>(
-                "SELECT numero FROM baixas_financeiras WHERE id = @Id", new { b.Id });
+                "SELECT numero FROM baixas_financeiras WHERE id = @Id", new { b.Id }, tx);
         }
 
         /// <summary>

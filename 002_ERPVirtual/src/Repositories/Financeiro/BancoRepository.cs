@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Threading.Tasks;
 using Dapper;
 using ERP.Virtual.Data;
@@ -109,12 +110,13 @@ namespace ERP.Virtual.Repositories.Financeiro
         /// instead of overwriting each other; pass a negative value to debit, e.g. 1000.00 with
         /// -250.00 leaves 750.00. The balance date becomes the database's current date.
         /// </summary>
-        public async Task AtualizarSaldo(Guid bancoId, decimal valor)
+        public async Task AtualizarSaldo(Guid bancoId, decimal valor, IDbConnection? conn = null, IDbTransaction? tx = null)
         {
-            using var conn = _dbFactory.CreateConnection();
+            using var conexaoPropria = conn == null ? _dbFactory.CreateConnection() : null;
+            conn ??= conexaoPropria!;
             await conn.ExecuteAsync(
                 "UPDATE bancos SET saldo_atual = saldo_atual + @Valor, data_saldo = CURRENT_DATE, updated_at = NOW() WHERE id = @Id",
-                new { Id = bancoId, Valor = valor });
+                new { Id = bancoId, Valor = valor }, tx);
         }
     }
 }

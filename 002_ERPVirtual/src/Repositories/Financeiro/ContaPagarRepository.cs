@@ -1,3 +1,4 @@
+using System.Data;
 using Dapper;
 using ERP.Virtual.Data;
 using ERP.Virtual.Models.Financeiro;
@@ -155,9 +156,10 @@ public class ContaPagarRepository : IContaPagarRepository
                 cp.AlteradoPor });
     }
 
-    public async Task AtualizarBaixa(Guid id, decimal valorPago, string status, DateTime? dataPagamento)
+    public async Task AtualizarBaixa(Guid id, decimal valorPago, string status, DateTime? dataPagamento, IDbConnection? conn = null, IDbTransaction? tx = null)
     {
-        using var conn = _dbFactory.CreateConnection();
+        using var conexaoPropria = conn == null ? _dbFactory.CreateConnection() : null;
+        conn ??= conexaoPropria!;
         // The balance is recomputed from the stored amounts, not taken from the caller: saldo =
         // original + juros + multa + acrescimo - desconto - abatimento - pago. Example: 1000 + 20
         // + 10 + 0 - 50 - 0 - 500 gives 480. valorPago replaces the stored paid amount rather than
@@ -166,7 +168,7 @@ public class ContaPagarRepository : IContaPagarRepository
                 valor_pago = @ValorPago, saldo = valor_original + valor_juros + valor_multa + valor_acrescimo - valor_desconto - valor_abatimento - @ValorPago,
                 status = @Status, data_pagamento = @DataPagamento, updated_at = NOW()
                 WHERE id = @Id",
-            new { Id = id, ValorPago = valorPago, Status = status, DataPagamento = dataPagamento });
+            new { Id = id, ValorPago = valorPago, Status = status, DataPagamento = dataPagamento }, tx);
     }
 
     /// <summary>

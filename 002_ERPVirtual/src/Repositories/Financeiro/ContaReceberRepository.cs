@@ -1,3 +1,4 @@
+using System.Data;
 using Dapper;
 using ERP.Virtual.Data;
 using ERP.Virtual.Models.Financeiro;
@@ -143,14 +144,15 @@ public class ContaReceberRepository : IContaReceberRepository
     /// Overwrites valor_pago with the given total rather than adding to it, so callers pass the
     /// cumulative amount paid. Status is taken as given and not derived from the new saldo.
     /// </summary>
-    public async Task AtualizarBaixa(Guid id, decimal valorPago, string status, DateTime? dataPagamento)
+    public async Task AtualizarBaixa(Guid id, decimal valorPago, string status, DateTime? dataPagamento, IDbConnection? conn = null, IDbTransaction? tx = null)
     {
-        using var conn = _dbFactory.CreateConnection();
+        using var conexaoPropria = conn == null ? _dbFactory.CreateConnection() : null;
+        conn ??= conexaoPropria!;
         await conn.ExecuteAsync(@"UPDATE contas_receber SET
                 valor_pago = @ValorPago, saldo = valor_original + valor_juros + valor_multa + valor_acrescimo - valor_desconto - valor_abatimento - @ValorPago,
                 status = @Status, data_pagamento = @DataPagamento, updated_at = NOW()
                 WHERE id = @Id",
-            new { Id = id, ValorPago = valorPago, Status = status, DataPagamento = dataPagamento });
+            new { Id = id, ValorPago = valorPago, Status = status, DataPagamento = dataPagamento }, tx);
     }
 
     public async Task AlterarStatus(Guid id, string status, string? motivo, string usuario)

@@ -1,3 +1,4 @@
+using System.Data;
 using ERP.Virtual.Models.Financeiro;
 
 namespace ERP.Virtual.Repositories.Financeiro;
@@ -8,7 +9,10 @@ namespace ERP.Virtual.Repositories.Financeiro;
 public interface IBaixaFinanceiraRepository
 {
     Task<IEnumerable<BaixaFinanceira>> ListarPorTitulo(Guid tituloId);
-    Task Inserir(BaixaFinanceira baixa);
+    /// <summary>
+    /// With conn and tx the insert joins the caller's transaction.
+    /// </summary>
+    Task Inserir(BaixaFinanceira baixa, IDbConnection? conn = null, IDbTransaction? tx = null);
     /// <summary>
     /// Reverses a payment with a reason and user instead of deleting it, so the history is kept.
     /// </summary>

@@ -1,3 +1,4 @@
+using System.Data;
 using ERP.Virtual.Models.Financeiro;
 
 namespace ERP.Virtual.Repositories.Financeiro;
@@ -18,6 +19,7 @@ public interface IBancoRepository
     Task Excluir(Guid id);
     /// <summary>
     /// valor is applied to the current balance as a change, so use a negative value for debits.
+    /// With conn and tx the update joins the caller's transaction.
     /// </summary>
-    Task AtualizarSaldo(Guid bancoId, decimal valor);
+    Task AtualizarSaldo(Guid bancoId, decimal valor, IDbConnection? conn = null, IDbTransaction? tx = null);
 }

@@ -1,3 +1,4 @@
+using System.Data;
 using ERP.Virtual.Models.Financeiro;
 
 namespace ERP.Virtual.Repositories.Financeiro;
@@ -20,9 +21,10 @@ public interface IContaPagarRepository
     Task Atualizar(ContaPagar cp);
     /// <summary>
     /// Sets the paid amount, status and payment date together so they stay consistent;
-    /// dataPagamento may be null when a payment is reversed.
+    /// dataPagamento may be null when a payment is reversed. With conn and tx the update joins the
+    /// caller's transaction.
     /// </summary>
-    Task AtualizarBaixa(Guid id, decimal valorPago, string status, DateTime? dataPagamento);
+    Task AtualizarBaixa(Guid id, decimal valorPago, string status, DateTime? dataPagamento, IDbConnection? conn = null, IDbTransaction? tx = null);
     /// <summary>
     /// Status changes require a reason and user for auditing.
     /// </summary>

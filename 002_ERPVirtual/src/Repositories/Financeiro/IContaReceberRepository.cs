@@ -1,3 +1,4 @@
+using System.Data;
 using ERP.Virtual.Models.Financeiro;
 
 namespace ERP.Virtual.Repositories.Financeiro;
@@ -16,9 +17,10 @@ public interface IContaReceberRepository
     Task Inserir(ContaReceber cr);
     Task Atualizar(ContaReceber cr);
     /// <summary>
-    /// Paid amount, status and payment date are written in one call so they never disagree.
+    /// Paid amount, status and payment date are written in one call so they never disagree. With
+    /// conn and tx the update joins the caller's transaction.
     /// </summary>
-    Task AtualizarBaixa(Guid id, decimal valorPago, string status, DateTime? dataPagamento);
+    Task AtualizarBaixa(Guid id, decimal valorPago, string status, DateTime? dataPagamento, IDbConnection? conn = null, IDbTransaction? tx = null);
     Task AlterarStatus(Guid id, string status, string motivo, string usuario);
     /// <summary>
     /// Aggregated totals for the company, used for the financial summary.

@@ -1,3 +1,4 @@
+using System.Data;
 using ERP.Virtual.Models.Financeiro;
 
 namespace ERP.Virtual.Repositories.Financeiro;
@@ -21,9 +22,10 @@ public interface IMovimentacaoBancariaRepository
         DateTime? dataInicio = null,
         DateTime? dataFim = null);
     /// <summary>
-    /// Inserts with no duplicate check; use InserirLote or ExisteDocumento for imports.
+    /// Inserts with no duplicate check; use InserirLote or ExisteDocumento for imports. With conn
+    /// and tx the insert joins the caller's transaction.
     /// </summary>
-    Task Inserir(MovimentacaoBancaria mov);
+    Task Inserir(MovimentacaoBancaria mov, IDbConnection? conn = null, IDbTransaction? tx = null);
 
     /// <summary>
     /// Insere em lote. Pula duplicadas (banco+documento+data).

@@ -1,3 +1,4 @@
+using System.Data;
 using Dapper;
 using ERP.Virtual.Data;
 using ERP.Virtual.Models.Financeiro;
@@ -68,9 +69,10 @@ public class MovimentacaoBancariaRepository : IMovimentacaoBancariaRepository
             new { EmpresaId = empresaId, DataInicio = dataInicio, DataFim = dataFim });
     }
 
-    public async Task Inserir(MovimentacaoBancaria m)
+    public async Task Inserir(MovimentacaoBancaria m, IDbConnection? conn = null, IDbTransaction? tx = null)
     {
-        using var conn = _dbFactory.CreateConnection();
+        using var conexaoPropria = conn == null ? _dbFactory.CreateConnection() : null;
+        conn ??= conexaoPropria!;
         // numero is not in the column list, so its value comes from the database on insert.
         await conn.ExecuteAsync(@"INSERT INTO movimentacao_bancaria
                 (id, empresa_id, banco_id, data_movimento, tipo, valor,
@@ -87,11 +89,11 @@ public class MovimentacaoBancariaRepository : IMovimentacaoBancariaRepository
                 m.NaturezaId, m.NaturezaCodigo, m.Origem,
                 m.ContaReceberId, m.ContaPagarId, m.BaixaId, m.BancoDestinoId,
                 m.Conciliado, m.Documento, m.Historico, m.Observacoes, m.UsuarioNome
-            });
+            }, tx);
         // Reads back the numero the database assigned so the caller's object carries it after the
         // call.
         m.Numero = await conn.ExecuteScalarAsync<int>(
-            "SELECT numero FROM movimentacao_bancaria WHERE id = @Id", new { m.Id });
+            "SELECT numero FROM movimentacao_bancaria WHERE id = @Id", new { m.Id }, tx);
     }
 
     public async Task Conciliar(Guid id, DateTime dataConciliacao)

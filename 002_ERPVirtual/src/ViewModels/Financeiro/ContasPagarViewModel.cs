@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using ERP.Virtual.Data;
 using ERP.Virtual.Helpers;
 using ERP.Virtual.Models.Financeiro;
 using ERP.Virtual.Repositories.Cadastros;
@@ -337,15 +338,18 @@ namespace ERP.Virtual.ViewModels.Financeiro
             var novoStatus = novoSaldo <= 0.01m ? "baixado" : "baixado_parcial";
 
             // Nothing before this line writes to the database, so a rejected input leaves no
-            // partial baixa behind. The four writes that follow are separate repository calls,
-            // each awaited before the next starts.
+            // partial baixa behind. The four writes that follow share one transaction, so a failure
+            // in any of them leaves none behind.
             await ExecuteAsync(async () =>
             {
+                await using var uow = App.GetService<IUnitOfWorkFactory>().Create();
+                await uow.BeginAsync();
+
                 // 1. Gravar baixa
-                await _baixaRepo.Inserir(BaixaAtual);
+                await _baixaRepo.Inserir(BaixaAtual, uow.Connection, uow.Transaction);
 
                 // 2. Atualizar título
-                await _cpRepo.AtualizarBaixa(TituloSelecionado.Id, novoValorPago, novoStatus, novoStatus == "baixado" ? DateTime.Today : null);
+                await _cpRepo.AtualizarBaixa(TituloSelecionado.Id, novoValorPago, novoStatus, novoStatus == "baixado" ? DateTime.Today : null, uow.Connection, uow.Transaction);
 
                 // 3. Movimento bancário (D)
                 var mov = new MovimentacaoBancaria
@@ -364,10 +368,11 @@ namespace ERP.Virtual.ViewModels.Financeiro
                 };
                 // The bank movement and the balance change below use ValorTotal, not ValorBaixa,
                 // while the title's paid amount above uses ValorBaixa.
-                await _movBancRepo.Inserir(mov);
+                await _movBancRepo.Inserir(mov, uow.Connection, uow.Transaction);
 
                 // 4. Atualizar saldo banco
-                await _bancoRepo.AtualizarSaldo(BancoSelecionadoBaixa.Id, -BaixaAtual.ValorTotal);
+                await _bancoRepo.AtualizarSaldo(BancoSelecionadoBaixa.Id, -BaixaAtual.ValorTotal, uow.Connection, uow.Transaction);
+                await uow.CommitAsync();
 
                 RunOnUI(() =>
                 {

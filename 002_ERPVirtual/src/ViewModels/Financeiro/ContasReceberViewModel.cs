@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
+using ERP.Virtual.Data;
 using ERP.Virtual.Helpers;
 using ERP.Virtual.Models.Financeiro;
 using ERP.Virtual.Repositories.Financeiro;
@@ -332,13 +333,15 @@ public class ContasReceberViewModel : BaseViewModel
 
         await ExecuteAsync(async () =>
         {
-            // These writes run in sequence with no shared transaction in this method; if a later
-            // step throws, the earlier records have already been saved.
-            await _baixaRepo.Inserir(BaixaAtual);
+            // These writes share one transaction; if a later step throws, the earlier ones are
+            // rolled back with it.
+            await using var uow = App.GetService<IUnitOfWorkFactory>().Create();
+            await uow.BeginAsync();
+            await _baixaRepo.Inserir(BaixaAtual, uow.Connection, uow.Transaction);
 
             // The settlement date is only set when the bill becomes fully paid; a partial payment
             // passes null.
-            await _crRepo.AtualizarBaixa(TituloSelecionado.Id, novoValorPago, novoStatus, novoStatus == "baixado" ? DateTime.Today : null);
+            await _crRepo.AtualizarBaixa(TituloSelecionado.Id, novoValorPago, novoStatus, novoStatus == "baixado" ? DateTime.Today : null, uow.Connection, uow.Transaction);
 
             // The bank entry is a credit for the payment total (ValorTotal from CalcularTotal),
             // not the bare ValorBaixa, and it links both the bill and the payment record.
@@ -352,7 +355,8 @@ public class ContasReceberViewModel : BaseViewModel
             };
             // The account balance is increased by the same ValorTotal as the bank entry, so both
             // stay equal.
-            await _movBancRepo.Inserir(mov); await _bancoRepo.AtualizarSaldo(BancoSelecionadoBaixa.Id, BaixaAtual.ValorTotal);
+            await _movBancRepo.Inserir(mov, uow.Connection, uow.Transaction); await _bancoRepo.AtualizarSaldo(BancoSelecionadoBaixa.Id, BaixaAtual.ValorTotal, uow.Connection, uow.Transaction);
+            await uow.CommitAsync();
 
             // The success message is shown before bookkeeping runs, so a bookkeeping failure never
             // hides that the payment was saved.
