@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
+using ERP.Virtual.Data;
 using ERP.Virtual.Helpers;
 using ERP.Virtual.Models.Cadastros;
 using ERP.Virtual.Models.Compras;
@@ -651,9 +652,13 @@ public class PedidoCompraViewModel : BaseViewModel
                 // stock only when it was entered (GeradoEstoque). Open orders are only marked cancelled.
                 if (statusAnterior == "aprovado" || statusAnterior == "recebido_parcial")
                 {
-                    // Reverter entrada de estoque
+                    // Reverter entrada de estoque; if it fails, the order goes back to its
+                    // earlier status so the cancellation can be repeated.
                     if (PedidoSelecionado.GeradoEstoque)
-                        await ReverterEntradaEstoque(PedidoSelecionado, usuario);
+                    {
+                        try { await ReverterEntradaEstoque(PedidoSelecionado, usuario); }
+                        catch { await _pedidoRepo.AlterarStatus(PedidoSelecionado.Id, statusAnterior, null, usuario); throw; }
+                    }
 
                     // Cancelar títulos a pagar (automático)
                     foreach (var titulo in titulosVinculados.Where(t => t.Status == "aberto"))
@@ -809,6 +814,10 @@ public class PedidoCompraViewModel : BaseViewModel
 
             var itens = await _pedidoRepo.ListarItensPorPedido(pedido.Id);
 
+            // All exit movements share one transaction, so a failure reverses none of them.
+            await using var uow = App.GetService<IUnitOfWorkFactory>().Create();
+            await uow.BeginAsync();
+
             // Uses the same item filter and warehouse resolution as ProcessarEntradaEstoque, so
             // each exit movement mirrors the original entry for the same product and warehouse.
             foreach (var item in itens.Where(i => i.StatusItem != "cancelado" && i.Quantidade > 0))
@@ -840,12 +849,13 @@ public class PedidoCompraViewModel : BaseViewModel
                     Observacoes = $"Estorno - Cancelamento PC #{pedido.NumeroFormatado}",
                     UsuarioNome = usuario
                 };
-                await _estoqueRepo.ProcessarMovimento(movimento);
+                await _estoqueRepo.ProcessarMovimento(movimento, uow.Connection, uow.Transaction);
             }
+            await uow.CommitAsync();
         }
         catch (Exception ex)
         {
-            MessageService.ShowError($"Erro no estorno de estoque: {ex.Message}");
+            throw new InvalidOperationException($"Erro no estorno de estoque: {ex.Message}", ex);
         }
     }
 
