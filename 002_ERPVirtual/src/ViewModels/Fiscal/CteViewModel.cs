@@ -135,7 +135,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
             SalvarCommand          = new RelayCommand(async _ => await SalvarAsync(), _ => CteAtual != null);
             VoltarListaCommand     = new RelayCommand(_ => { VoltarLista(); _ = CarregarAsync(); });
             VoltarMenuCommand      = new RelayCommand(_ => VoltarMenu());
-            TransmitirCommand      = new RelayCommand(async _ => await TransmitirAsync(),      _ => CteSelecionado?.Status == "digitacao");
+            TransmitirCommand      = new RelayCommand(async _ => await TransmitirAsync(),      _ => CteSelecionado?.Status is "digitacao" or "rejeitada");
             CancelarCteCommand     = new RelayCommand(async _ => await CancelarCteAsync(),     _ => CteSelecionado?.Status == "autorizada");
             ConsultarStatusCommand = new RelayCommand(async _ => await ConsultarStatusServicoAsync());
             ConsultarSefazCommand  = new RelayCommand(async _ => await ConsultarSefazAsync(), _ => !string.IsNullOrEmpty(CteSelecionado?.ChaveAcesso));
@@ -214,7 +214,7 @@ namespace ERP.Virtual.ViewModels.Fiscal
         private void IniciarAlteracao()
         {
             if (CteSelecionado == null) return;
-            if (CteSelecionado.Status != "digitacao") { MessageService.ShowWarning("Somente CT-es em digitação podem ser alterados.", "Aviso"); return; }
+            if (CteSelecionado.Status is not ("digitacao" or "rejeitada")) { MessageService.ShowWarning("Somente CT-es em digitação ou rejeitados podem ser alterados.", "Aviso"); return; }
             // CteAtual is the same instance as the list item, so edits show in the list at once
             // even before saving; Voltar reloads the list so unsaved edits are discarded.
             CteAtual = CteSelecionado;
@@ -362,9 +362,8 @@ namespace ERP.Virtual.ViewModels.Fiscal
                 }
                 else
                 {
-                    // The rejection message is stored with the status so it can be seen later; the
-                    // record stays out of "digitacao", so Transmitir is disabled until its status
-                    // changes.
+                    // The rejection message is stored with the status so it can be seen later; a
+                    // rejected CT-e can be corrected and transmitted again.
                     await _cteRepo.AlterarStatus(CteSelecionado.Id, "rejeitada", null, null, resultado.Mensagem, App.UsuarioLogado?.Login);
                     MessageService.ShowError("CT-e rejeitado [" + resultado.CodigoStatus + "]:\n" + resultado.Mensagem, "Erro");
                 }
