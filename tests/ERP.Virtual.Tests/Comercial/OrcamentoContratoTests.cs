@@ -98,6 +98,8 @@ public class OrcamentoContratoTests(ErpFixture erp)
         orc.Itens[0].AliquotaIpi = 0m;
         orc.Itens[0].Quantidade = 1;
         Assert.Equal((0m, 105m), (orc.Itens[0].ValorIpi, orc.ValorTotal));
+        // O pedido montado pelo próprio orçamento leva o ICMS-ST do cabeçalho.
+        Assert.Equal(105m, orc.ConverterParaPedido(1, "teste").ValorTotal);
 
         // Um item gravado é alterado no lugar.
         var salvo = await Novo();

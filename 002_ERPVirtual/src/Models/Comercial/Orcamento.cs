@@ -691,6 +691,7 @@ namespace ERP.Virtual.Models.Comercial
                 ValorFrete = ValorFrete,
                 ValorSeguro = ValorSeguro,
                 ValorOutras = ValorOutras,
+                ValorIcmsSt = ValorIcmsSt,
                 Status = "aberto",
                 Observacao = $"Gerado a partir do Orçamento #{NumeroFormatado} Rev.{Revisao:00}",
                 ObservacaoInterna = ObservacaoInterna,
