@@ -49,13 +49,15 @@ public class RotaOtimizacaoService : IRotaOtimizacaoService
 
     /// <summary>
     /// Nearest next stop from the base, then 2-opt reversals while they shorten the round trip.
-    /// Stops are placed by their own Latitude/Longitude. Sequencia, DistanciaAnteriorKm and
+    /// Stops are placed by their own Latitude/Longitude; stops without location (0, 0) go last,
+    /// in their given order, with no distance or time. Sequencia, DistanciaAnteriorKm and
     /// TempoAnteriorMin are rewritten in the new order; the first stop is measured from the base.
     /// </summary>
     public List<EntregaItem> OtimizarRota(List<EntregaItem> entregas)
     {
         // Vizinho mais próximo
-        var restantes = new List<EntregaItem>(entregas);
+        var semLocalizacao = entregas.Where(SemLocalizacao).ToList();
+        var restantes = entregas.Except(semLocalizacao).ToList();
         var rota = new List<EntregaItem>();
         double lat = _base.Latitude, lon = _base.Longitude;
         while (restantes.Count > 0)
@@ -84,11 +86,13 @@ public class RotaOtimizacaoService : IRotaOtimizacaoService
                 }
         }
 
+        rota.AddRange(semLocalizacao);
         (lat, lon) = (_base.Latitude, _base.Longitude);
         for (int i = 0; i < rota.Count; i++)
         {
             var entrega = rota[i];
             entrega.Sequencia = i + 1;
+            if (SemLocalizacao(entrega)) { entrega.DistanciaAnteriorKm = 0; entrega.TempoAnteriorMin = 0; continue; }
             entrega.DistanciaAnteriorKm = Arredondar(DistanciaKm(lat, lon, entrega.Latitude, entrega.Longitude));
             entrega.TempoAnteriorMin = TempoMin(entrega.DistanciaAnteriorKm);
             (lat, lon) = (entrega.Latitude, entrega.Longitude);
@@ -139,7 +143,7 @@ public class RotaOtimizacaoService : IRotaOtimizacaoService
     }
 
     /// <summary>
-    /// Whole trip in the given order: base, every stop, back to the base.
+    /// Whole trip in the given order: base, every stop with location, back to the base.
     /// </summary>
     public (decimal distanciaTotal, int tempoTotal) CalcularMetricasRota(List<EntregaItem> entregasOrdenadas)
     {
@@ -149,6 +153,7 @@ public class RotaOtimizacaoService : IRotaOtimizacaoService
 
     private double DistanciaPercurso(List<EntregaItem> entregas)
     {
+        entregas = entregas.Where(e => !SemLocalizacao(e)).ToList();
         double total = 0, lat = _base.Latitude, lon = _base.Longitude;
         foreach (var e in entregas)
         {
@@ -176,6 +181,9 @@ public class RotaOtimizacaoService : IRotaOtimizacaoService
                 Math.Sin(Radianos(de.Latitude)) * Math.Cos(Radianos(para.Latitude)) * Math.Cos(dLon);
         return (Math.Atan2(y, x) * 180 / Math.PI + 360) % 360;
     }
+
+    // Sem ponto de referência a entrega fica em latitude e longitude 0
+    private static bool SemLocalizacao(EntregaItem e) => e.Latitude == 0 && e.Longitude == 0;
 
     private static double Radianos(double graus) => graus * Math.PI / 180;
 

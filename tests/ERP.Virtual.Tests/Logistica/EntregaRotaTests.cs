@@ -97,6 +97,10 @@ public class EntregaRotaTests(ErpFixture erp)
 
         // Pedidos numa rota ativa saem da lista de pendentes
         Assert.Equal([5, 6], (await _rotas.ListarPedidosPendentesEntrega(_empresaId)).Select(p => p.PedidoNumero).Order());
+
+        // A cidade sem ponto de referência vai por último, sem distância, e fica fora da volta
+        var (local, entregasLocais) = await SalvarRota(pendentes.Where(p => p.PedidoNumero >= 5).OrderByDescending(p => p.PedidoNumero));
+        Assert.Equal(("Cidade Inexistente", 0m, 0m), (entregasLocais[1].Cidade, entregasLocais[1].DistanciaAnteriorKm, local.DistanciaTotalKm));
     }
 
     [Fact]

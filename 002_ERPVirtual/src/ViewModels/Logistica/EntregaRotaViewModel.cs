@@ -402,8 +402,8 @@ namespace ERP.Virtual.ViewModels.Logistica
 
                 seq++;
                 // The coordinates come from the city's reference point, not from the street
-                // address. When no point is found, the item is placed at latitude 0 and longitude
-                // 0, and the optimizer treats that as a real location.
+                // address. When no point is found, latitude and longitude stay 0, which the
+                // optimizer reads as a stop without location.
                 var pr = _otimizacao.ObterPontoReferencia(ped.Cidade);
                 var entrega = new EntregaItem
                 {
