@@ -584,7 +584,9 @@ namespace ERP.Virtual.ViewModels.Cadastros
                 // Self-edit reloads IsAtivo, IsOwner, PerfilId and Status from the database before
                 // validation, so "Meu Perfil" can never change these fields, whatever the dialog
                 // state holds. If the record is not found, the in-memory values are kept.
-                var usuarioOriginal = await _usuarioRepository.BuscarPorId(UsuarioAtual.Id);
+                Usuario? usuarioOriginal;
+                try { usuarioOriginal = await _usuarioRepository.BuscarPorId(UsuarioAtual.Id); }
+                catch (Exception ex) { MessageService.ShowError($"Erro ao salvar usuário: {ex.Message}", "Erro"); return; }
                 if (usuarioOriginal != null)
                 {
                     UsuarioAtual.IsAtivo = usuarioOriginal.IsAtivo;
@@ -605,7 +607,10 @@ namespace ERP.Virtual.ViewModels.Cadastros
                 // The open service order check runs only when the user was active in the loaded
                 // list and is now inactive. Saving an already inactive user skips the query.
                 var usuarioAntes = Usuarios.FirstOrDefault(u => u.Id == UsuarioAtual.Id);
-                if (usuarioAntes?.IsAtivo == true && await _usuarioRepository.PossuiOrdemServicoAberta(UsuarioAtual.Id))
+                bool possuiOsAberta;
+                try { possuiOsAberta = usuarioAntes?.IsAtivo == true && await _usuarioRepository.PossuiOrdemServicoAberta(UsuarioAtual.Id); }
+                catch (Exception ex) { MessageService.ShowError($"Erro ao salvar usuário: {ex.Message}", "Erro"); return; }
+                if (possuiOsAberta)
                 {
                     MessageService.ShowWarning(
                         $"O usuário '{UsuarioAtual.Nome}' é técnico responsável por Ordem(ns) de Serviço em andamento " +
@@ -995,7 +1000,10 @@ namespace ERP.Virtual.ViewModels.Cadastros
             }
 
             // Verifica se está INATIVANDO um usuário técnico com OS em aberto
-            if (usuario.IsAtivo && await _usuarioRepository.PossuiOrdemServicoAberta(usuario.Id))
+            bool possuiOsAberta;
+            try { possuiOsAberta = usuario.IsAtivo && await _usuarioRepository.PossuiOrdemServicoAberta(usuario.Id); }
+            catch (Exception ex) { MessageService.ShowError($"Erro ao alterar status do usuário: {ex.Message}", "Erro"); return; }
+            if (possuiOsAberta)
             {
                 MessageService.ShowWarning(
                     $"O usuário '{usuario.Nome}' é técnico responsável por Ordem(ns) de Serviço em andamento " +
