@@ -57,7 +57,7 @@ public class RotaOtimizacaoService : IRotaOtimizacaoService
     {
         // Vizinho mais próximo
         var semLocalizacao = entregas.Where(SemLocalizacao).ToList();
-        var restantes = entregas.Except(semLocalizacao).ToList();
+        var restantes = entregas.Where(e => !SemLocalizacao(e)).ToList();
         var rota = new List<EntregaItem>();
         double lat = _base.Latitude, lon = _base.Longitude;
         while (restantes.Count > 0)
@@ -147,13 +147,12 @@ public class RotaOtimizacaoService : IRotaOtimizacaoService
     /// </summary>
     public (decimal distanciaTotal, int tempoTotal) CalcularMetricasRota(List<EntregaItem> entregasOrdenadas)
     {
-        var distancia = Arredondar(DistanciaPercurso(entregasOrdenadas));
+        var distancia = Arredondar(DistanciaPercurso(entregasOrdenadas.Where(e => !SemLocalizacao(e)).ToList()));
         return (distancia, TempoMin(distancia));
     }
 
     private double DistanciaPercurso(List<EntregaItem> entregas)
     {
-        entregas = entregas.Where(e => !SemLocalizacao(e)).ToList();
         double total = 0, lat = _base.Latitude, lon = _base.Longitude;
         foreach (var e in entregas)
         {
